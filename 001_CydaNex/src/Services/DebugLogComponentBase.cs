@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace CydaNex.Services
+{
+    public abstract class DebugLogComponentBase : IDebugLog
+    {
+        private const int DEFAULT_START_CAPCITY = 100;
+        private const string DEFAULT_CALLER = "UnknownMethod";
+
+        private readonly Dictionary<DateTime, string> _log;
+
+        protected DebugLogComponentBase(int? initialSize = null)
+        {
+            _log = new Dictionary<DateTime, string>(initialSize ?? DEFAULT_START_CAPCITY);
+        }
+
+        protected void AddDebugEntry(string entry, [CallerMemberName]string callingMethod = null)
+        {
+            _log.Add(DateTime.UtcNow, $"[{callingMethod ?? DEFAULT_CALLER}] {entry}");
+        }
+
+        public IReadOnlyDictionary<DateTime, string> DebugLog => _log;
+    }
+}
