@@ -32,14 +32,14 @@ namespace CydaNex
             device = deviceToConnect;
             skipConnection = skipConn;
             // With skipConn the unit is treated as already connected and no link is opened.
-            PelsaDex.connected = skipConn;
-            Title = Resources.AppResources.ConnTitle;
+            PelsaDex.IsConnected = skipConn;
+            Title = CydaNex.Resources.AppResources.ConnTitle;
             VersionLB.Text = "V" + App.Instance.Version;
-            waitLB.Text = Resources.AppResources.PleaseWait;
+            waitLB.Text = CydaNex.Resources.AppResources.PleaseWait;
             NavigationPage.SetHasBackButton(this, false);
             toolbarCancel = new ToolbarItem
             {
-                Text = Resources.AppResources.Cancel,
+                Text = CydaNex.Resources.AppResources.Cancel,
                 Command = new Command(toolbarCancel_Clicked),
                 Order = ToolbarItemOrder.Primary,
             };
@@ -55,8 +55,7 @@ namespace CydaNex
             cant = tokenSource.Token;
             bool res = false; bool end = false;
             base.OnAppearing();
-            InterfaceBluetooth.SetDisconnectionEvent(DisconnectHandler);
-            LANLAVIO.TIO.TelitProtocol.SetOnSuddenDisconnectHandler(ResetAfterDisconnection);
+            ExternalDevice.SetDisonnectionHandlers(DisconnectHandler, ResetAfterDisconnection);
             Task.Run(async () =>
             {
                 // Reads the token once so the whole pass checks the same token even if a later
@@ -74,7 +73,7 @@ namespace CydaNex
                 {
                     // Returning from the measurements page either re-reads the unit or, when no
                     // refresh is asked for, leaves this page too.
-                    if (measPage.refresh)
+                    if (PelsaDex.reconnect)
                     {
                         res = await Refresh(capturedToken);
                     }
@@ -116,7 +115,7 @@ namespace CydaNex
                         // test fail.
                         Device.BeginInvokeOnMainThread(async () =>
                         {
-                            await DisplayAlert(Resources.AppResources.ConnErr, Resources.AppResources.ConnErrString, Resources.AppResources.OK);
+                            await DisplayAlert(CydaNex.Resources.AppResources.ConnErr, CydaNex.Resources.AppResources.ConnErrString, CydaNex.Resources.AppResources.OK);
                             await this.Navigation.PopAsync();
                         });
                     }
@@ -133,11 +132,11 @@ namespace CydaNex
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
-                PelsaDex.connected = false;
-                await App.generalNavigation.PopToRootAsync();
+                PelsaDex.IsConnected = false;
+                await App.GeneralNavigation.PopToRootAsync();
                 // The alert only shows while the app is active.
-                if (App.active)
-                    await App.generalNavigation.DisplayAlert(CydaNex.Resources.AppResources.DevDisconnected, CydaNex.Resources.AppResources.DevDisconnectedStr, CydaNex.Resources.AppResources.OK);
+                if (!ExternalDevice.UserDisconnected)
+                    await App.GeneralNavigation.DisplayAlert(CydaNex.Resources.AppResources.DevDisconnected, CydaNex.Resources.AppResources.DevDisconnectedStr, CydaNex.Resources.AppResources.OK);
             });
         }
         private void OnDisconnect(Object o, EventArgs e)
@@ -163,19 +162,19 @@ namespace CydaNex
                 {
                     // For MovingC the fork must be set before the read, and a failure skips the
                     // whole attempt.
-                    fork_result = await Diag.setFork(ct, true);
+                    fork_result = await Diag.SetFork(true);
                 }
                 if (fork_result)
                 {
-                    res = await Diag.setTransferMode(true);
+                    res = await Diag.SetTransferMode(true);
                     if (res)
-                        res = await Diag.getDeviceInfo(ct);
+                        res = await Diag.GetDeviceInfo();
                     if (res)
-                        res = await PelsaDex.getMeasurementList(ct);
+                        res = await PelsaDex.GetMeasurementList();
                     if (res)
-                        res = await Diag.getVoltages(ct);
+                        res = await Diag.GetVoltages();
                     if (res)
-                        res = await Diag.setTransferMode(false);
+                        res = await Diag.SetTransferMode(false);
                     if (res)
                     {
                         PelsaDex.lastSync = DateTime.Now;
@@ -183,25 +182,25 @@ namespace CydaNex
                         {
                         // The result of releasing the fork decides overall success, even though
                         // the data was already read.
-                        res = await Diag.setFork(ct, false);
+                        res = await Diag.SetFork(false);
                         }
                         // Stops the loop after the first full success.
                         retry = 0;
                     }
                 }
             }
-            PelsaDex.connected = res;
+            PelsaDex.IsConnected = res;
             return res;
 
         }
         private async Task<bool> Connect(CancellationToken ct)
         {
             bool res = false;
-            if (await device.Connect(ct))
+            if (await device.Connect())
             {
                 res = await ReadDevice(ct);
             }
-            PelsaDex.connected = res;
+            PelsaDex.IsConnected = res;
             return res;
         }
 
@@ -216,7 +215,7 @@ namespace CydaNex
             {
                 res = await Connect(ct);
             }
-            PelsaDex.connected = res;
+            PelsaDex.IsConnected = res;
             return res;
         }
         public void cancelConnection()
@@ -225,7 +224,7 @@ namespace CydaNex
         }
         void toolbarCancel_Clicked()
         {
-            PelsaDex.connected = false;
+            PelsaDex.IsConnected = false;
             cancelConnection();
         }
         /// <summary>

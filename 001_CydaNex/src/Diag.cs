@@ -57,6 +57,22 @@ namespace CydaNex
         #endregion
 
         /// <summary>
+        /// Index that asks the unit for its current survey measurement.
+        /// </summary>
+        public enum MeasurementType : ushort
+        {
+            AUDIO_MEASUREMENT = 0xFFFF,
+        }
+
+        /// <summary>
+        /// File index that asks the unit for the recording of its current survey measurement.
+        /// </summary>
+        public enum FileSelected : ushort
+        {
+            AUDIO_RECORDING = 0xFF,
+        }
+
+        /// <summary>
         /// Will be set from thread to main. 
         /// </summary>
         private static bool _newData = false;
@@ -610,7 +626,7 @@ namespace CydaNex
             toSendLen += 1;
             if (await SendMessageRetry(toSend, toSendLen, TIMEOUT))
             {
-                PelsaDex.typemaj = (uint)rxBuffer[1];
+                PelsaDex.typemaj = (int)rxBuffer[1];
                 // The top two bits of the second type byte extend the major type (0x80 adds
                 // 0x0200, 0x40 adds 0x0100) and the low six bits are the minor type.
                 if ((rxBuffer[2] & 0x80) == 0x80)
@@ -621,9 +637,9 @@ namespace CydaNex
                 {
                     PelsaDex.typemaj |= 0x0100;
                 }
-                PelsaDex.typemin = (uint)(rxBuffer[2] & 0x3F);
-                PelsaDex.vermaj = (uint)rxBuffer[3];
-                PelsaDex.vermin = (uint)rxBuffer[4];
+                PelsaDex.typemin = (int)(rxBuffer[2] & 0x3F);
+                PelsaDex.vermaj = (int)rxBuffer[3];
+                PelsaDex.vermin = (int)rxBuffer[4];
                 PelsaDex.UnitTimestamp = (uint)Utility.Bytes2Val(rxBuffer, 7, 4);
                 PelsaDex.serial = Utility.Bytes2ValInt16U(rxBuffer, 5, 2);
 

@@ -7,6 +7,7 @@ using CydaNex.Resources;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using CydaNex.Services;
+using CydaNex.Models;
 using System.IO;
 using CydaNex.Views;
 using CydaNex.ViewModels;

@@ -207,13 +207,6 @@ namespace CydaNex
         }
     }
 
-    public class IBluetoothDevice
-    {
-        public string Name { get; set; }
-        public string Guid { get; set; }
-        public string Address { get; set; }
-    }
-
     /// <summary>
     /// Platform Bluetooth implementation resolved through DependencyService on every call.
     /// </summary>

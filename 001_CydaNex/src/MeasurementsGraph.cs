@@ -62,17 +62,17 @@ namespace CydaNex
 
                 // Bar heights are clamped to 5..99 so tiny or outsized readings stay visible and
                 // on scale.
-                if (PelsaDex.measurements[i].min_m < 5)
+                if (PelsaDex.measurements[i].Min_m < 5)
                 {
                     s1.Items.Add(new ColumnItem(5, -1));
                 }
-                else if (PelsaDex.measurements[i].min_m > 99)
+                else if (PelsaDex.measurements[i].Min_m > 99)
                 {
                     s1.Items.Add(new ColumnItem(99, -1));
                 }
                 else
                 {
-                    s1.Items.Add(new ColumnItem(PelsaDex.measurements[i].min_m, -1));
+                    s1.Items.Add(new ColumnItem(PelsaDex.measurements[i].Min_m, -1));
                 }
             }
             
@@ -84,7 +84,7 @@ namespace CydaNex
             // index, which resetColors reads back.
             for (int i = 0; i < PelsaDex.measurements.Length; i++)
             {
-                if (PelsaDex.measurements[i].fileSize != 0)
+                if (PelsaDex.measurements[i].FileSize != 0)
                 {
                     TextAnnotation selectionPoint = new TextAnnotation();
                     selectionPoint.TextPosition = new DataPoint(i,0);
@@ -109,7 +109,7 @@ namespace CydaNex
             {
                 for (int i = 0; i < PelsaDex.measurements.Length; i++)
                 {
-                    if (PelsaDex.measurements[i].selected)
+                    if (PelsaDex.measurements[i].Selected)
                         s.Items[i].Color = selBar;
                     else
                         s.Items[i].Color = normalBar;
@@ -132,7 +132,7 @@ namespace CydaNex
                 var pos = (int)((TextAnnotation)measPlot.Annotations[i]).TextPosition.X;
                 // Green when the recording exists in App.RecDir, red when it still has to be
                 // downloaded.
-                if (File.Exists(Path.Combine(App.RecDir, PelsaDex.measurements[pos].fileName)))
+                if (File.Exists(Path.Combine(App.RecDir, PelsaDex.measurements[pos].FileName)))
                 {
                     measPlot.Annotations[i].TextColor = OxyColor.FromRgb(0, 145, 0);
                 }

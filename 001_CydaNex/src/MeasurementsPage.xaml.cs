@@ -48,20 +48,20 @@ namespace CydaNex
 
             // Toolbar items are created for both modes, but only the ones for the current mode are
             // added below: select all and none when sharing, manage files and refresh otherwise.
-            toolbarRefresh = new ToolbarItem {Text = Resources.AppResources.Refresh, Command = new Command(ToolbarRefresh_Clicked), Order = ToolbarItemOrder.Primary};
+            toolbarRefresh = new ToolbarItem {Text = CydaNex.Resources.AppResources.Refresh, Command = new Command(ToolbarRefresh_Clicked), Order = ToolbarItemOrder.Primary};
             toolbarManageFiles = new ToolbarItem
             {
-                Text = Resources.AppResources.ManageRecordings,
+                Text = CydaNex.Resources.AppResources.ManageRecordings,
                 Command = new Command(ToolbarManageFiles_Clicked), Order = ToolbarItemOrder.Secondary
             };
             toolbarSelectAll = new ToolbarItem
             {
-                Text = Resources.AppResources.SelectAll,
+                Text = CydaNex.Resources.AppResources.SelectAll,
                 Command = new Command(ToolbarSelectAll_Clicked), Order = ToolbarItemOrder.Secondary
             };
             toolbarSelectNone = new ToolbarItem
             {
-                Text = Resources.AppResources.SelectNone,
+                Text = CydaNex.Resources.AppResources.SelectNone,
                 Command = new Command(ToolbarSelectNone_Clicked), Order = ToolbarItemOrder.Secondary
             };
             _toolbarManager = new ToolbarManager(this);
@@ -91,7 +91,7 @@ namespace CydaNex
             // upload buttons and instructions instead.
             if (isSharingMode)
             {
-                Title = Resources.AppResources.ShareString;
+                Title = CydaNex.Resources.AppResources.ShareString;
                 waveImg.IsVisible = false;
                 measRecTime.IsVisible = false;
                 pinLogo.IsVisible = false;
@@ -173,8 +173,8 @@ namespace CydaNex
                     Device.BeginInvokeOnMainThread( async () =>
                     {
                         await App.GotoHomePage();
-                        await App.GeneralNavigation.DisplayAlert(Resources.AppResources.DeviceDisconnected, 
-                            Resources.AppResources.DevDisconnectedStr, Resources.AppResources.OK);
+                        await App.GeneralNavigation.DisplayAlert(CydaNex.Resources.AppResources.DeviceDisconnected, 
+                            CydaNex.Resources.AppResources.DevDisconnectedStr, CydaNex.Resources.AppResources.OK);
                     });
                 }
 

@@ -90,7 +90,7 @@ namespace CydaNex
             return result;
         }
 
-        static async Task<bool> GetMeasurementList()
+        internal static async Task<bool> GetMeasurementList()
         {
 
             Console.WriteLine("# PelsaDex # - GetMeasurementList");

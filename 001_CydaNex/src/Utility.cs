@@ -301,20 +301,19 @@ namespace CydaNex
             var iPaint = new SKPaint
             {
                 Color = SKColors.Black,
-                FakeBoldText = true,
                 IsAntialias = true,
-                TextSize = 48f
             };
+            var iFont = new SKFont { Embolden = true, Size = 48f };
 
-            float size = iPaint.MeasureText(text);
+            float size = iFont.MeasureText(text);
             // Scales the text so its width fits about 768 pixels, never larger than 48. Example:
             // text 1536 wide at 48 gives 24. Empty text measures 0 and divides by zero to
             // infinity, and Min then keeps 48.
-            iPaint.TextSize = Math.Min(768 * iPaint.TextSize / size, 48f);
+            iFont.Size = Math.Min(768 * iFont.Size / size, 48f);
 
             SKRect drawRect = new SKRect();
             // Measured again at the new size, because the bounds shrink with the text size.
-            iPaint.MeasureText(text, ref drawRect);
+            iFont.MeasureText(text, out drawRect);
 
             double width = Math.Ceiling(drawRect.Width);
             double height = Math.Ceiling(drawRect.Height);
@@ -331,7 +330,7 @@ namespace CydaNex
             // The canvas is never disposed, and the caller owns the returned bitmap.
             var canvas = new SKCanvas(iBitmap);
             canvas.Clear(SKColors.White); // white background
-            canvas.DrawText(text, x, y, iPaint);
+            canvas.DrawText(text, x, y, iFont, iPaint);
 
             return iBitmap;
         }
@@ -514,7 +513,7 @@ namespace CydaNex
             {
                 bool isFromGoogle = true;
 
-                var url = "https://maps.googleapis.com/maps/api/geocode/xml?";
+                var url = Helpers.Settings.MapServicesUrl + "/maps/api/geocode/xml?";
                 // Invariant decimal formatting keeps the comma as the only separator between lat
                 // and lng.
                 var headerPosition = "latlng=" + FloatToUniversalString(position.Latitude) + "," + FloatToUniversalString(position.Longitude);

@@ -31,6 +31,8 @@ namespace CydaNex.Helpers
         private const string CRASH_REPORT_KEY = "CrashReport";
         private const string APP_LANGUAGE_KEY = "AppLanguage";
         private const string OPERATOR_NAME_KEY = "operatorname";
+        private const string MAPSERVICES_URL_KEY = "mapServicesUrlKey";
+        private const string MAPSERVICES_URL_DEFAULT = "https://maps.googleapis.com";
 
         // default values for settings.
         private static readonly string installAccountDefault = "";
@@ -42,6 +44,15 @@ namespace CydaNex.Helpers
         private static readonly bool CRASH_REPORT_DEFAULT = false;
 
         #region Setting Properties
+
+        /// <summary>
+        /// Base address of the map web services (address lookup and static map).
+        /// </summary>
+        public static string MapServicesUrl
+        {
+            get => Preferences.Get(MAPSERVICES_URL_KEY, MAPSERVICES_URL_DEFAULT);
+            set => Preferences.Set(MAPSERVICES_URL_KEY, value);
+        }
 
         public static string PelsaDexPrefix => BLUETOOTH_PREFIX;
 

@@ -31,7 +31,7 @@ namespace CydaNex.Services
             {
                 if(_handler == null)
                 {
-                    _handler = new StandardSocketsHttpHandler()
+                    _handler = new SocketsHttpHandler()
                     {
                         PooledConnectionLifetime = _pooledConnectionLifetime
                     };

@@ -451,7 +451,7 @@ namespace CydaNex.ViewModels
         /// <summary>
         /// Called in the event of a disconnection.     /// 
         /// </summary>
-        void OnDeviceDisconnected()
+        internal void OnDeviceDisconnected()
         {
             // The app-level handler runs before the device reference is cleared. Clearing the
             // reference then makes the menu update below treat the device as disconnected without

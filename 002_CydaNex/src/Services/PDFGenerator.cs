@@ -16,6 +16,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Color = iTextSharp.text.Color;
 using Document = iTextSharp.text.Document;
+using Element = iTextSharp.text.Element;
 using Image = iTextSharp.text.Image;
 
 [assembly: Xamarin.Forms.Dependency(typeof(PDFGenerator))]
@@ -387,7 +388,7 @@ namespace CydaNex.Services
         {
             string localPath;
             // Request parameters are appended in order: center, size, scale, markers, then key.
-            string parameters = "https://maps.googleapis.com/maps/api/staticmap?";
+            string parameters = Helpers.Settings.MapServicesUrl + "/maps/api/staticmap?";
 
             string markers = "";
             GraphLabelInit();

@@ -334,7 +334,7 @@ namespace CydaNex.ViewModels.SurveyMode
             Device.BeginInvokeOnMainThread(() => StatusAttribute = AppResources.SurveyModeProgressLabelGettingLocation);
 
             // Get measurement's location
-            var (position, addr) = await Diag.FetchMeasurementsLocation((ushort)Diag.MeasurementType.AUDIO_MEASUREMENT, readData: true);
+            var (position, addr) = await Diag.FetchMeasurementsLocation((ushort)Diag.MeasurementType.AUDIO_MEASUREMENT, requestExtended: true);
 
             bool gotLocation = position != null;
             if (gotLocation)

@@ -100,7 +100,7 @@ namespace CydaNex.ViewModels.SurveyMode
         private async Task CheckLocationPermission()
         {
             // check always location permission
-            PermissionState state = (PermissionState)(byte)Preferences.Get(Constants.LOC_ALWAYS_PERMISSION, (byte)PermissionState.NoneRequested);
+            PermissionState state = (PermissionState)(byte)Preferences.Get(Constants.LOC_ALWAYS_PERMISSION, (byte)PermissionState.None);
 
             // If LocationAlwaysRequested state is NOT present in SharedPreference, that means the initial request for always location permission was denied and should be asked again.
             if (!state.HasFlag(PermissionState.LocationAlwaysRequested))

@@ -30,7 +30,7 @@ namespace CydaNex.Droid.Implementation
             layout.Orientation = Orientation.Horizontal;
             layout.SetPadding(30, 30, 30, 30);
 
-            ProgressBar bar = new ProgressBar(activity);
+            Android.Widget.ProgressBar bar = new Android.Widget.ProgressBar(activity);
             textView = new TextView(activity)
             {
                 Text = popup.Text,
@@ -43,8 +43,13 @@ namespace CydaNex.Droid.Implementation
 
             alert.SetView(layout);
             alert.SetTitle(popup.Title);
-            // The user cannot close the dialog; it stays until DismissPopup is called.
+            // Back and taps outside do not close the dialog; it stays until DismissPopup is called
+            // or its Cancel button, when it has one, is pressed.
             alert.SetCancelable(false);
+            if (popup.CancelText != null)
+            {
+                alert.SetNegativeButton(popup.CancelText, (sender, args) => popup.OnCancel?.Invoke());
+            }
             dialog = alert.Show();
         }
 

@@ -6,7 +6,7 @@ using Xamarin.Forms.Xaml;
 namespace CydaNex
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class DeviceInfo : ContentPage
+    public partial class DeviceInfoPage : ContentPage
     {
         ExternalDevice device;
         /// <summary>
@@ -16,7 +16,7 @@ namespace CydaNex
         PelsaDexInfoList info;
 
         EventHandler DisconnectHandler;
-        public DeviceInfo(ExternalDevice deviceToConnect)
+        public DeviceInfoPage(ExternalDevice deviceToConnect)
         {
             // Reads the clock before building the page, so the time shown is when the page was
             // created.
@@ -25,16 +25,16 @@ namespace CydaNex
             device = deviceToConnect;
             info = new PelsaDexInfoList();
 
-            Title = Resources.AppResources.DeviceInfoTitle;
+            Title = CydaNex.Resources.AppResources.DeviceInfoTitle;
             info.list[0].value = device.Name;
             // Example: typemaj 150, typemin 7, vermaj 2, vermin 5 gives "FW-150-007-02-05".
             info.list[1].value = "FW-" + PelsaDex.typemaj.ToString() + "-" + PelsaDex.typemin.ToString("000") + "-" + PelsaDex.vermaj.ToString("00") + "-" + PelsaDex.vermin.ToString("00");
             info.list[2].value = unitTime.ToString("HH:mm:ss  dd-MM-yyy");
             // A charger voltage above 1000 shows "charging" in place of the battery percentage.
             if (PelsaDex.chargerVoltage > 1000)
-                info.list[3].value = Resources.AppResources.Charging;
+                info.list[3].value = CydaNex.Resources.AppResources.Charging;
             else
-                info.list[3].value = PelsaDex.batteryPercent.ToString() + "% " + Resources.AppResources.Charge;
+                info.list[3].value = PelsaDex.batteryPercent.ToString() + "% " + CydaNex.Resources.AppResources.Charge;
 
             DeviceInfoList.ItemsSource = info.list;
             DeviceInfoList.ItemTapped += (object sender, ItemTappedEventArgs e) =>
@@ -49,19 +49,19 @@ namespace CydaNex
         {
             base.OnAppearing();
             // Set on each appearance, so it updates after a refresh elsewhere.
-            lastsync.Text = Resources.AppResources.LastSync + " " + PelsaDex.lastSync.ToString();
+            lastsync.Text = CydaNex.Resources.AppResources.LastSync + " " + PelsaDex.lastSync.ToString();
             // Registers this page's handler each time it appears, taking over from the handler the
             // previous page set.
-            InterfaceBluetooth.SetDisconnectionEvent(DisconnectHandler);
+            ExternalDevice.SetDisonnectionHandlers(DisconnectHandler);
         }
         private void OnDisconnect(Object o, EventArgs e)
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
-                PelsaDex.connected = false;
-                await App.generalNavigation.PopToRootAsync();
-                if (App.active)
-                    await App.generalNavigation.DisplayAlert(CydaNex.Resources.AppResources.DevDisconnected, CydaNex.Resources.AppResources.DevDisconnectedStr, CydaNex.Resources.AppResources.OK);
+                PelsaDex.IsConnected = false;
+                await App.GeneralNavigation.PopToRootAsync();
+                if (!ExternalDevice.UserDisconnected)
+                    await App.GeneralNavigation.DisplayAlert(CydaNex.Resources.AppResources.DevDisconnected, CydaNex.Resources.AppResources.DevDisconnectedStr, CydaNex.Resources.AppResources.OK);
             });
         }
     }

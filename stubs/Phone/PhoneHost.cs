@@ -1,0 +1,71 @@
+// Stand-in for the phone's operating system as far as the app sees it: starts the launcher
+// activity as Android does (create, start, resume on the UI thread) and moves it to the
+// background and back on command.
+using System;
+using System.Threading.Tasks;
+using CydaNex.Droid;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+
+namespace Phone
+{
+    public class PhoneHost
+    {
+        MainActivity activity;
+
+        public Screen Screen { get; private set; }
+
+        /// <summary>
+        /// Starts the app and returns once its first page is showing.
+        /// </summary>
+        public async Task<Screen> Start()
+        {
+            await OnUiThread(() =>
+            {
+                activity = new MainActivity();
+                activity.PerformCreate(null);
+                Screen = new Screen();
+                activity.PerformStart();
+                activity.PerformResume();
+            });
+            await Screen.Settle();
+            return Screen;
+        }
+
+        public Task Sleep()
+        {
+            return OnUiThread(() =>
+            {
+                activity.PerformPause();
+                activity.PerformStop();
+            });
+        }
+
+        public Task Resume()
+        {
+            return OnUiThread(() =>
+            {
+                activity.PerformStart();
+                activity.PerformResume();
+            });
+        }
+
+        static Task OnUiThread(Action action)
+        {
+            var done = new TaskCompletionSource<bool>();
+            UiThread.Instance.Post(_ =>
+            {
+                try
+                {
+                    action();
+                    done.SetResult(true);
+                }
+                catch (Exception e)
+                {
+                    done.SetException(e);
+                }
+            }, null);
+            return done.Task;
+        }
+    }
+}
