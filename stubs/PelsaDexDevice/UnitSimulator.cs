@@ -111,8 +111,6 @@ namespace PelsaDexDevice
         public UnitSimulator(string dataFile, TextWriter log = null)
         {
             Data = DeviceData.Load(dataFile);
-            ClockOffsetSeconds = Data.Device.ClockOffsetSeconds;
-            Mode = (byte)Data.Survey.NormalMode;
             this.log = TextWriter.Synchronized(log ?? Console.Out);
         }
 
@@ -182,6 +180,8 @@ namespace PelsaDexDevice
         public void Start(int port)
         {
             this.port = port;
+            ClockOffsetSeconds = Data.Device.ClockOffsetSeconds;
+            Mode = (byte)Data.Survey.NormalMode;
             Listen();
             Log($"{Data.Device.Name}: listening on 127.0.0.1:{this.port}, {Data.Measurements.Count} measurements");
         }

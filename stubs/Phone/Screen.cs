@@ -20,6 +20,8 @@ namespace Phone
         readonly List<object> alerts = new List<object>();
         readonly List<Action<string>> actions = new List<Action<string>>();
         Page visible;
+        int pageLines;
+        bool overlayOpen;
 
         public Screen()
         {
@@ -111,9 +113,11 @@ namespace Phone
             {
                 RenderView(text, content.Content, 0);
             }
+            pageLines = actions.Count;
             lock (alerts)
             {
                 alerts.RemoveAll(IsAnswered);
+                overlayOpen = alerts.Count > 0 || Android.App.Dialog.Showing.Count > 0;
                 foreach (object alert in alerts)
                 {
                     RenderAlert(text, alert);
@@ -377,12 +381,38 @@ namespace Phone
             {
                 return "no line " + (words.Length > 1 ? words[1] : "");
             }
+            if (overlayOpen && n <= pageLines)
+            {
+                return "a dialog is open: answer it first";
+            }
             actions[n - 1](argument);
             return null;
         }
 
         void Back()
         {
+            // Back closes an open dialog first, as its cancel does.
+            lock (alerts)
+            {
+                switch (alerts.LastOrDefault(a => !IsAnswered(a)))
+                {
+                    case AlertArguments a:
+                        a.SetResult(false);
+                        return;
+                    case ActionSheetArguments s:
+                        s.SetResult(s.Cancel);
+                        return;
+                    case PromptArguments p:
+                        p.SetResult(null);
+                        return;
+                }
+            }
+            Android.App.Dialog dialog = Android.App.Dialog.Showing.LastOrDefault();
+            if (dialog != null)
+            {
+                dialog.Back();
+                return;
+            }
             Page main = Application.Current.MainPage;
             Page modal = main.Navigation.ModalStack.LastOrDefault();
             if (modal != null)
@@ -451,19 +481,32 @@ namespace Phone
         /// <summary>
         /// Waits until the screen shows the text; returns the screen, or throws on time-out.
         /// </summary>
-        public async Task<string> WaitFor(string expected, int timeoutMs = 15000)
+        public Task<string> WaitFor(string expected, int timeoutMs = 15000)
+        {
+            return WaitUntil(screen => screen.Contains(expected), "show \"" + expected + "\"", timeoutMs);
+        }
+
+        /// <summary>
+        /// Waits until the screen no longer shows the text.
+        /// </summary>
+        public Task<string> WaitForGone(string text, int timeoutMs = 15000)
+        {
+            return WaitUntil(screen => !screen.Contains(text), "lose \"" + text + "\"", timeoutMs);
+        }
+
+        async Task<string> WaitUntil(Func<string, bool> condition, string what, int timeoutMs)
         {
             string screen = "";
             for (int waited = 0; waited <= timeoutMs; waited += 100)
             {
                 screen = await Render();
-                if (screen.Contains(expected))
+                if (condition(screen))
                 {
                     return screen;
                 }
                 await Task.Delay(100);
             }
-            throw new TimeoutException("the screen did not show \"" + expected + "\":\n" + screen);
+            throw new TimeoutException("the screen did not " + what + ":\n" + screen);
         }
     }
 }

@@ -69,9 +69,9 @@ namespace CydaNex.Tests
             Assert.Contains("row: Measurements (disabled)", rows[1]);
             Assert.Contains("row: Connect", rows[2]);
             Assert.Contains("row: Settings", rows[3]);
-            await screen.Command("row " + LineNumber(home, "row: Measurements"));
+            await screen.Command("row " + PhoneSession.LineNumber(home, "row: Measurements"));
             Assert.StartsWith("== CydaNex ==", await screen.Render());
-            await screen.Command("row " + LineNumber(home, "row: Connect"));
+            await screen.Command("row " + PhoneSession.LineNumber(home, "row: Connect"));
             await screen.WaitFor("== Connect ==");
         }
 
@@ -114,12 +114,6 @@ namespace CydaNex.Tests
         static void RunFaultedTask()
         {
             Task.Run(() => throw new InvalidOperationException("Crash test")).ContinueWith(_ => { }).Wait();
-        }
-
-        internal static int LineNumber(string screen, string text)
-        {
-            string line = screen.Split('\n').First(l => l.Contains(text));
-            return int.Parse(line.Substring(0, line.IndexOf('.')).Trim());
         }
     }
 }

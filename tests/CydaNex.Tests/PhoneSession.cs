@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Phone;
 using Xunit;
@@ -33,6 +34,15 @@ namespace CydaNex.Tests
         }
 
         public static string DataFolder => Environment.GetEnvironmentVariable("PHONE_DATA");
+
+        /// <summary>
+        /// The number of the first screen line that holds the text.
+        /// </summary>
+        public static int LineNumber(string screen, string text)
+        {
+            string line = screen.Split('\n').First(l => l.Contains(text) && l.Contains(". "));
+            return int.Parse(line.Substring(0, line.IndexOf('.')).Trim());
+        }
 
         public static string StorageFolder => Path.Combine(DataFolder, "storage", "PelsaDex");
     }
