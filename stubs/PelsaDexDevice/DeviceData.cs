@@ -49,6 +49,8 @@ namespace PelsaDexDevice
         public double BatteryPercent { get; set; } = 87;
         /// <summary>Seconds the unit clock is ahead of the local time (negative: behind).</summary>
         public long ClockOffsetSeconds { get; set; }
+        /// <summary>Bytes per second at which the unit sends a recording, as over its radio (0: at once).</summary>
+        public int FileBytesPerSecond { get; set; }
 
         public int SerialNumber
         {

@@ -531,6 +531,10 @@ namespace PelsaDexDevice
                         uint address = U32(p, 1);
                         uint size = U32(p, 5);
                         int length = openFile == null || address >= openFile.Length ? 0 : (int)Math.Min(size, openFile.Length - address);
+                        if (Data.Device.FileBytesPerSecond > 0)
+                        {
+                            Thread.Sleep(length * 1000 / Data.Device.FileBytesPerSecond);
+                        }
                         r.AddRange(BitConverter.GetBytes(address));
                         r.AddRange(BitConverter.GetBytes(length));
                         if (length > 0)

@@ -2,6 +2,7 @@
 // activity as Android does (create, start, resume on the UI thread) and moves it to the
 // background and back on command.
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using CydaNex.Droid;
 using Xamarin.Forms;
@@ -20,8 +21,16 @@ namespace Phone
         /// </summary>
         public async Task<Screen> Start()
         {
+            // The app's own data folder (LocalApplicationData, where its database is) is in the
+            // phone's data folder.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.GetFullPath(Environment.GetEnvironmentVariable("PHONE_DATA") ?? "phone-data"));
             await OnUiThread(() =>
             {
+                // A new start of the app shows none of the dialogs of an earlier one.
+                foreach (Android.App.Dialog dialog in Android.App.Dialog.Showing)
+                {
+                    dialog.Dismiss();
+                }
                 activity = new MainActivity();
                 activity.PerformCreate(null);
                 Screen = new Screen();

@@ -191,6 +191,16 @@ namespace Phone
             return isEnabled ? "" : " (disabled)";
         }
 
+        static string ColourName(OxyPlot.OxyColor colour)
+        {
+            return colour.R > colour.G && colour.R > colour.B ? "red" : colour.G >= colour.B ? "green" : "blue";
+        }
+
+        static string LatLon(fivenine.UnifiedMaps.Position position)
+        {
+            return position.Latitude.ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture) + "," + position.Longitude.ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
         void RenderView(StringBuilder text, Element element, int depth)
         {
             if (element is VisualElement visual && !visual.IsVisible)
@@ -232,8 +242,39 @@ namespace Phone
                 case ProgressBar progress:
                     text.AppendLine("     progress: " + Math.Round(progress.Progress * 100) + "%");
                     return;
+                case Image image when image.Source is FileImageSource file:
+                    text.AppendLine("     image: " + file.File);
+                    return;
                 case ListView list:
                     RenderList(text, list);
+                    return;
+                case OxyPlot.Xamarin.Forms.PlotView plot:
+                    // One line per column (axis number, value, colour, and the colour of a dot on it); a tap is a finger on it.
+                    var columns = plot.Model?.Series.OfType<OxyPlot.Series.ColumnSeries>().FirstOrDefault();
+                    for (int i = 0; columns != null && i < columns.Items.Count; i++)
+                    {
+                        int bar = i;
+                        var dot = plot.Model.Annotations.OfType<OxyPlot.Annotations.TextAnnotation>().FirstOrDefault(a => (int)a.TextPosition.X == bar);
+                        Line(text, "bar " + (bar + 1) + ": " + columns.Items[bar].Value + " " + ColourName(columns.Items[bar].Color.GetActualColor(columns.FillColor))
+                            + (dot != null ? " " + dot.Text + ColourName(dot.TextColor) : ""), _ => plot.TapBar(bar));
+                    }
+                    return;
+                case fivenine.UnifiedMaps.UnifiedMap map:
+                    // The map's centre ("type N lat,lon" drags the map there) and one line per pin (a tap selects it).
+                    var centre = map.VisibleRegion?.Center;
+                    Line(text, "map centre: " + (centre == null ? "" : LatLon(centre.Value)), typed =>
+                    {
+                        string[] parts = typed?.Split(',') ?? new string[0];
+                        if (parts.Length == 2 && double.TryParse(parts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double lat)
+                            && double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double lon))
+                        {
+                            map.SimulatePan(new fivenine.UnifiedMaps.Position(lat, lon));
+                        }
+                    });
+                    foreach (var pin in (map.Pins ?? Enumerable.Empty<fivenine.UnifiedMaps.MapPin>()).ToList())
+                    {
+                        Line(text, "pin: " + pin.Title + " | " + pin.Snippet + " | " + LatLon(pin.Location) + (map.SelectedItem == pin ? " (selected)" : ""), _ => map.SimulatePinTap(pin));
+                    }
                     return;
             }
             var tapped = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();

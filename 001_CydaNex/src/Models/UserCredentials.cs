@@ -52,9 +52,9 @@ namespace CydaNex.Models
             string expiry = await SecureStorage.GetAsync(TOKEN_EXPIRY_KEY);
             if (expiry != null)
             {
-                // Expiry is stored as a tick count by OnLoggedIn; Int64.Parse throws if the stored
-                // text is not a number.
-                TokenExpiry = new DateTime(Int64.Parse(expiry));
+                // Expiry is stored as a UTC tick count by OnLoggedIn; Int64.Parse throws if the
+                // stored text is not a number.
+                TokenExpiry = new DateTimeOffset(Int64.Parse(expiry), TimeSpan.Zero);
             }
             ServerVersion = Settings.ServerVersion;
             LastErrorCode = Settings.LastAuthenticationError;
@@ -87,7 +87,7 @@ namespace CydaNex.Models
                 await SecureStorage.SetAsync(USER_NAME_KEY, Username);
                 await SecureStorage.SetAsync(PASSWORD_KEY, password);
                 await SecureStorage.SetAsync(TOKEN_KEY, Token);
-                await SecureStorage.SetAsync(TOKEN_EXPIRY_KEY, TokenExpiry.Ticks.ToString());
+                await SecureStorage.SetAsync(TOKEN_EXPIRY_KEY, TokenExpiry.UtcTicks.ToString());
             }
             catch (Exception e)
             {

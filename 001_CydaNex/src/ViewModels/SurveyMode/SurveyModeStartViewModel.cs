@@ -206,7 +206,7 @@ namespace CydaNex.ViewModels.SurveyMode
 
                 // Package the list of measurements together, and set it for a fancy header
                 Measurement firstSurveyMeasurement = surveyMeasurements.First();
-                sortedSurveyList.Add(new SurveyMeasurementsList(Utility.UnixTimestampToString(firstSurveyMeasurement.TimeUTC, SurveyMeasurementsList.DATE_FORMAT), measurementsList));
+                sortedSurveyList.Add(new SurveyMeasurementsList(Utility.UnixTimestampToString(firstSurveyMeasurement.TimeUTC, SurveyMeasurementsList.DATE_FORMAT, true), measurementsList));
             }
 
             // Create new modal page
