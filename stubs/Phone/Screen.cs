@@ -186,6 +186,15 @@ namespace Phone
             text.AppendLine(actions.Count.ToString().PadLeft(3) + ". " + line);
         }
 
+        /// <summary>
+        /// The text with each icon-font glyph (private-use character) written as its code, e.g.
+        /// [F16C].
+        /// </summary>
+        static string Shown(string text)
+        {
+            return text == null ? null : string.Concat(text.Select(c => c >= '\uE000' && c <= '\uF8FF' ? "[" + ((int)c).ToString("X4") + "]" : c.ToString()));
+        }
+
         static string Disabled(bool isEnabled)
         {
             return isEnabled ? "" : " (disabled)";
@@ -214,11 +223,11 @@ namespace Phone
                     if (!string.IsNullOrEmpty(labelText))
                     {
                         var tap = label.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
-                        Line(text, (tap != null ? "label (tap): " : "label: ") + labelText.Replace("\n", " / "), _ => tap?.SendTapped(label));
+                        Line(text, (tap != null ? "label (tap): " : "label: ") + Shown(labelText).Replace("\n", " / "), _ => tap?.SendTapped(label));
                     }
                     return;
                 case Button button:
-                    Line(text, "button: " + button.Text + Disabled(button.IsEnabled), _ =>
+                    Line(text, "button: " + Shown(button.Text) + Disabled(button.IsEnabled), _ =>
                     {
                         if (button.IsEnabled)
                         {

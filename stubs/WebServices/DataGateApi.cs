@@ -10,6 +10,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
+using LANLAVIO.DataCore.Resources.PelsaDex;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -152,7 +153,7 @@ namespace WebServices
                 {
                     return error;
                 }
-                List<StoredMeasurement> body = await ReadJson<List<StoredMeasurement>>(context);
+                List<MeasurementValue> body = await ReadJson<List<MeasurementValue>>(context);
                 if (body == null || body.Any(m => m == null))
                 {
                     return Error(ErrorCode.ValidationFailed, "Expected a JSON array of measurements");

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using LANLAVIO.DataCore.Resources.PelsaDex;
 using System.Text.Json;
 
 namespace WebServices
@@ -25,36 +26,9 @@ namespace WebServices
 
         public DateTimeOffset Created { get; set; }
 
-        public List<StoredMeasurement> Measurements { get; set; } = new List<StoredMeasurement>();
+        public List<MeasurementValue> Measurements { get; set; } = new List<MeasurementValue>();
 
         public List<StoredRecording> Recordings { get; set; } = new List<StoredRecording>();
-    }
-
-    public class StoredMeasurement
-    {
-        public DateTime TimeUTC { get; set; }
-
-        public int Min { get; set; }
-
-        public int Max { get; set; }
-
-        public int Mean { get; set; }
-
-        public int Gain { get; set; }
-
-        public uint HpFrequency { get; set; }
-
-        public uint LpFrequency { get; set; }
-
-        public double Longitude { get; set; }
-
-        public double Latitude { get; set; }
-
-        public string Address { get; set; }
-
-        public bool HasRecording { get; set; }
-
-        public string Comment { get; set; }
     }
 
     public class StoredRecording
@@ -125,12 +99,12 @@ namespace WebServices
         }
 
         /// <summary>Adds the measurements; one sent again for the same time replaces the stored one.</summary>
-        public int AddMeasurements(int surveyId, IReadOnlyList<StoredMeasurement> measurements)
+        public int AddMeasurements(int surveyId, IReadOnlyList<MeasurementValue> measurements)
         {
             lock (_lock)
             {
                 StoredSurvey survey = _surveys[surveyId];
-                foreach (StoredMeasurement measurement in measurements)
+                foreach (MeasurementValue measurement in measurements)
                 {
                     survey.Measurements.RemoveAll(m => m.TimeUTC == measurement.TimeUTC);
                     survey.Measurements.Add(measurement);

@@ -169,8 +169,8 @@ namespace CydaNex.Tests
                 await Task.Delay(200);
             }
             await world.Screen.WaitForGone("-- ");
-            await world.Screen.WaitFor("button: \uF16C");
-            await world.Tap("button: \uF16C");
+            await world.Screen.WaitFor("button: [F16C]");
+            await world.Tap("button: [F16C]");
             await world.Screen.WaitFor("== Share ==");
             if (deselect != null)
             {

@@ -13,8 +13,8 @@ namespace CydaNex.Tests
     /// </summary>
     public class MeasurementsTests
     {
-        private const string Play = "button: \uF184";
-        private const string Stop = "button: \uF185";
+        private const string Play = "button: [F184]";
+        private const string Stop = "button: [F185]";
 
         /// <summary>
         /// Connects, opens the measurements page and answers the offer of new recordings.
@@ -143,7 +143,7 @@ namespace CydaNex.Tests
             await OpenMeasurements(world, "Skip");
             await world.Tap("bar 2:");
             await world.Screen.WaitFor("label: 35");
-            await world.Tap("button: \uF209");
+            await world.Tap("button: [F209]");
             string map = await world.Screen.WaitFor("map centre: 51.48511,-3.18152");
             Assert.Contains("pin: 22 | 12 Sample Street, Cardiff CF10 1AA, United Kingdom | 51.48306,-3.18603", map);
             Assert.Contains("pin: 35 | 12 Sample Street, Cardiff CF10 1AA, United Kingdom | 51.48511,-3.18152 (selected)", map);
@@ -173,13 +173,13 @@ namespace CydaNex.Tests
         {
             await using var world = await World.Start();
             await OpenMeasurements(world, "Skip");
-            await world.Tap("button: \uF16C");
+            await world.Tap("button: [F16C]");
             string share = await world.Screen.WaitFor("== Share ==");
             Assert.Equal(5, Regex.Matches(share, "bar \\d: \\d+ green").Count);
             await world.Tap("toolbar: Select none");
             share = await world.Screen.WaitFor("button: Email (disabled)");
             Assert.Contains("button: Datagate (disabled)", share);
-            Assert.Equal(0, Regex.Matches(share, "bar \\d: \\d+ green").Count);
+            Assert.DoesNotMatch("bar \\d: \\d+ green", share);
             await world.Tap("bar 2:");
             await world.Tap("bar 4:");
             share = await world.Screen.WaitFor("bar 4: 5 green");

@@ -84,7 +84,7 @@ namespace CydaNex.Tests
             await world.Tap("row: Measurements");
             await world.Screen.WaitFor("-- alert: New recordings");
             await world.Screen.Command("answer Skip");
-            await world.Tap("button: \uF16C");
+            await world.Tap("button: [F16C]");
             await world.Screen.WaitFor("== Share ==");
         }
 
