@@ -32,14 +32,14 @@ namespace CydaNex
             device = deviceToConnect;
             skipConnection = skipConn;
             // With skipConn the unit is treated as already connected and no link is opened.
-            PelsaDex.IsConnected = skipConn;
-            Title = CydaNex.Resources.AppResources.ConnTitle;
+            PelsaDex.connected = skipConn;
+            Title = Resources.AppResources.ConnTitle;
             VersionLB.Text = "V" + App.Instance.Version;
-            waitLB.Text = CydaNex.Resources.AppResources.PleaseWait;
+            waitLB.Text = Resources.AppResources.PleaseWait;
             NavigationPage.SetHasBackButton(this, false);
             toolbarCancel = new ToolbarItem
             {
-                Text = CydaNex.Resources.AppResources.Cancel,
+                Text = Resources.AppResources.Cancel,
                 Command = new Command(toolbarCancel_Clicked),
                 Order = ToolbarItemOrder.Primary,
             };
@@ -55,7 +55,8 @@ namespace CydaNex
             cant = tokenSource.Token;
             bool res = false; bool end = false;
             base.OnAppearing();
-            ExternalDevice.SetDisonnectionHandlers(DisconnectHandler, ResetAfterDisconnection);
+            InterfaceBluetooth.SetDisconnectionEvent(DisconnectHandler);
+            LANLAVIO.TIO.TelitProtocol.SetOnSuddenDisconnectHandler(ResetAfterDisconnection);
             Task.Run(async () =>
             {
                 // Reads the token once so the whole pass checks the same token even if a later
@@ -73,7 +74,7 @@ namespace CydaNex
                 {
                     // Returning from the measurements page either re-reads the unit or, when no
                     // refresh is asked for, leaves this page too.
-                    if (PelsaDex.reconnect)
+                    if (measPage.refresh)
                     {
                         res = await Refresh(capturedToken);
                     }
@@ -115,7 +116,7 @@ namespace CydaNex
                         // test fail.
                         Device.BeginInvokeOnMainThread(async () =>
                         {
-                            await DisplayAlert(CydaNex.Resources.AppResources.ConnErr, CydaNex.Resources.AppResources.ConnErrString, CydaNex.Resources.AppResources.OK);
+                            await DisplayAlert(Resources.AppResources.ConnErr, Resources.AppResources.ConnErrString, Resources.AppResources.OK);
                             await this.Navigation.PopAsync();
                         });
                     }
@@ -132,11 +133,11 @@ namespace CydaNex
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
-                PelsaDex.IsConnected = false;
-                await App.GeneralNavigation.PopToRootAsync();
+                PelsaDex.connected = false;
+                await App.generalNavigation.PopToRootAsync();
                 // The alert only shows while the app is active.
-                if (!ExternalDevice.UserDisconnected)
-                    await App.GeneralNavigation.DisplayAlert(CydaNex.Resources.AppResources.DevDisconnected, CydaNex.Resources.AppResources.DevDisconnectedStr, CydaNex.Resources.AppResources.OK);
+                if (App.active)
+                    await App.generalNavigation.DisplayAlert(CydaNex.Resources.AppResources.DevDisconnected, CydaNex.Resources.AppResources.DevDisconnectedStr, CydaNex.Resources.AppResources.OK);
             });
         }
         private void OnDisconnect(Object o, EventArgs e)
@@ -162,19 +163,19 @@ namespace CydaNex
                 {
                     // For MovingC the fork must be set before the read, and a failure skips the
                     // whole attempt.
-                    fork_result = await Diag.SetFork(true);
+                    fork_result = await Diag.setFork(ct, true);
                 }
                 if (fork_result)
                 {
-                    res = await Diag.SetTransferMode(true);
+                    res = await Diag.setTransferMode(true);
                     if (res)
-                        res = await Diag.GetDeviceInfo();
+                        res = await Diag.getDeviceInfo(ct);
                     if (res)
-                        res = await PelsaDex.GetMeasurementList();
+                        res = await PelsaDex.getMeasurementList(ct);
                     if (res)
-                        res = await Diag.GetVoltages();
+                        res = await Diag.getVoltages(ct);
                     if (res)
-                        res = await Diag.SetTransferMode(false);
+                        res = await Diag.setTransferMode(false);
                     if (res)
                     {
                         PelsaDex.lastSync = DateTime.Now;
@@ -182,25 +183,25 @@ namespace CydaNex
                         {
                         // The result of releasing the fork decides overall success, even though
                         // the data was already read.
-                        res = await Diag.SetFork(false);
+                        res = await Diag.setFork(ct, false);
                         }
                         // Stops the loop after the first full success.
                         retry = 0;
                     }
                 }
             }
-            PelsaDex.IsConnected = res;
+            PelsaDex.connected = res;
             return res;
 
         }
         private async Task<bool> Connect(CancellationToken ct)
         {
             bool res = false;
-            if (await device.Connect())
+            if (await device.Connect(ct))
             {
                 res = await ReadDevice(ct);
             }
-            PelsaDex.IsConnected = res;
+            PelsaDex.connected = res;
             return res;
         }
 
@@ -215,7 +216,7 @@ namespace CydaNex
             {
                 res = await Connect(ct);
             }
-            PelsaDex.IsConnected = res;
+            PelsaDex.connected = res;
             return res;
         }
         public void cancelConnection()
@@ -224,7 +225,7 @@ namespace CydaNex
         }
         void toolbarCancel_Clicked()
         {
-            PelsaDex.IsConnected = false;
+            PelsaDex.connected = false;
             cancelConnection();
         }
         /// <summary>

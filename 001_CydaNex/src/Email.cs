@@ -44,13 +44,15 @@ namespace CydaNex
             });
 
             // Existing reports are not overwritten: "Site.pdf" becomes "Site(1).pdf",
-            // "Site(2).pdf" and so on until a free name is found.
-            string filePath = System.IO.Path.Combine(App.RepDir, sessionName + ".pdf");
+            // "Site(2).pdf" and so on until a free name is found. Characters that a file name
+            // cannot hold become '_' in the file name only.
+            string fileName = string.Concat(sessionName.Select(c => System.IO.Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+            string filePath = System.IO.Path.Combine(App.RepDir, fileName + ".pdf");
             int i = 0;
             while (System.IO.File.Exists(filePath))
             {
                 ++i;
-                filePath = System.IO.Path.Combine(App.RepDir, string.Format("{0}({1}).pdf", sessionName, i));
+                filePath = System.IO.Path.Combine(App.RepDir, string.Format("{0}({1}).pdf", fileName, i));
             }
 
 

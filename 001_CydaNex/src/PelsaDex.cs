@@ -90,7 +90,7 @@ namespace CydaNex
             return result;
         }
 
-        internal static async Task<bool> GetMeasurementList()
+        static async Task<bool> GetMeasurementList()
         {
 
             Console.WriteLine("# PelsaDex # - GetMeasurementList");

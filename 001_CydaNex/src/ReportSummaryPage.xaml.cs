@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using CydaNex.Helpers;
 using CydaNex.Resources;
@@ -27,17 +26,10 @@ namespace CydaNex
 
         async void OnEmailClicked(object sender, EventArgs e)
         {
-            // The site name is also the report's file name.
-            string sessionName = string.Concat((SiteNameEntry.Text ?? string.Empty).Trim().Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-            if (sessionName.Length == 0)
-            {
-                await DisplayAlert(AppResources.RepTitle, AppResources.ReportSiteNameRequired, AppResources.OK);
-                return;
-            }
-            Settings.SettingsOperatorName = (OperatorEntry.Text ?? string.Empty).Trim();
+            Settings.SettingsOperatorName = OperatorEntry.Text ?? string.Empty;
 
             EmailButton.IsEnabled = false;
-            ResultInfo result = await Email.ComposeReportEmail(sessionName, CommentEntry.Text ?? string.Empty);
+            ResultInfo result = await Email.ComposeReportEmail(SiteNameEntry.Text ?? string.Empty, CommentEntry.Text ?? string.Empty);
             EmailButton.IsEnabled = true;
             if (result.Bool)
             {

@@ -138,13 +138,6 @@ namespace CydaNex
 
             Page page = App.GeneralNavigation.CurrentPage;
             IDataGate dataGate = App.CreateDataGate();
-            UserCredentials credentials = await new LoginPageViewModel(dataGate).GetCredentials(page);
-            if (credentials == null || !credentials.IsLoggedIn)
-            {
-                return;
-            }
-            dataGate.BaseUrl = credentials.FullServerUrl;
-
             var rowOf = rows.ToDictionary(ToAudioMeasurement);
             var survey = new Survey(rowOf.Keys)
             {
@@ -154,16 +147,30 @@ namespace CydaNex
             };
             var steps = new List<UploadInfo>();
             List<AudioMeasurement> sent;
+            UserCredentials credentials;
 
-            await LibraryDialog.LoadingShowAsync(surveyLabel, AppResources.DataGateUploading, null, null);
-            try
+            // A login that the server refused is asked for again, and the upload starts over.
+            do
             {
-                sent = await DataGateUploadViewModel.SendSurveyAsync(dataGate, credentials.Token, survey, steps);
+                credentials = await new LoginPageViewModel(dataGate).GetCredentials(page);
+                if (credentials == null || !credentials.IsLoggedIn)
+                {
+                    return;
+                }
+                dataGate.BaseUrl = credentials.FullServerUrl;
+                steps.Clear();
+
+                await LibraryDialog.LoadingShowAsync(surveyLabel, AppResources.DataGateUploading, null, null);
+                try
+                {
+                    sent = await DataGateUploadViewModel.SendSurveyAsync(dataGate, credentials, survey, steps);
+                }
+                finally
+                {
+                    await LibraryDialog.LoadingDismissAsync();
+                }
             }
-            finally
-            {
-                await LibraryDialog.LoadingDismissAsync();
-            }
+            while (!credentials.IsLoggedIn);
 
             var database = PelsadexDatabase.Instance;
             foreach (var pair in rowOf)

@@ -18,12 +18,10 @@ namespace Phone
     {
         public static async Task Main(string[] args)
         {
-            // The phone's settings point the app's map services at this machine when asked to.
-            string mapServices = Environment.GetEnvironmentVariable("MAP_SERVICES_URL");
-            if (mapServices != null)
-            {
-                CydaNex.Helpers.Settings.MapServicesUrl = mapServices;
-            }
+            // The phone's settings point the app's map services at this machine: MAP_SERVICES_URL,
+            // or the web services' port.
+            CydaNex.Helpers.Settings.MapServicesUrl = Environment.GetEnvironmentVariable("MAP_SERVICES_URL")
+                ?? "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("WEBSERVICES_PORT") ?? "5080");
             var host = new PhoneHost();
             Screen screen = await host.Start();
             string shown = await screen.Render();

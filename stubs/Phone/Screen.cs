@@ -238,12 +238,13 @@ namespace Phone
                 case Entry entry:
                     Line(text, "entry: " + (entry.Placeholder != null ? entry.Placeholder + " = " : "") + (entry.IsPassword && !string.IsNullOrEmpty(entry.Text) ? "****" : entry.Text), typed =>
                     {
-                        entry.Text = typed;
+                        // Typed text goes in through the renderer's path, as a person's typing does, so bindings stay.
+                        ((IElementController)entry).SetValueFromRenderer(Entry.TextProperty, typed);
                         ((IEntryController)entry).SendCompleted();
                     });
                     return;
                 case Editor editor:
-                    Line(text, "editor: " + (editor.Placeholder != null ? editor.Placeholder + " = " : "") + editor.Text, typed => editor.Text = typed);
+                    Line(text, "editor: " + (editor.Placeholder != null ? editor.Placeholder + " = " : "") + editor.Text, typed => ((IElementController)editor).SetValueFromRenderer(Editor.TextProperty, typed));
                     return;
                 case Switch toggle:
                     Line(text, "switch: " + (toggle.IsToggled ? "on" : "off") + Disabled(toggle.IsEnabled), _ => toggle.IsToggled = !toggle.IsToggled);

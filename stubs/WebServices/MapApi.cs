@@ -1,6 +1,7 @@
-// Stand-in for the map web services that the app calls by fixed address, with the same paths and
-// queries: reverse geocoding (/maps/api/geocode/xml?latlng=LAT,LON, answered in the geocoding XML
-// form from the nearest entry of a small table of places) and the static map
+// Stand-in for the map web services that the app reaches through its map services setting, with
+// the same paths and queries: reverse geocoding (/maps/api/geocode/xml?latlng=LAT,LON, answered in
+// the geocoding XML form from the nearest entry of a small table of places, or ZERO_RESULTS when
+// none is within MaxPlaceDistanceKm) and the static map
 // (/maps/api/staticmap?center=&size=WxH&scale=&markers=..., a plain PNG with the markers drawn).
 using System;
 using System.Collections.Generic;
@@ -37,6 +38,8 @@ namespace WebServices
     {
         private const int Margin = 16;
 
+        private const double MaxPlaceDistanceKm = 2;
+
         private static readonly Dictionary<string, uint> Colours = new Dictionary<string, uint>
         {
             ["black"] = 0x000000, ["brown"] = 0x8B4513, ["green"] = 0x00A000, ["purple"] = 0x800080,
@@ -64,14 +67,14 @@ namespace WebServices
             {
                 status = "INVALID_REQUEST";
             }
-            else if (places.Count == 0)
+            else if (places.OrderBy(p => Distance(lat, lon, p.Latitude, p.Longitude)).FirstOrDefault() is not Place place
+                || Distance(lat, lon, place.Latitude, place.Longitude) > MaxPlaceDistanceKm)
             {
                 status = "ZERO_RESULTS";
             }
             else
             {
                 status = "OK";
-                Place place = places.OrderBy(p => Distance(lat, lon, p.Latitude, p.Longitude)).First();
                 var components = new (string Type, string Name)[]
                 {
                     ("street_number", place.StreetNumber), ("route", place.Route), ("postal_town", place.PostalTown),

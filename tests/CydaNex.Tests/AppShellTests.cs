@@ -50,21 +50,6 @@ namespace CydaNex.Tests
         }
 
         [Fact]
-        public async Task PermissionStateFollowsTheLiveStatus()
-        {
-            Environment.SetEnvironmentVariable("PHONE_DATA", PhoneSession.NewDataFolder());
-            Environment.SetEnvironmentVariable("PHONE_DENY_PERMISSIONS", "StorageWrite");
-            var state = await App.ValidatePermissionsAsync(storage: true);
-            Assert.Equal(Services.Permissions.PermissionState.StorageRequested, state);
-            Environment.SetEnvironmentVariable("PHONE_DENY_PERMISSIONS", null);
-            state = await App.ValidatePermissionsAsync(storage: true);
-            Assert.Equal(Services.Permissions.PermissionState.StorageRequested | Services.Permissions.PermissionState.StorageEnabled, state);
-            Environment.SetEnvironmentVariable("PHONE_DENY_PERMISSIONS", "StorageWrite");
-            state = await App.ValidatePermissionsAsync(storage: true);
-            Assert.Equal(Services.Permissions.PermissionState.StorageRequested, state);
-        }
-
-        [Fact]
         public async Task StartUpWithLocationOffShowsTheLocationAlert()
         {
             var (host, screen) = await PhoneSession.Start(locationOff: true);

@@ -67,10 +67,26 @@ namespace CydaNex.Tests
         }
 
         [Fact]
-        public async Task LoginNeedsEveryFieldRefusesAWrongPasswordAndAsksAgainOnlyOnceTheTokenExpired()
+        public async Task LoginNeedsEveryFieldRefusesAWrongPasswordAndAsksAgainOnceTheTokenExpiredOrIsRefused()
         {
             await using var world = await World.Start(GiveEveryMeasurementAPosition, web: true);
             await OpenSurveyPage(world);
+
+            // On mobile data, with uploads over it switched off, nothing is sent.
+            CydaNex.Helpers.Settings.SettingsUploadByMobileData = false;
+            Environment.SetEnvironmentVariable("PHONE_CONNECTION", "cellular");
+            try
+            {
+                await Upload(world);
+                await world.Screen.WaitFor("Uploading over mobile data is switched off");
+                await world.Screen.Command("answer OK");
+                Assert.StartsWith("== Survey - PelsaDex10042 ==", await world.Screen.Render());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PHONE_CONNECTION", null);
+            }
+
             await Upload(world);
             await world.Screen.WaitFor("== DataGate login ==");
             await world.Tap("button: Log in");
@@ -89,6 +105,14 @@ namespace CydaNex.Tests
             await Upload(world);
             string upload = await world.Screen.WaitFor("label: The upload is complete.");
             Assert.Contains("row: Login | surveyor", upload);
+
+            // A token that the server does not know is dropped, and the login page comes back.
+            await Xamarin.Essentials.SecureStorage.SetAsync("TokenKey", "unknown");
+            await world.Tap("button: Done");
+            await world.Tap("button: Datagate");
+            await Upload(world);
+            await LogIn(world, "pelsa123");
+            await world.Screen.WaitFor("label: The upload is complete.");
 
             // Once it has expired, the login page comes back.
             await Xamarin.Essentials.SecureStorage.SetAsync("TokenExpiryKey", DateTimeOffset.UtcNow.AddMinutes(-1).UtcTicks.ToString());

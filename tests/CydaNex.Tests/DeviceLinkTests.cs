@@ -36,7 +36,8 @@ namespace CydaNex.Tests
             Assert.Single(list.Split('\n'), line => line.Contains("row: PelsaDex 10042"));
             await world.Tap("row: PelsaDex 10042");
             await world.Tap("button: Connect");
-            await Task.Delay(3000);
+            // The voltages request (0x01) is the last of the read.
+            await World.Until(() => world.Unit.Received.Contains((byte)0x01));
             string screen = await world.Screen.WaitFor("-- dialog: Connecting");
             Assert.StartsWith("== Connect ==", screen);
         }

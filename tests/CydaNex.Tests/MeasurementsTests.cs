@@ -154,7 +154,7 @@ namespace CydaNex.Tests
             await world.Tap("toolbar: Move measurement");
             map = await world.Screen.WaitFor("label: x");
             await world.Screen.Command("type " + PhoneSession.LineNumber(map, "map centre:") + " 51.4862,-3.1937");
-            await world.Tap("toolbar: Set the position");
+            await world.Tap("toolbar: Set position");
             await world.Screen.WaitFor("pin: 35 | 40 Test Lane, Cardiff CF11 3CC, United Kingdom | 51.4862,-3.1937");
             var sent = world.Unit.Positions.Last();
             Assert.Equal((1, 51.4862, -3.1937), (sent.Index, sent.Latitude, sent.Longitude));

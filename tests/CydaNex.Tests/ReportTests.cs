@@ -30,18 +30,18 @@ namespace CydaNex.Tests
             await world.Screen.WaitFor("-- alert: Missing recordings");
             await world.Screen.Command("answer Download");
             string summary = await world.Screen.WaitFor("== Measurement report ==", 30000);
-            await Type(world, summary, "label: Site name", "Bute Street");
+            await Type(world, summary, "label: Site name", "Bute St / Dock Rd");
             await Type(world, summary, "label: Operator", "Jane Doe");
             await Type(world, summary, "label: Comments", "Leak near the valve");
             await world.Tap("button: Email");
             await world.Screen.WaitFor("== Share ==", 30000);
 
-            string report = Path.Combine(PhoneSession.StorageFolder, "Reports", "Bute Street.pdf");
+            string report = Path.Combine(PhoneSession.StorageFolder, "Reports", "Bute St _ Dock Rd.pdf");
             Assert.True(File.Exists(report));
             string mail = Directory.GetDirectories(Path.Combine(PhoneSession.DataFolder, "outbox")).Single();
-            Assert.Equal(new[] { "Bute Street.pdf", "R0001.wav", "R0003.wav", "message.txt" },
+            Assert.Equal(new[] { "Bute St _ Dock Rd.pdf", "R0001.wav", "R0003.wav", "message.txt" },
                 Directory.GetFiles(mail).Select(Path.GetFileName).OrderBy(n => n, System.StringComparer.Ordinal));
-            Assert.Contains("Subject: Bute Street", File.ReadAllText(Path.Combine(mail, "message.txt")));
+            Assert.Contains("Subject: Bute St / Dock Rd", File.ReadAllText(Path.Combine(mail, "message.txt")));
 
             // The standard fonts leave the text readable in the pages' content streams.
             var reader = new PdfReader(report);
@@ -53,7 +53,7 @@ namespace CydaNex.Tests
             Assert.Equal(2, Regex.Matches(page1, @"/img\d+ Do").Count);
             Assert.Contains("(Leak near the valve)", page2);
             Assert.Equal(3, page2.Split("(Measurement ").Length - 1);
-            Assert.Contains("(Bute Street)", page2);
+            Assert.Contains("(Bute St / Dock Rd)", page2);
             Assert.Contains("(Page 2 of 2)", page2);
             reader.Close();
         }

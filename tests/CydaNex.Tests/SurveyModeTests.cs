@@ -44,25 +44,24 @@ namespace CydaNex.Tests
             await StartSurvey();
 
             world.Unit.Command("position");
-            await Until(() => world.Unit.SurveyPosition != null);
+            await World.Until(() => world.Unit.SurveyPosition != null);
             Assert.Equal(51.5072, world.Unit.SurveyPosition.Latitude);
             Assert.Equal(-0.1276, world.Unit.SurveyPosition.Longitude);
             Assert.Equal("7 Demo Place|, London SW1A 9ZZ, United Kingdom", world.Unit.SurveyPosition.Address);
 
             world.Unit.Command("confirm");
-            string map = await world.Screen.WaitFor("label: 7 Demo Place");
-            await world.Screen.Command("type " + PhoneSession.LineNumber(map, "entry: 51.5072") + " 51.4816");
-            await world.Screen.Command("type " + PhoneSession.LineNumber(map, "entry: -0.1276") + " -3.1791");
-            await world.Tap("button: Find address");
-            await world.Screen.WaitFor("label: 3 Example Road, Cardiff");
+            string map = await world.Screen.WaitFor("map centre: 51.5072,-0.1276");
+            await world.Screen.Command("back");
+            Assert.StartsWith("== Confirm location ==", await world.Screen.Render());
+            await world.Screen.Command("type " + PhoneSession.LineNumber(map, "map centre:") + " 51.4816,-3.1791");
             await world.Tap("button: Confirm position");
             await world.Screen.WaitFor("== Survey mode ==");
-            await Until(() => world.Unit.SurveyPosition.Confirmed);
+            await World.Until(() => world.Unit.SurveyPosition.Confirmed);
             Assert.Equal(51.4816, world.Unit.SurveyPosition.Latitude);
             Assert.StartsWith("3 Example Road, Cardiff", world.Unit.SurveyPosition.Address);
 
             world.Unit.Command("bitmap");
-            await Until(() => world.Unit.BitmapHeight > 0 && world.Unit.BitmapRowsReceived == world.Unit.BitmapHeight);
+            await World.Until(() => world.Unit.BitmapHeight > 0 && world.Unit.BitmapRowsReceived == world.Unit.BitmapHeight);
 
             await Measure(0, 1);
             Measurement row = (await PelsadexDatabase.Instance.GetAllMeasurementsAsync()).Single();
@@ -77,7 +76,7 @@ namespace CydaNex.Tests
             world.Unit.Command("return");
             string screen = await world.Screen.WaitForGone("-- dialog: The device has disconnected.", 20000);
             Assert.Contains("label: Waiting for the device", screen);
-            await Until(() => world.Unit.Received.Contains((byte)0x45));
+            await World.Until(() => world.Unit.Received.Contains((byte)0x45));
         }
 
         [Fact]
@@ -106,7 +105,7 @@ namespace CydaNex.Tests
             await world.Tap("row: Survey mode");
             await world.Tap("button: Start survey");
             await AnswerLocationQuestion();
-            await world.Screen.WaitFor("Please connect to a device before starting survey mode.");
+            await world.Screen.WaitFor("Survey mode needs device firmware 1.10 or later.");
             Assert.DoesNotContain((byte)0x40, world.Unit.Received);
         }
 
@@ -212,7 +211,7 @@ namespace CydaNex.Tests
 
         /// <summary>
         /// Answers the always-location question with OK; it is asked while the app has not
-        /// recorded a request for that permission (this phone grants it without one).
+        /// recorded a request for that permission.
         /// </summary>
         async Task AnswerLocationQuestion()
         {
@@ -235,17 +234,8 @@ namespace CydaNex.Tests
         async Task Measure(int index, int count)
         {
             world.Unit.Command("data " + index);
-            await Until(() => SurveyModeHelper.NewMeasurementCount == count);
+            await World.Until(() => SurveyModeHelper.NewMeasurementCount == count);
             await world.Screen.WaitFor("button: End survey\n");
-        }
-
-        static async Task Until(Func<bool> condition, int timeoutMs = 15000)
-        {
-            for (int waited = 0; !condition(); waited += 100)
-            {
-                Assert.True(waited < timeoutMs, "timed out");
-                await Task.Delay(100);
-            }
         }
     }
 }

@@ -34,8 +34,9 @@ namespace CydaNex.Tests
                 world.Web = WebServices.Server.Build(new[] { "--urls=http://127.0.0.1:0", "--DataGate:DataDir=" + Path.Combine(PhoneSession.DataFolder, "server") });
                 await world.Web.StartAsync();
                 world.WebAddress = world.Web.Urls.First();
-                CydaNex.Helpers.Settings.MapServicesUrl = world.WebAddress;
             }
+            // The map services are always on this machine: the web services, or a closed port.
+            CydaNex.Helpers.Settings.MapServicesUrl = world.WebAddress ?? "http://127.0.0.1:1";
             (world.Host, world.Screen) = await PhoneSession.Start(PhoneSession.DataFolder);
             await world.Screen.WaitFor("Privacy notice");
             await world.Screen.Command("answer Accept");
@@ -63,6 +64,15 @@ namespace CydaNex.Tests
             if (error != null)
             {
                 throw new InvalidOperationException(error + "\n" + screen);
+            }
+        }
+
+        public static async Task Until(Func<bool> condition, int timeoutMs = 15000)
+        {
+            for (int waited = 0; !condition(); waited += 100)
+            {
+                Xunit.Assert.True(waited < timeoutMs, "timed out");
+                await Task.Delay(100);
             }
         }
 

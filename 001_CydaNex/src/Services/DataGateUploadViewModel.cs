@@ -9,6 +9,7 @@ using CydaNex.Models;
 using CydaNex.Pages;
 using CydaNex.Resources;
 using CydaNex.ViewModels;
+using LANLAVIO.DataCore.Client;
 using Xamarin.Forms;
 
 namespace CydaNex.Services
@@ -58,6 +59,10 @@ namespace CydaNex.Services
 
         public async Task NavigateToPage()
         {
+            if (!SurveyModeHelper.IsDataUploadAllowed(true))
+            {
+                return;
+            }
             await Navigation.NavigateTo(new DataGateUploadPage(this));
             await UploadAsync();
         }
@@ -67,16 +72,24 @@ namespace CydaNex.Services
             IsBusy = true;
             Status = AppResources.DataGateUploading;
 
-            UploadInfo login = AddStep(Steps, AppResources.DataGateStepLogin);
-            UserCredentials credentials = await new LoginPageViewModel(_dataGate).GetCredentials(Navigation.CurrentPage);
-            bool loggedIn = credentials != null && credentials.IsLoggedIn;
-            login.Complete(loggedIn, loggedIn ? credentials.Username : AppResources.DataGateNotLoggedIn);
-
-            if (loggedIn)
+            UserCredentials credentials;
+            bool loggedIn;
+            // A login that the server refused is asked for again, and the upload starts over.
+            do
             {
-                _dataGate.BaseUrl = credentials.FullServerUrl;
-                await SendSurveyAsync(_dataGate, credentials.Token, _survey, Steps);
+                Steps.Clear();
+                UploadInfo login = AddStep(Steps, AppResources.DataGateStepLogin);
+                credentials = await new LoginPageViewModel(_dataGate).GetCredentials(Navigation.CurrentPage);
+                loggedIn = credentials != null && credentials.IsLoggedIn;
+                login.Complete(loggedIn, loggedIn ? credentials.Username : AppResources.DataGateNotLoggedIn);
+
+                if (loggedIn)
+                {
+                    _dataGate.BaseUrl = credentials.FullServerUrl;
+                    await SendSurveyAsync(_dataGate, credentials, _survey, Steps);
+                }
             }
+            while (loggedIn && !credentials.IsLoggedIn);
 
             _wasSuccess = Steps.All(x => x.IsSuccess);
             Status = _wasSuccess ? AppResources.DataGateUploadComplete : AppResources.DataGateUploadFailed;
@@ -110,11 +123,22 @@ namespace CydaNex.Services
         /// <summary>
         /// Creates the survey on the server unless it has an id already, sends its measurements,
         /// then each recording found in the recordings folder; adds a step for each call.
-        /// Returns the measurements that reached the server with their recording.
+        /// Returns the measurements that reached the server with their recording. A token that the
+        /// server refuses is dropped from the credentials, so that the login is asked for again.
         /// </summary>
-        internal static async Task<List<AudioMeasurement>> SendSurveyAsync(IDataGate dataGate, string token, Survey survey, ICollection<UploadInfo> steps)
+        internal static async Task<List<AudioMeasurement>> SendSurveyAsync(IDataGate dataGate, UserCredentials credentials, Survey survey, ICollection<UploadInfo> steps)
         {
             var sent = new List<AudioMeasurement>();
+            string token = credentials.Token;
+            bool Refused(int? errorCode)
+            {
+                bool refused = errorCode == (int)DataGateException.ErrorCode.TokenExpired || errorCode == (int)DataGateException.ErrorCode.TokenInvalid;
+                if (refused)
+                {
+                    credentials.OnLoggedOut();
+                }
+                return refused;
+            }
 
             if (survey.SurveyId <= 0)
             {
@@ -123,6 +147,7 @@ namespace CydaNex.Services
                 create.Complete(created.WasSuccess, created.WasSuccess ? survey.Name : created.ErrorMessage);
                 if (!created.WasSuccess)
                 {
+                    Refused(created.ErrorCode);
                     return sent;
                 }
             }
@@ -132,6 +157,7 @@ namespace CydaNex.Services
             values.Complete(valuesResult.WasSuccess, valuesResult.WasSuccess ? survey.Measurements.Count.ToString() : valuesResult.ErrorMessage);
             if (!valuesResult.WasSuccess)
             {
+                Refused(valuesResult.ErrorCode);
                 return sent;
             }
 
@@ -151,6 +177,10 @@ namespace CydaNex.Services
                 if (recordingResult.WasSuccess)
                 {
                     sent.Add(measurement);
+                }
+                else if (Refused(recordingResult.ErrorCode))
+                {
+                    return sent;
                 }
             }
             return sent;
