@@ -105,7 +105,7 @@ namespace CydaNex.Tests
             await world.Tap("row: Survey mode");
             await world.Tap("button: Start survey");
             await AnswerLocationQuestion();
-            await world.Screen.WaitFor("Survey mode needs device firmware 1.10 or later.");
+            await world.Screen.WaitFor("Please connect a device with firmware 1.10 or later before starting survey mode.");
             Assert.DoesNotContain((byte)0x40, world.Unit.Received);
         }
 
