@@ -80,11 +80,16 @@ namespace CydaNex
                 {
                     // ok stays true only if transfer mode was entered. Transfer mode and fork mode
                     // are then switched off whether or not the download ran.
-                    if (ok = await Diag.SetTransferMode(true)) await DownloadFiles(cancellationToken);
+                    try
+                    {
+                        if (ok = await Diag.SetTransferMode(true)) await DownloadFiles(cancellationToken);
+                    }
+                    finally
+                    {
+                        await Diag.SetTransferMode(false);
 
-                    await Diag.SetTransferMode(false);
-
-                    if (PelsaDex.ConnectionType == ExternalDevice.DeviceType.BluetoothClassic) await Diag.SetFork(false);
+                        if (PelsaDex.ConnectionType == ExternalDevice.DeviceType.BluetoothClassic) await Diag.SetFork(false);
+                    }
 
                 } //so if its still not ok it's a problem with the initial setup
 
@@ -109,8 +114,8 @@ namespace CydaNex
                 // because CancelDownload already navigates away or the disconnect path goes home.
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    //return back to the main page after downloading is complete
-                    App.DownloadComplete?.TrySetResult(true);
+                    //return back to the main page after downloading is complete; a faulted run reports failure
+                    App.DownloadComplete?.TrySetResult(!task.IsFaulted);
                     Device.BeginInvokeOnMainThread(async () => { await Navigation.PopAsync(); });
                 }
 
@@ -157,8 +162,11 @@ namespace CydaNex
             // Each read asks the device for at most 8192 bytes.
             const UInt32 fileChunkSize = 1024 * 8;
 
-            totalProgressBar.Progress = 0; //setting the progess bar to 0 at the start
-            currentProgressBar.Progress = 0;
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                totalProgressBar.Progress = 0; //setting the progess bar to 0 at the start
+                currentProgressBar.Progress = 0;
+            });
             if (cancellationToken.IsCancellationRequested) cancellationToken.ThrowIfCancellationRequested();
 
             System.IO.FileStream file;
@@ -186,13 +194,15 @@ namespace CydaNex
 
                         if (download)
                         {
+                            var fileName = PelsaDex.measurements[i].FileName;
                             Device.BeginInvokeOnMainThread(() =>
                             {
                                 //setup screen to show which file is being downloaded
-                                fileProgressLabel.Text = PelsaDex.measurements[i].FileName;
+                                fileProgressLabel.Text = fileName;
                             });
 
-                            file = new System.IO.FileStream(filePath, System.IO.FileMode.OpenOrCreate);
+                            // The stream is closed when the transfer below ends, also by an exception.
+                            using (file = new System.IO.FileStream(filePath, System.IO.FileMode.Create))
                             if (await Diag.OpenFile((ushort)i))
                                 //download the whole file
                                 for (data_count = 0; data_count != PelsaDex.measurements[i].FileSize;)
@@ -209,25 +219,32 @@ namespace CydaNex
                                         // Overall progress keeps accumulating across files, unlike
                                         // data_count, which restarts for each file.
                                         progress += (uint)data.Length;
+                                        var currentProgress = data_count / (double)PelsaDex.measurements[i].FileSize;
+                                        var totalProgress = progress / (double)total_data;
                                         Device.BeginInvokeOnMainThread(() =>
                                         {
                                             //increase progress bar
-                                            currentProgressBar.Progress =
-                                                data_count / (double)PelsaDex.measurements[i].FileSize;
-                                            totalProgressBar.Progress = progress / (double)total_data;
+                                            currentProgressBar.Progress = currentProgress;
+                                            totalProgressBar.Progress = totalProgress;
                                         });
 
                                         if (cancellationToken.IsCancellationRequested) cancellationToken.ThrowIfCancellationRequested();
                                     }
+                                    // No data for a chunk ends this file's transfer; it stays
+                                    // selected, so the partial file is deleted on return.
+                                    else break;
                                 }
                             else Reset = true;
 
                             file.Close();
 
-                            // Clearing the selection stops a later run from picking this file
-                            // again.
-                            PelsaDex.measurements[i].FileDownloaded = true;
-                            PelsaDex.measurements[i].SelectedForDownload = false;
+                            // Only a complete file is marked downloaded; clearing the selection
+                            // stops a later run from picking this file again.
+                            if (new FileInfo(filePath).Length == PelsaDex.measurements[i].FileSize)
+                            {
+                                PelsaDex.measurements[i].FileDownloaded = true;
+                                PelsaDex.measurements[i].SelectedForDownload = false;
+                            }
                         }
 
                         //close the file
@@ -279,7 +296,7 @@ namespace CydaNex
                 Array.Copy(data, i * 2, stereo.data, i * 4 + 2, 2);
             }
 
-            if (File.Exists(tempFile)) File.Delete(filePath);
+            if (File.Exists(tempFile)) File.Delete(tempFile);
             file = new FileStream(tempFile, FileMode.OpenOrCreate);
             file.Write(WaveFile.PREFIX, 0, WaveFile.PREFIX.Length);
             file.Write(BitConverter.GetBytes(stereo.headerSize), 0, 4);
@@ -337,10 +354,10 @@ namespace CydaNex
 
         internal WaveFile(uint numberOfSamples)
         {
-            // With 16 and 2, nBlockAlign is 32 and nAvgBytesPerSecond is 11029 × 32 = 352928.
-            nBlockAlign = NUM_BITS_PER_SAMPLE * NUM_CHANNELS;
+            // With 16 and 2, nBlockAlign is 4 and nAvgBytesPerSecond is 11029 × 4 = 44116.
+            nBlockAlign = NUM_BITS_PER_SAMPLE / 8 * NUM_CHANNELS;
             nAvgBytesPerSecond = NUM_SAMPLES_PER_SEC * nBlockAlign;
-            dataSize = numberOfSamples * nBlockAlign * NUM_CHANNELS;
+            dataSize = numberOfSamples * nBlockAlign;
             // The header size field is the data size plus 36 bytes.
             headerSize = 36 + dataSize;
             data = new byte[dataSize];

@@ -247,11 +247,11 @@ namespace CydaNex
 
             // playFile is set when Play started a download. If that download finished while the
             // app was in the background, playback is not started automatically, and the pending
-            // request is kept.
-            if (playFile && !App.DownloadCompletedInBackground)
+            // request is dropped.
+            if (playFile)
             {
                 playFile = false;
-                PlayCurrentFile();
+                if (!App.DownloadCompletedInBackground) PlayCurrentFile();
             }
             
             if (viewModel.CurrentSelection != null && !skipGraphRefresh)

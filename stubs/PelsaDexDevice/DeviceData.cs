@@ -95,6 +95,8 @@ namespace PelsaDexDevice
         public string FileName { get; set; }
         /// <summary>WAV file path relative to the data file; absent: no recording.</summary>
         public string Recording { get; set; }
+        /// <summary>Size the unit reports for the recording; default: the length of the WAV file.</summary>
+        public uint? FileSize { get; set; }
 
         internal byte[] RecordingBytes { get; set; }
 

@@ -647,7 +647,7 @@ namespace PelsaDexDevice
                 r.Add(m?.Gain ?? 0);
             }
             r.AddRange(BitConverter.GetBytes(m?.LocalSeconds ?? 0));
-            r.AddRange(BitConverter.GetBytes((uint)(m?.RecordingBytes?.Length ?? 0)));
+            r.AddRange(BitConverter.GetBytes(m?.FileSize ?? (uint)(m?.RecordingBytes?.Length ?? 0)));
             r.AddRange(name);
             Log(m == null
                 ? $"rx 0x17 measurement {index}: none, empty record"

@@ -78,11 +78,49 @@ namespace CydaNex.Tests
             await world.Screen.WaitFor("progress: 62%", 20000);
             await world.Tap("toolbar: Cancel");
             await world.Screen.WaitFor("bar 1:");
+            await World.Until(() => !world.Unit.TransferMode);
             await Task.Delay(3000);
             Assert.False(File.Exists(Recording("R0001.wav")));
             Assert.False(File.Exists(Recording("R0002.wav")));
             Assert.Equal(2, world.Unit.Received.Count(code => code == 0x1A));
             Assert.Contains("bar 1: 22 green ●red", await world.Screen.Render());
+        }
+
+        [Fact]
+        public async Task SetTimeIsAnsweredFirstAndDownloadsEndAFileWithoutDataAndRewriteALargerOne()
+        {
+            // The unit's clock is an hour behind, and it reports R0002 as 100 bytes longer than its data.
+            await using var world = await World.Start(data =>
+            {
+                data.Device.ClockOffsetSeconds = -3600;
+                data.Measurements[1].FileSize = 10070;
+            });
+            await world.Connect();
+            await world.Tap("row: Measurements");
+            await world.Screen.WaitFor("-- alert: Set time");
+            Assert.DoesNotContain("New recordings", await world.Screen.Render());
+            await world.Screen.Command("answer No");
+            await world.Screen.WaitFor("-- alert: New recordings");
+            await world.Screen.Command("answer Download");
+            string graph = await world.Screen.WaitFor("bar 3: 15 blue ●green", 20000);
+            Assert.Contains("bar 2: 35 blue ●red", graph);
+            Assert.False(File.Exists(Recording("R0002.wav")));
+            // The report downloads the selected R0001 again over the larger local file.
+            File.WriteAllBytes(Recording("R0001.wav"), new byte[20000]);
+            await world.Tap("button: [F16C]");
+            await world.Screen.WaitFor("== Share ==");
+            await world.Tap("toolbar: Select none");
+            await world.Screen.WaitFor("button: Email (disabled)");
+            await world.Tap("bar 1:");
+            await world.Tap("bar 2:");
+            await world.Screen.WaitFor("bar 2: 35 green");
+            await world.Tap("button: Email");
+            await world.Screen.WaitFor("-- alert: Missing location");
+            await world.Screen.Command("answer Proceed");
+            await world.Screen.WaitFor("-- alert: Missing recordings");
+            await world.Screen.Command("answer Download");
+            await world.Screen.WaitFor("== Measurement report ==", 20000);
+            Assert.Equal(UnitFile("R0001.wav"), File.ReadAllBytes(Recording("R0001.wav")));
         }
 
         [Fact]

@@ -580,7 +580,7 @@ namespace CydaNex.ViewModels
                 AppResources.Proceed, AppResources.Cancel);
             if (proceed)
             {
-                if (PelsaDex.measurements.Any(m => m.FileSize > 0 && !m.FileDownloaded))
+                if (PelsaDex.measurements.Any(m => m.Selected && m.FileSize > 0 && !m.FileDownloaded))
                 {
                     if (await App.GeneralNavigation.DisplayAlert(AppResources.DownloadMissing, AppResources.DownloadMissingString,
                         AppResources.Download, AppResources.Skip))
@@ -700,7 +700,7 @@ namespace CydaNex.ViewModels
                        );
                 }
                 else
-                    Device.BeginInvokeOnMainThread(
+                    await Device.InvokeOnMainThreadAsync(
                         async () =>
                         {
                             if (await App.GeneralNavigation.DisplayAlert(AppResources.SetTime, AppResources.SetTimeString + " " + App.Instance.ConnectedDevice.Name,
