@@ -143,8 +143,12 @@ namespace CydaNex
                 }
                 catch (Exception)
                 {
-                    // Cancellation, a closed stream or any read error ends the loop silently; a
-                    // zero-byte read does not.
+                    // Cancellation, a closed stream or any read error ends the loop silently, as
+                    // does a zero-byte read (the remote side closed the stream).
+                    break;
+                }
+                if (numberOfBytes == 0)
+                {
                     break;
                 }
 

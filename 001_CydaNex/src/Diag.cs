@@ -355,12 +355,10 @@ namespace CydaNex
                         }
                 }
             }
-            // The new-data flag is cleared only when the ring is fully drained, so
-            // SetNewData(true) from the next GetRawData triggers DecodeStream again.
-            if (getIndex == putIndex)
-            {
-                SetNewData(false);
-            }
+            // The new-data flag is cleared even when a decoded reply halts decoding with bytes
+            // still in the ring, so SetNewData(true) from the next GetRawData triggers
+            // DecodeStream again and decodes them after the reply has been flushed.
+            SetNewData(false);
         }
 
         #region Loc & Commands
@@ -373,10 +371,13 @@ namespace CydaNex
             switch (rxBuffer[0])
             {
                 case 0x09:
+                    // Kept before the position lookup is awaited, as rxBuffer may be overwritten
+                    // or flushed meanwhile.
+                    byte positionFlags = rxBuffer[1];
                     // Bit 0x02 in the 0x09 request marks it as a reply to an extended position
                     // already sent, which is passed to the survey handler instead of triggering a
                     // new position send.
-                    if((rxBuffer[1] & 0x02) > 0)
+                    if((positionFlags & 0x02) > 0)
                     {
                         // This is a response to send extended position
                         SurveyModeHelper.IncomingRequestHandler?.Invoke(rxBuffer[0], rxBuffer);
@@ -387,7 +388,7 @@ namespace CydaNex
 
                         // Bit 0x01 asks for the extended form, which also carries the street
                         // address string.
-                        if ((rxBuffer[1] & 0x01) > 0)
+                        if ((positionFlags & 0x01) > 0)
                         {
                             SendExtendedPosition(SurveyModeHelper.Location.Item1, SurveyModeHelper.Location.Item2);
                         }
@@ -664,6 +665,7 @@ namespace CydaNex
             }
 
             await SendMessageRetry(toSend.ToArray(), (uint)toSend.Count);
+            FlushBuffer();
         }
 
         public static async Task<bool> SetDeviceDateTime()

@@ -374,9 +374,14 @@ namespace CydaNex
                 }
 
                 Console.WriteLine(">>> ConnectionLoop - after wait");
-                // Requires App.Instance.ConnectedDevice to be non-null for the whole loop. A
-                // Bluetooth-off callback sets it to null.
-                bool cResult = await App.Instance.ConnectedDevice.Connect();
+                // A Bluetooth-off callback sets App.Instance.ConnectedDevice to null, which ends
+                // the loop without a connection.
+                var device = App.Instance.ConnectedDevice;
+                if (device == null)
+                {
+                    break;
+                }
+                bool cResult = await device.Connect();
                 Console.WriteLine(">>> ConnectionLoop - after connect");
                 if (cResult)
                 {
@@ -394,12 +399,13 @@ namespace CydaNex
 
         public static async void ReconnectCancelCallback()
         {
-            // Throws if no reconnection has ever started, because both statics are still null.
-            // Because the method is async void, such an exception is not returned to the caller.
+            // Throws if no reconnection has ever started, because cancellationSource is still
+            // null. Because the method is async void, such an exception is not returned to the
+            // caller.
             cancellationSource.Cancel();
             // Forces an in-flight BLE Connect to return false at once instead of waiting for its
-            // timeout.
-            connectionTaskCompletionSource.TrySetResult(false);
+            // timeout; there is none when only Bluetooth Classic was ever connected.
+            connectionTaskCompletionSource?.TrySetResult(false);
             PelsaDex.IsConnected = false;
             await LibraryDialog.LoadingDismissAsync();
         }
@@ -408,8 +414,8 @@ namespace CydaNex
         {
             // We couldn't reconnect, close communications like we normally would.
             BluetoothClassic.CloseAllCommunications();
-            // Throws if ConnectedDevice is already null.
-            App.Instance.ConnectedDevice.Disconnect();
+            // ConnectedDevice is already null after a Bluetooth-off callback.
+            App.Instance.ConnectedDevice?.Disconnect();
             PelsaDex.IsConnected = false;
             ClearStoredDevice();
             App.Instance.ConnectedDevice = null;

@@ -87,6 +87,7 @@ namespace CydaNex
             // this method returns at once. Exceptions inside it are caught in the loop.
             ReadAsync(); // No need to await, as it is 'asynchronous'
 
+            GetConnectedDeviceName = deviceToConnectTo;
             return "Connected";
         }
 
@@ -169,14 +170,16 @@ namespace CydaNex
                 catch (Exception)
                 {
                     // Any exception, including cancellation or a dropped link, ends the loop
-                    // silently; reading resumes only through InitialiseCommunications.
+                    // silently, as does a zero length (end of stream); reading resumes only
+                    // through InitialiseCommunications.
                     break;
                 }
+                if (length == 0)
+                    break;
                 // The buffer is reused for every read, so Diag.getRawData must consume the first
                 // length bytes before the next read overwrites them.
                 lock (dataProcessingLock)
                 {
-                    // A zero length (end of stream) still reaches Diag and the loop keeps going.
                     Diag.getRawData(buffer, length);       
                 }
             }

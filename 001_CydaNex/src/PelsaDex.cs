@@ -246,9 +246,8 @@ namespace CydaNex
                     if (await IsBluetoothConnected() == false) break;
 
                     // Transfer mode is switched back off whenever it was switched on, even after a
-                    // failed step, and the result of switching it off decides the attempt's
-                    // success.
-                    if (transfer_mode_set) ok = await Diag.SetTransferMode(false);
+                    // failed step; the attempt succeeds only if that and every step before it did.
+                    if (transfer_mode_set) ok = await Diag.SetTransferMode(false) && ok;
                     // lastSync is only updated when every step, including leaving transfer mode,
                     // succeeded.
                     if (ok) lastSync = DateTime.Now;

@@ -100,6 +100,8 @@ namespace PelsaDexDevice
         private readonly Dictionary<int, PositionReport> positionsByIndex = new Dictionary<int, PositionReport>();
         private readonly List<PositionReport> positions = new List<PositionReport>();
         private readonly List<byte> received = new List<byte>();
+        private readonly Dictionary<byte, int> lostReplies = new Dictionary<byte, int>();
+        private readonly HashSet<byte> repeatedReplies = new HashSet<byte>();
         private TcpListener listener;
         private TcpClient client;
         private DateTime lastTraffic = DateTime.MinValue;
@@ -174,6 +176,24 @@ namespace PelsaDexDevice
                 {
                     return bitmapRows?.Select(r => r?.ToArray()).ToArray();
                 }
+            }
+        }
+
+        /// <summary>The next count replies to the request code are lost on the way to the app.</summary>
+        public void LoseReplies(byte code, int count)
+        {
+            lock (sync)
+            {
+                lostReplies[code] = count;
+            }
+        }
+
+        /// <summary>The next reply to the request code goes out twice, in one write.</summary>
+        public void RepeatReply(byte code)
+        {
+            lock (sync)
+            {
+                repeatedReplies.Add(code);
             }
         }
 
@@ -384,9 +404,14 @@ namespace PelsaDexDevice
                         {
                             received.Add(payload[0]);
                             reply = Handle(payload);
-                            if (reply != null)
+                            if (reply != null && lostReplies.GetValueOrDefault(payload[0]) > 0)
                             {
-                                Send(c, reply);
+                                lostReplies[payload[0]]--;
+                                Log($"tx 0x{reply[0]:X2} lost");
+                            }
+                            else if (reply != null)
+                            {
+                                Send(c, reply, repeatedReplies.Remove(payload[0]) ? 2 : 1);
                             }
                         }
                     }
@@ -415,9 +440,9 @@ namespace PelsaDexDevice
             }
         }
 
-        private void Send(TcpClient c, byte[] payload)
+        private void Send(TcpClient c, byte[] payload, int copies = 1)
         {
-            byte[] frame = Frame(payload);
+            byte[] frame = Enumerable.Repeat(Frame(payload), copies).SelectMany(f => f).ToArray();
             try
             {
                 c.GetStream().Write(frame, 0, frame.Length);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -32,7 +33,9 @@ namespace CydaNex.Tests
         {
             await using var world = await World.Start(data => data.Device.TypeMajor = 151);
             await world.Tap("row: Connect");
+            await world.Screen.WaitFor("toolbar: Refresh (disabled)");
             string list = await world.Screen.WaitForGone("-- dialog: Scanning", 20000);
+            Assert.DoesNotContain("Refresh (disabled)", list);
             Assert.Single(list.Split('\n'), line => line.Contains("row: PelsaDex 10042"));
             await world.Tap("row: PelsaDex 10042");
             await world.Tap("button: Connect");
@@ -40,6 +43,20 @@ namespace CydaNex.Tests
             await World.Until(() => world.Unit.Received.Contains((byte)0x01));
             string screen = await world.Screen.WaitFor("-- dialog: Connecting");
             Assert.StartsWith("== Connect ==", screen);
+        }
+
+        [Fact]
+        public async Task ConnectGetsPastARepeatedReplyAndReadsAgainAfterALostOne()
+        {
+            await using var world = await World.Start();
+            // The transfer mode reply comes twice in one chunk; the three voltage replies of the
+            // first read are lost, so that read fails and the next one succeeds.
+            world.Unit.RepeatReply(0x03);
+            world.Unit.LoseReplies(0x01, 3);
+            string home = await world.Connect();
+            Assert.DoesNotContain("Measurements (disabled)", home);
+            Assert.Equal(5, CydaNex.PelsaDex.measurements.Length);
+            Assert.True(world.Unit.Received.Count(code => code == 0x01) > 3);
         }
 
         [Fact]
@@ -52,6 +69,68 @@ namespace CydaNex.Tests
             await world.Screen.Command("answer OK");
             await world.Screen.WaitFor("row: Connect");
             Assert.Contains("Measurements (disabled)", await world.Screen.Render());
+        }
+
+        [Fact]
+        public async Task CancellingTheReconnectionOfAClassicUnitInASurveyEndsIt()
+        {
+            await using var world = await StartSurvey("classic");
+            // As in an app that has never connected over BLE.
+            typeof(ExternalDevice).GetField("connectionTaskCompletionSource", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            try
+            {
+                world.Unit.Command("drop");
+                await world.Screen.WaitFor("-- dialog: The device has disconnected.");
+                await world.Screen.Command("answer Cancel");
+                await world.Screen.WaitForGone("-- dialog: The device has disconnected.");
+                await World.Until(() => App.Instance.ConnectedDevice == null);
+            }
+            finally
+            {
+                SurveyModeHelper.SetDeviceDisonnectionHandlers();
+                SurveyModeHelper.IsInProgress = false;
+            }
+        }
+
+        [Fact]
+        public async Task SwitchingBluetoothOffWhileReconnectingInASurveyEndsTheReconnection()
+        {
+            await using var world = await StartSurvey("ble");
+            try
+            {
+                world.Unit.Command("drop");
+                await world.Screen.WaitFor("-- dialog: The device has disconnected.");
+                await Task.Delay(1500);
+                Android.Bluetooth.BluetoothAdapter.DefaultAdapter.Disable();
+                await world.Screen.WaitForGone("-- dialog: The device has disconnected.");
+                Assert.Null(App.Instance.ConnectedDevice);
+            }
+            finally
+            {
+                Android.Bluetooth.BluetoothAdapter.DefaultAdapter.Enable();
+                SurveyModeHelper.SetDeviceDisonnectionHandlers();
+                SurveyModeHelper.IsInProgress = false;
+            }
+        }
+
+        /// <summary>
+        /// Connects over the radio, starts a survey with a metal fitting and waits for its
+        /// progress page.
+        /// </summary>
+        static async Task<World> StartSurvey(string radio)
+        {
+            var world = await World.Start(radio: radio);
+            await world.Connect();
+            await world.Tap("row: Survey mode");
+            await world.Tap("button: Start survey");
+            if ((await world.Screen.WaitFor("-- ")).Contains("-- alert: Location"))
+            {
+                await world.Screen.Command("answer OK");
+            }
+            await world.Screen.WaitFor("-- action sheet: Fitting type");
+            await world.Screen.Command("answer Metal");
+            await world.Screen.WaitFor("label: Waiting for the device");
+            return world;
         }
 
         [Fact]

@@ -33,6 +33,8 @@ namespace CydaNex.ViewModels
         /// </summary>
         private volatile bool isScanning;
 
+        private Command refreshCommand;
+
         public ObservableCollection<ExternalDevice> AvailableDevices { get; private set; }
 
         public bool IsListVisible
@@ -92,9 +94,8 @@ namespace CydaNex.ViewModels
         {
             get
             {
-                // A new command is built on every get, so ChangeCanExecute in UpdateCanRefresh
-                // reaches only that new instance.
-                return new Command(OnRefreshTapped, () => IsRefreshAvailable);
+                // Built once, so ChangeCanExecute in UpdateCanRefresh reaches the bound instance.
+                return refreshCommand ?? (refreshCommand = new Command(OnRefreshTapped, () => IsRefreshAvailable));
             }
         }
 
@@ -214,13 +215,16 @@ namespace CydaNex.ViewModels
         public void OnDeviceFound(BleDevice device)
         {
             System.Console.WriteLine("OnDeviceFound");
-            // Skips devices already listed with the same name and identifier; SingleOrDefault
-            // throws if duplicates were ever added.
-            if (device.Name.Contains(NAME_FILTER) && AvailableDevices.SingleOrDefault(item => item.Name.Equals(device.Name) && item.UID.Equals(device.UUID)) == null)
+            Device.BeginInvokeOnMainThread(() =>
             {
-                AddDeviceToList(new ExternalDevice(device));
-                OnPropertyChanged(nameof(IsListVisible));
-            }
+                // Skips devices already listed with the same name and identifier; SingleOrDefault
+                // throws if duplicates were ever added.
+                if (device.Name.Contains(NAME_FILTER) && AvailableDevices.SingleOrDefault(item => item.Name.Equals(device.Name) && item.UID.Equals(device.UUID)) == null)
+                {
+                    AddDeviceToList(new ExternalDevice(device));
+                    OnPropertyChanged(nameof(IsListVisible));
+                }
+            });
         }
 
         public void OnScanFailed()
@@ -258,9 +262,9 @@ namespace CydaNex.ViewModels
         private void ScanComplete()
         {
             isScanning = false;
-            var gotBtcDevices = AddBtcDevicesToTheList();
             Device.BeginInvokeOnMainThread(async () =>
             {
+                var gotBtcDevices = AddBtcDevicesToTheList();
                 if (gotBtcDevices)
                 {
                     OnPropertyChanged(nameof(IsListVisible));
