@@ -13,6 +13,7 @@
 //                      send 0x41 survey data ready for measurement i (default 0); leak state default from
 //                      the data file; filtering 1 (default) makes the app download the recording
 //   normal             send 0xC0 mode report: back to normal mode (ends the app's survey)
+//   mute code [count]  leave the app's next count (default 1) requests with this code (hex) unanswered
 //   drop               close the current connection and refuse new ones
 //   return             accept connections again
 //   status             print the unit's state (mode, clock, positions and bitmap received)

@@ -268,6 +268,16 @@ namespace PelsaDexDevice
                         Mode = (byte)Data.Survey.NormalMode;
                     }
                     return SendOwnRequest(new byte[] { 0xC0, Mode }, $"mode changed to {Mode} (normal)");
+                case "mute":
+                    {
+                        if (words.Length < 2 || !byte.TryParse(words[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out byte code))
+                        {
+                            return "mute needs a request code in hex, e.g. mute 17";
+                        }
+                        int count = Arg(2, 1);
+                        LoseReplies(code, count);
+                        return $"the next {count} 0x{code:X2} requests go unanswered";
+                    }
                 case "drop":
                     Stop();
                     IsRefusing = true;
@@ -285,7 +295,7 @@ namespace PelsaDexDevice
                     Stop();
                     return "bye";
                 case "help":
-                    return "commands: position [flags], confirm, bitmap, data [index] [leak] [filtering], normal, drop, return, status, quit";
+                    return "commands: position [flags], confirm, bitmap, data [index] [leak] [filtering], normal, mute code [count], drop, return, status, quit";
                 default:
                     return $"unknown command '{words[0]}' (try help)";
             }

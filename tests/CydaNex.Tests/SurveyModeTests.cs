@@ -70,6 +70,9 @@ namespace CydaNex.Tests
             Assert.StartsWith("3 Example Road, Cardiff", row.LocationAddress);
             Assert.Equal("R0001.wav", row.FileName);
             Assert.Equal(row.FileSize, (uint)new FileInfo(Path.Combine(App.RecDir, row.FileName)).Length);
+            int bitmapPackets = world.Unit.Received.Count(c => c == 0xC3);
+            world.Unit.Command("bitmap");
+            await World.Until(() => world.Unit.Received.Count(c => c == 0xC3) > bitmapPackets);
 
             world.Unit.Command("drop");
             await world.Screen.WaitFor("-- dialog: The device has disconnected.");
@@ -77,6 +80,44 @@ namespace CydaNex.Tests
             string screen = await world.Screen.WaitForGone("-- dialog: The device has disconnected.", 20000);
             Assert.Contains("label: Waiting for the device", screen);
             await World.Until(() => world.Unit.Received.Contains((byte)0x45));
+        }
+
+        [Fact]
+        public async Task AFailedStepLeavesThePageReadyForTheUnitsNextRequest()
+        {
+            await StartSurvey();
+
+            // No address near the phone: the bitmap shows the coordinates.
+            Environment.SetEnvironmentVariable("PHONE_LOCATION", "0.5,0.5");
+            try
+            {
+                world.Unit.Command("position");
+                await World.Until(() => world.Unit.SurveyPosition != null);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PHONE_LOCATION", null);
+            }
+            world.Unit.Command("bitmap");
+            await World.Until(() => world.Unit.BitmapHeight > 0 && world.Unit.BitmapRowsReceived == world.Unit.BitmapHeight);
+
+            // The measurement record does not come.
+            int fetches = world.Unit.Received.Count(c => c == 0x17);
+            world.Unit.Command("mute 17 3");
+            world.Unit.Command("data 0");
+            await World.Until(() => world.Unit.Received.Count(c => c == 0x17) == fetches + 3);
+            await world.Screen.WaitFor("label: Waiting for the device");
+            await Measure(0, 1);
+
+            // The link drops during the recording's download, which ends; the unit announces the
+            // measurement again once it is back.
+            world.Unit.Data.Device.FileBytesPerSecond = 2000;
+            world.Unit.Command("data 1");
+            await world.Screen.WaitFor("label: Getting the recording");
+            world.Unit.Command("drop");
+            await world.Screen.WaitFor("button: End survey\n", 20000);
+            world.Unit.Command("return");
+            await World.Until(() => SurveyModeHelper.NewMeasurementCount == 2, 30000);
         }
 
         [Fact]

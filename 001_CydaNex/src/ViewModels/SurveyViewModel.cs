@@ -28,8 +28,8 @@ namespace CydaNex.ViewModels
 			// converted to local time.
 			this.Time = DateTimeOffset.FromUnixTimeSeconds((long)measurement.TimeUTC).LocalDateTime;
 			this.HasRecording = measurement.FileSize > 0;
-			// Takes only the Seconds component of the duration, so 1 min 5 s gives 5.
-			this.RecordingSeconds = (UInt16)measurement.FileDuration.Seconds;
+			// The whole duration in seconds, so 1 min 5 s gives 65.
+			this.RecordingSeconds = (UInt16)measurement.FileDuration.TotalSeconds;
 			this.Level = measurement.Min_m;
 		}
 		internal AudioMeasurement Measurement { get; private set; }

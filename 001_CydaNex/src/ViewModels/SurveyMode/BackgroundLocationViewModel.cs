@@ -29,7 +29,8 @@ namespace CydaNex.ViewModels.SurveyMode
 			if (await TellPluginToStartListening())
 			{
 				// Subscribe only when listening actually started, so a failed start adds no
-				// handler.
+				// handler; a restart without a stop keeps a single one.
+				Geolocator.PositionChanged -= Geolocator_PositionChanged;
 				Geolocator.PositionChanged += Geolocator_PositionChanged;
 			}
 		}

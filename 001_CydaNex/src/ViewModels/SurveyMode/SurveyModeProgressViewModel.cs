@@ -299,13 +299,16 @@ namespace CydaNex.ViewModels.SurveyMode
         /// </summary>
         private async void SendLocationBitmap()
         {
-            // Item2 is expected to end with a comma followed by the coordinates. A string with no
-            // comma gives LastIndexOf -1, and Substring then throws.
+            // Item2 ends with a comma followed by the coordinates when the user confirmed it on the
+            // map. A string with no comma is drawn whole, and an empty one leaves nothing to send.
             string bitmapString = SurveyModeHelper.Location.Item2;
+            if (string.IsNullOrEmpty(bitmapString))
+                return;
 
             // Remove latitude and longitude corrdinates from end of the string
             int lastCommaIndex = bitmapString.LastIndexOf(",");
-            bitmapString = bitmapString.Substring(0, lastCommaIndex);
+            if (lastCommaIndex >= 0)
+                bitmapString = bitmapString.Substring(0, lastCommaIndex);
 
             SKBitmap bitmap = Utility.StringToBitmap(bitmapString);
 
@@ -325,10 +328,21 @@ namespace CydaNex.ViewModels.SurveyMode
 
             // Get audio measurement
             AudioMeasurement measurement = await Diag.FetchMeasurement((ushort)Diag.MeasurementType.AUDIO_MEASUREMENT);
-            // If no measurement is fetched, the flags are not reset and the status stays on
-            // "getting data".
+            // If no measurement is fetched, the flags are reset and the status goes back to
+            // waiting, as at the end of this method.
             if (measurement == null)
+            {
+                hasLocationConfirmationBeenRequested = false;
+                hasBitmapBeenRequested = false;
+                haveReceivedDataReadyFlag = false;
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    Status = AppResources.SurveyModeProgressLabelWaiting;
+                    StatusAttribute = string.Empty;
+                    IsEndButtonEnabled = true;
+                });
                 return;
+            }
 
             // Update view model's text
             Device.BeginInvokeOnMainThread(() => StatusAttribute = AppResources.SurveyModeProgressLabelGettingLocation);
@@ -361,39 +375,40 @@ namespace CydaNex.ViewModels.SurveyMode
             {
                 // Save measurement to database
                 Console.WriteLine("audio download complete");
-                // The device is told it may clear the measurement before the local save, so a
-                // failed save can lose that measurement.
-                if (await Diag.SendGotAllSurveyData()) // Let the pelsadex know it can clear the measurement
+                // The device is told it may clear the measurement only after the local save wrote
+                // its row, so a failed save leaves the measurement on the device.
+                int result = await PelsadexDatabase.Instance.SaveMeasurementAsync(new Measurement()
                 {
-                    int result = await PelsadexDatabase.Instance.SaveMeasurementAsync(new Measurement()
-                    {
-                        PelsaDexSerial = PelsaDex.PelsaDexSerial,
-                        SurveyId = SurveyModeHelper.SurveyId,
-                        Min_m = measurement.Min_m,
-                        Max_m = measurement.Max_m,
-                        Mean_m = measurement.Mean_m,
-                        Hp_freq = measurement.Hp_freq,
-                        Lp_freq = measurement.Lp_freq,
-                        Gain_m = measurement.Gain_m,
-                        TimeUTC = measurement.TimeUTC,
-                        Latitude = measurement.Latitude,
-                        Longitude = measurement.Longitude,
-                        LocationAddress = measurement.LocationAddress,
-                        FileSize = surveyModeFilteringActive ? measurement.FileSize : 0,
-                        FileName = surveyModeFilteringActive ? measurement.FileName : string.Empty,
-                        DataGateSurveyId = -1,
-                        LeakState = leakState
-                    });
-                    // The new-measurement count only rises when the database reports a row was
-                    // written.
-                    if (result > 0)
-                        SurveyModeHelper.NewMeasurementCount++;
+                    PelsaDexSerial = PelsaDex.PelsaDexSerial,
+                    SurveyId = SurveyModeHelper.SurveyId,
+                    Min_m = measurement.Min_m,
+                    Max_m = measurement.Max_m,
+                    Mean_m = measurement.Mean_m,
+                    Hp_freq = measurement.Hp_freq,
+                    Lp_freq = measurement.Lp_freq,
+                    Gain_m = measurement.Gain_m,
+                    TimeUTC = measurement.TimeUTC,
+                    Latitude = measurement.Latitude,
+                    Longitude = measurement.Longitude,
+                    LocationAddress = measurement.LocationAddress,
+                    FileSize = surveyModeFilteringActive ? measurement.FileSize : 0,
+                    FileName = surveyModeFilteringActive ? measurement.FileName : string.Empty,
+                    DataGateSurveyId = -1,
+                    LeakState = leakState
+                });
+                // The new-measurement count only rises when the database reports a row was
+                // written.
+                if (result > 0)
+                {
+                    SurveyModeHelper.NewMeasurementCount++;
+                    await Diag.SendGotAllSurveyData(); // Let the pelsadex know it can clear the measurement
                 }
             }
 
-            // These are reset whether or not the save succeeded, so the next DATA_READY or
-            // GET_LOCATION is handled. hasBitmapBeenRequested is not reset here.
+            // These are reset whether or not the save succeeded, so the next DATA_READY,
+            // GET_LOCATION or GET_LOCATION_BITMAP is handled.
             hasLocationConfirmationBeenRequested = false;
+            hasBitmapBeenRequested = false;
             haveReceivedDataReadyFlag = false;
 
             // Update view model's text
@@ -419,9 +434,9 @@ namespace CydaNex.ViewModels.SurveyMode
             // recordings folder before anything is written.
             if (!IsInsideRecDir(path))
                 return false;
-            // OpenOrCreate does not truncate, so an existing longer file keeps its trailing bytes
-            // past the new data.
-            var file = new System.IO.FileStream(path, System.IO.FileMode.OpenOrCreate);
+            // Create truncates an existing file, so a longer one keeps no trailing bytes past the
+            // new data.
+            var file = new System.IO.FileStream(path, System.IO.FileMode.Create);
 
             string gettingAudioLabel = AppResources.SurveyModeProgressLabelGettingAudio;
 
@@ -432,8 +447,8 @@ namespace CydaNex.ViewModels.SurveyMode
 
                 // Continuously read untill all bytes have been read
                 uint data_count = 0;
-                // Loops until FileSize bytes have arrived. A null or empty read does not advance,
-                // so the loop keeps retrying with no limit.
+                // Loops until FileSize bytes have arrived. A null or empty read ends the download
+                // as failed.
                 while (data_count < measurement.FileSize)
                 {
                     Diag.Reset();
@@ -452,6 +467,11 @@ namespace CydaNex.ViewModels.SurveyMode
                             percentage = Math.Min(percentage, 100);
                             StatusAttribute = $"{gettingAudioLabel}{percentage:0}%";
                         });
+                    }
+                    else
+                    {
+                        success = false;
+                        break;
                     }
                 }
                 // Can be false when the last chunk goes past FileSize. Then the 100% label is

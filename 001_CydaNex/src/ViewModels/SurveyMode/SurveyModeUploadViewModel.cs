@@ -23,11 +23,7 @@ namespace CydaNex.ViewModels.SurveyMode
         #endregion
 
         #region Fields
-        /// <summary>
-        /// A byte, so more than 255 surveys would wrap the index and the check against
-        /// surveys.Count would never match.
-        /// </summary>
-        byte surveyIndex;
+        int surveyIndex;
         readonly List<SurveyMeasurementsList> surveys;
         List<Measurement> measurementsToUpload;
         List<Measurement> recordings;
