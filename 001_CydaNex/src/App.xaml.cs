@@ -245,8 +245,9 @@ namespace CydaNex
             if (location | locationAlways)
             {
                 // When both location flags are set, only the always permission and its key are
-                // checked.
-                state |= (PermissionState)Preferences.Get(locationAlways ? LOCATION_ALWAYS_KEY : LOCATION_KEY, (int)PermissionState.None);
+                // checked. Storage bits saved under that key are left out, so they do not override
+                // the live storage status found above.
+                state |= (PermissionState)Preferences.Get(locationAlways ? LOCATION_ALWAYS_KEY : LOCATION_KEY, (int)PermissionState.None) & ~(PermissionState.StorageRequested | PermissionState.StorageEnabled);
                 bool requested = state.HasFlag(locationAlways ? PermissionState.LocationAlwaysRequested : PermissionState.LocationRequested);
                 PermissionStatus locationStatus = locationAlways ? await Permissions.CheckStatusAsync<Permissions.LocationAlways>()
                                                                  : await Permissions.CheckStatusAsync<Permissions.LocationWhenInUse>();
@@ -262,7 +263,7 @@ namespace CydaNex
                 }
                 if (locationStatus == PermissionStatus.Granted) { state |= locationAlways ? PermissionState.LocationAlwaysEnabled : PermissionState.LocationEnabled; }
                 // Because state is cumulative, this also saves any storage bits gathered above
-                // under the location key.
+                // under the location key; they are not read back from it.
                 Preferences.Set(locationAlways ? LOCATION_ALWAYS_KEY : LOCATION_KEY, (int)state);
             }
             return state;

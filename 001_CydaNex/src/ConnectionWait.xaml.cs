@@ -96,7 +96,10 @@ namespace CydaNex
                         // just pops back.
                         if (PelsaDex.typemaj != 0x96)
                         {
-                            await this.Navigation.PopAsync();
+                            Device.BeginInvokeOnMainThread(async () =>
+                            {
+                                await this.Navigation.PopAsync();
+                            });
                         }
                         else
                         {
@@ -153,9 +156,9 @@ namespace CydaNex
             bool res = false;
             int retry = 3;
             Diag.Reset();
-            // Throws only if cancelled before the first attempt; later cancellation is left to the
-            // called steps.
-            if (ct.IsCancellationRequested) ct.ThrowIfCancellationRequested();
+            // Fails only if cancelled before the first attempt, so the caller shows the error and
+            // pops; later cancellation is left to the called steps.
+            if (ct.IsCancellationRequested) return false;
             while (retry-- > 0)
             {
                 bool fork_result = true;

@@ -95,7 +95,8 @@ namespace CydaNex
         public async Task<int> DeleteMeasurementWithIdAsync(int id)
         {
             var item = await GetMeasurementAsync(id);
-            return await databaseConnection.DeleteAsync(item);
+            // No row with this id deletes nothing.
+            return item == null ? 0 : await databaseConnection.DeleteAsync(item);
         }
         public async Task<int> DeleteMeasurementsFromSurveyAsync(int id)
         {

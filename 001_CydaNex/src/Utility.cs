@@ -298,12 +298,12 @@ namespace CydaNex
         public static SKBitmap StringToBitmap(string text)
         {
 
-            var iPaint = new SKPaint
+            using var iPaint = new SKPaint
             {
                 Color = SKColors.Black,
                 IsAntialias = true,
             };
-            var iFont = new SKFont { Embolden = true, Size = 48f };
+            using var iFont = new SKFont { Embolden = true, Size = 48f };
 
             float size = iFont.MeasureText(text);
             // Scales the text so its width fits about 768 pixels, never larger than 48. Example:
@@ -327,8 +327,8 @@ namespace CydaNex
             var x = ((float)width / 2f) - drawRect.MidX;
             var y = ((float)height / 2f) - drawRect.MidY;
 
-            // The canvas is never disposed, and the caller owns the returned bitmap.
-            var canvas = new SKCanvas(iBitmap);
+            // The paint, font and canvas are disposed on return; the caller owns the bitmap.
+            using var canvas = new SKCanvas(iBitmap);
             canvas.Clear(SKColors.White); // white background
             canvas.DrawText(text, x, y, iFont, iPaint);
 

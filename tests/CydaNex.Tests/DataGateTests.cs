@@ -141,8 +141,14 @@ namespace CydaNex.Tests
                 Environment.SetEnvironmentVariable("PHONE_DENY_PERMISSIONS", null);
             }
 
+            // A cleared server is stored as none; the dialog then starts empty.
+            await SetServer(world, "www.dataserver.example", null);
+            await world.Screen.Command("back");
+            Assert.Equal("", CydaNex.Helpers.Settings.ServerUrl);
+            await world.Tap("row: Settings");
+
             string closed = "127.0.0.1:" + ClosedPort();
-            await SetServer(world, "www.dataserver.example", closed);
+            await SetServer(world, "---", closed);
             await world.Tap("button: Test connection");
             await world.Screen.WaitFor("An error occurred while contacting the server.");
             await world.Screen.Command("answer OK");
@@ -237,13 +243,21 @@ namespace CydaNex.Tests
         }
 
         /// <summary>
-        /// Enters a new server in the Settings page's server dialog.
+        /// Enters a new server in the Settings page's server dialog, or empties it (null).
         /// </summary>
         static async Task SetServer(World world, string current, string server)
         {
             await world.Tap("button: " + current);
             await world.Screen.WaitFor("-- dialog: Server");
-            await Type(world, "entry: " + current, server);
+            string entry = "entry: " + (current == "---" ? "" : current);
+            if (server == null)
+            {
+                await world.Tap(entry);
+            }
+            else
+            {
+                await Type(world, entry, server);
+            }
             await world.Screen.Command("answer OK");
             await world.Screen.WaitForGone("-- dialog: Server");
         }

@@ -45,11 +45,13 @@ namespace CydaNex.Models
             Settings.ParentAccountId = ParentAccountId;
         }
 
-        public async void Load()
+        public void Load()
         {
-            Username = await SecureStorage.GetAsync(UserCredentials.USER_NAME_KEY);
-            Token = await SecureStorage.GetAsync(UserCredentials.TOKEN_KEY);
-            string expiry = await SecureStorage.GetAsync(TOKEN_EXPIRY_KEY);
+            // Waits for each read, so the values are set when Load returns and its exceptions
+            // reach the caller.
+            Username = SecureStorage.GetAsync(UserCredentials.USER_NAME_KEY).GetAwaiter().GetResult();
+            Token = SecureStorage.GetAsync(UserCredentials.TOKEN_KEY).GetAwaiter().GetResult();
+            string expiry = SecureStorage.GetAsync(TOKEN_EXPIRY_KEY).GetAwaiter().GetResult();
             if (expiry != null)
             {
                 // Expiry is stored as a UTC tick count by OnLoggedIn; Int64.Parse throws if the

@@ -18,7 +18,10 @@ namespace CydaNex.Services
 
         protected void AddDebugEntry(string entry, [CallerMemberName]string callingMethod = null)
         {
-            _log.Add(DateTime.UtcNow, $"[{callingMethod ?? DEFAULT_CALLER}] {entry}");
+            // An entry made within the same clock tick as the last one takes the next free tick.
+            DateTime time = DateTime.UtcNow;
+            while (_log.ContainsKey(time)) { time = time.AddTicks(1); }
+            _log.Add(time, $"[{callingMethod ?? DEFAULT_CALLER}] {entry}");
         }
 
         public IReadOnlyDictionary<DateTime, string> DebugLog => _log;

@@ -224,11 +224,14 @@ namespace CydaNex.ViewModels
         /// </summary>
         async void UpdateFunctionsList()
         {
+            // The first-run flag is read before the await, since OnAppearing sets it meanwhile.
+            bool listBuilt = isNotFirstRun;
+
             // Ensure the update to function states tracks the device connection state.
             bool deviceIsConnected = (connectedDevice != null) ? await PelsaDex.IsBluetoothConnected() : false;
 
             // Cancel update if no changes.
-            if (deviceIsConnected == isConnected && isNotFirstRun)
+            if (deviceIsConnected == isConnected && listBuilt)
                 return;
 
             // This is async void, so the flag and the list are updated only after the Bluetooth
@@ -428,9 +431,12 @@ namespace CydaNex.ViewModels
                 
                         email.SendEmail(emailMessage);
                     }
+                    else
+                        return;
                 }
 
-                // Delete crash reports upon completion of the send.
+                // Delete crash reports upon completion of the send; they are kept when no
+                // messenger could send them.
                 foreach(var crashReport in crashReportFiles)
                     File.Delete(crashReport);
             }

@@ -436,8 +436,8 @@ namespace CydaNex.ViewModels
             #pragma warning restore CA1305 // Specify IFormatProvider
 
             string serverVersion = null;
-            // Each candidate URL is tried in turn until one answers the status request. Exceptions
-            // skip to the next candidate without being recorded.
+            // Each candidate URL is tried in turn until one answers the status request. An
+            // exception is recorded as a general error and skips to the next candidate.
             foreach (var baseUrl in enumerator)
             {
                 try
@@ -458,12 +458,11 @@ namespace CydaNex.ViewModels
                 }
                 catch
                 {
+                    lastError = AppResources.HttpErrorGeneralError;
                 }
             }
 
-            // The error is non-null only when the last status reply failed. If every attempt
-            // threw, lastError stays null and login is still tried against whichever BaseUrl was
-            // set last.
+            // The error is non-null only when the last status request failed or threw.
             if (lastError != null)
             {
                 _errorCollection.Add(lastError);

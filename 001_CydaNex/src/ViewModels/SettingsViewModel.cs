@@ -198,9 +198,8 @@ namespace CydaNex.ViewModels
 				{
 					this.ServerUrl = this.credentials.Server = value.Trim();
 				}
-				// Runs for both branches, so when the server is cleared this builds a Uri from
-				// "---"; the shown code does not guard that case.
-				this.credentials.FullServerUrl = new UriBuilder(this.ServerUrl).Uri;
+				// A cleared server clears the full URL too, rather than building one from "---".
+				this.credentials.FullServerUrl = String.IsNullOrEmpty(this.credentials.Server) ? null : new UriBuilder(this.ServerUrl).Uri;
 			}, false, true);
 		}
 
@@ -263,7 +262,7 @@ namespace CydaNex.ViewModels
 						}
 						lastError = result.ErrorMessage;
 					}
-					catch { }
+					catch { lastError = AppResources.HttpErrorGeneralError; }
 				}
 
 				// Any errors?
