@@ -1,8 +1,9 @@
 // Stand-in for Android.Bluetooth's adapter, devices and RFCOMM sockets. The phone's radio knows one
 // unit, set by environment variables: PELSADEX_NAME (default "PelsaDex 10042"), PELSADEX_ADDRESS
 // (default "00:80:25:10:00:42"), PELSADEX_PORT (default 47100: the simulated unit's loopback port) and
-// PELSADEX_RADIO ("classic", "ble" or "both", the default). PHONE_BLUETOOTH_OFF=1 means the phone's
-// Bluetooth is off until Enable() is called. A socket Connect opens a TCP connection to the unit.
+// PELSADEX_RADIO ("classic", "ble" or "both", the default). PELSADEX_UUIDS=none: the bonded unit
+// reports an empty service UUID array. PHONE_BLUETOOTH_OFF=1 means the phone's Bluetooth is off until
+// Enable() is called. A socket Connect opens a TCP connection to the unit.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,6 +34,8 @@ namespace Android.Bluetooth
         internal static bool Classic => Radio != "ble";
 
         internal static bool Ble => Radio != "classic";
+
+        internal static bool NoUuids => Environment.GetEnvironmentVariable("PELSADEX_UUIDS") == "none";
 
         /// <summary>
         /// Opens the link to the simulated unit; throws SocketException when it is not listening.
@@ -199,11 +202,12 @@ namespace Android.Bluetooth
 
         /// <summary>
         /// The service records found at bonding: the unit's Classic side offers the Serial Port
-        /// Profile. A device only seen in an LE scan has none fetched (null).
+        /// Profile (an empty array with PELSADEX_UUIDS=none). A device only seen in an LE scan has none
+        /// fetched (null).
         /// </summary>
         public ParcelUuid[] GetUuids()
         {
-            return classic ? new[] { new ParcelUuid(SerialPortProfile) } : null;
+            return classic ? (Unit.NoUuids ? new ParcelUuid[0] : new[] { new ParcelUuid(SerialPortProfile) }) : null;
         }
 
         public BluetoothSocket CreateRfcommSocketToServiceRecord(UUID uuid) => new BluetoothSocket(this, uuid);

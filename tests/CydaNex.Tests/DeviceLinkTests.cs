@@ -60,6 +60,22 @@ namespace CydaNex.Tests
         }
 
         [Fact]
+        public async Task ClassicUnitWithNoServiceUuidsIsListedConnectsAndCountsAsPaired()
+        {
+            Environment.SetEnvironmentVariable("PELSADEX_UUIDS", "none");
+            try
+            {
+                await using var world = await World.Start(radio: "classic");
+                Assert.Contains("row: Device info", await world.Connect());
+                Assert.Equal(1, CydaNex.BluetoothClassic.GetNumberOfPairedDevices());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PELSADEX_UUIDS", null);
+            }
+        }
+
+        [Fact]
         public async Task LosingTheUnitShowsTheAlertAndConnectComesBack()
         {
             await using var world = await World.Start();

@@ -4,6 +4,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using iTextSharp.text.pdf;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace CydaNex.Tests
@@ -33,6 +35,20 @@ namespace CydaNex.Tests
             await Type(world, summary, "label: Site name", "Bute St / Dock Rd");
             await Type(world, summary, "label: Operator", "Jane Doe");
             await Type(world, summary, "label: Comments", "Leak near the valve");
+            // The map's requests pass through here on their way to the web services.
+            string[] markers = null;
+            await using var maps = WebApplication.Create(new[] { "--urls=http://127.0.0.1:0" });
+            maps.Run(context =>
+            {
+                if (context.Request.Path == "/maps/api/staticmap")
+                {
+                    markers = context.Request.Query["markers"].ToArray();
+                }
+                context.Response.Redirect(world.WebAddress + context.Request.Path + context.Request.QueryString);
+                return Task.CompletedTask;
+            });
+            await maps.StartAsync();
+            CydaNex.Helpers.Settings.MapServicesUrl = maps.Urls.First();
             await world.Tap("button: Email");
             await world.Screen.WaitFor("== Share ==", 30000);
 
@@ -56,6 +72,8 @@ namespace CydaNex.Tests
             Assert.Contains("(Bute St / Dock Rd)", page2);
             Assert.Contains("(Page 2 of 2)", page2);
             reader.Close();
+            // The map's letters are those of the entries: A for measurement 1, C for measurement 5.
+            Assert.Equal(new[] { "color:blue|label:A|51.48306,-3.18603", "color:blue|label:C|51.47402,-3.17261" }, markers);
         }
 
         [Fact]

@@ -73,7 +73,14 @@ namespace CydaNex.Droid
                                              .SetContentText(Resources.GetString(2131558527))
                                              .Build())
             {
-                StartForeground(SERVICE_ID, notification, ForegroundServiceType);
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
+                {
+                    StartForeground(SERVICE_ID, notification, ForegroundServiceType);
+                }
+                else
+                {
+                    StartForeground(SERVICE_ID, notification);
+                }
             }
 
             ViewModel = new BackgroundLocationViewModel();

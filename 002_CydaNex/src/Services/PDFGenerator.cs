@@ -38,8 +38,7 @@ namespace CydaNex.Services
         private static readonly string[] graphLabels = new string[26 + 26 + 10];
         
         /// <summary>
-        /// Fills graphLabels. Only CreateMap calls it, so the labels stay null in CreateEntry
-        /// unless a map was built earlier.
+        /// Fills graphLabels.
         /// </summary>
         private static void GraphLabelInit()
         {
@@ -68,6 +67,7 @@ namespace CydaNex.Services
             // checked below.
             GenerateReportGraph();
             PdfStyles.Init();
+            GraphLabelInit();
 
             // File should not exist yet
             if (File.Exists(destination))
@@ -157,12 +157,11 @@ namespace CydaNex.Services
             
             // Create map
             bool haveGpsData = false;
-            // Unlike the loop above, this one checks every measurement, selected or not, and needs
-            // both coordinates non-zero. CreateMap still returns null when no selected measurement
-            // has a position.
+            // Unlike the loop above, this one checks every measurement, selected or not. CreateMap
+            // still returns null when no selected measurement has a position.
             foreach (AudioMeasurement audioMeasurement in PelsaDex.measurements)
             {
-                if (audioMeasurement.Latitude != 0 && audioMeasurement.Longitude != 0)
+                if (audioMeasurement.Latitude != 0 || audioMeasurement.Longitude != 0)
                 {
                     haveGpsData = true;
                     break;
@@ -402,6 +401,7 @@ namespace CydaNex.Services
             lonMinIn = 0.0;
             lonAvg = 0.0;
             int markersNum = 0;
+            int selectedNum = 0;
             foreach (AudioMeasurement measurement in PelsaDex.measurements)
             {
                 if (measurement.Selected)
@@ -432,10 +432,11 @@ namespace CydaNex.Services
 
                         // Coordinates use the invariant culture so decimal separators are always
                         // dots in the URL.
-                        markers += "markers=color:blue|label:" + graphLabels[markersNum] + "|" + measurement.Latitude.ToString(CultureInfo.InvariantCulture) + "," + measurement.Longitude.ToString(CultureInfo.InvariantCulture) + "&";
+                        markers += "markers=color:blue|label:" + graphLabels[selectedNum] + "|" + measurement.Latitude.ToString(CultureInfo.InvariantCulture) + "," + measurement.Longitude.ToString(CultureInfo.InvariantCulture) + "&";
 
                         markersNum++;
                     }
+                    selectedNum++;
                 }
             }
             if (markersNum == 0)

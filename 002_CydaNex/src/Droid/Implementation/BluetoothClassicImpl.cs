@@ -29,7 +29,7 @@ namespace CydaNex.Droid.Implementation
         private static BluetoothAdapter adapter;
 
         private static BluetoothSocket _socket = null;
-        private static readonly BTReceiver bluetoothReceiver = null;
+        private static Receiver bluetoothReceiver = null;
         // Get a list of all bluetooth devices so they can be accumulated for use later
         private readonly static IList<BluetoothDevice> listOfAllBluetoothDevices = new List<BluetoothDevice>();
 
@@ -212,7 +212,7 @@ namespace CydaNex.Droid.Implementation
 
                 try
                 {
-                    if (_socket is not null && _socket.IsConnected)
+                    if (_socket is not null)
                     {
                         _socket.Close();
                     }
@@ -268,6 +268,7 @@ namespace CydaNex.Droid.Implementation
             catch (System.Exception e)
             {
                 // if this fails, try to connect with the createRfcommSocket method
+                _socket.Close();
                 _socket = myDevice.CreateRfcommSocketToServiceRecord(uuidToTryAfter.Uuid);
                 try
                 {
@@ -278,6 +279,7 @@ namespace CydaNex.Droid.Implementation
                 catch (System.Exception e2)
                 {
                     //fallback to reflection
+                    _socket.Close();
                     IntPtr m = Android.Runtime.JNIEnv.GetMethodID(myDevice.Class.Handle, "createRfcommSocket", "(I)Landroid/bluetooth/BluetoothSocket;");
                     // TransferLocalRef hands the JNI local reference to the managed wrapper.
                     _socket = Java.Lang.Object.GetObject<Android.Bluetooth.BluetoothSocket>(Android.Runtime.JNIEnv.CallObjectMethod(myDevice.Handle, m, new Android.Runtime.JValue(1)), Android.Runtime.JniHandleOwnership.TransferLocalRef);
@@ -312,7 +314,7 @@ namespace CydaNex.Droid.Implementation
                 var foundDevice = new BluetoothClassicDevice()
                 {
                     Name = discoveredDevice.Name,
-                    Guid = discoveredDevice.GetUuids() is not null ? discoveredDevice.GetUuids()[0].Uuid.ToString() : string.Empty,
+                    Guid = discoveredDevice.GetUuids()?.Length > 0 ? discoveredDevice.GetUuids()[0].Uuid.ToString() : string.Empty,
                     Address = discoveredDevice.Address
                 };
 
@@ -329,7 +331,7 @@ namespace CydaNex.Droid.Implementation
         {
             if (adapter is not null)
             {
-                return listOfAllBluetoothDevices.Count;
+                return adapter.BondedDevices.Count;
             }
             return -1;
         }
@@ -392,6 +394,7 @@ namespace CydaNex.Droid.Implementation
             public Receiver(Context _activity)
             {
                 activity = _activity;
+                bluetoothReceiver = this;
             }
             /// <summary>
             /// Discovered devices without a name are skipped, because connecting matches devices by
@@ -406,7 +409,7 @@ namespace CydaNex.Droid.Implementation
                     var device = (BluetoothDevice)intent.GetParcelableExtra(BluetoothDevice.ExtraDevice);
                     lock (bluetoothDataProcessingInProgress)
                     {
-                        if (device.Name is not null)
+                        if (device.Name is not null && !listOfAllBluetoothDevices.Contains(device))
                         {
                             listOfAllBluetoothDevices.Add(device);
                         }
@@ -414,7 +417,7 @@ namespace CydaNex.Droid.Implementation
                 }
                 else if (action == BluetoothAdapter.ActionDiscoveryFinished)
                 {
-                    activity.UnregisterReceiver(bluetoothReceiver);
+                    activity.UnregisterReceiver(this);
                 }
             }
         }

@@ -30,7 +30,7 @@ namespace CydaNex.Droid.Implementation
             }
             else if(popup.IsUrl)
             {
-                input.InputType = Android.Text.InputTypes.TextVariationUri;
+                input.InputType = Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextVariationUri;
             }
 
             alert.SetView(input);

@@ -211,9 +211,7 @@ namespace CydaNex.Droid.Implementation
 
                 try
                 {
-                    // Close is skipped when the socket exists but is not connected, so a socket
-                    // that never connected is left as it is.
-                    if (_socket != null && _socket.IsConnected)
+                    if (_socket != null)
                     {
                         _socket.Close();
                     }
@@ -264,6 +262,7 @@ namespace CydaNex.Droid.Implementation
             catch (Exception ex)
             {
                 // Fall back to a secure RFCOMM socket
+                _socket.Close();
                 _socket = myDevice.CreateRfcommSocketToServiceRecord(pu.Uuid);
                 try
                 {
@@ -274,6 +273,7 @@ namespace CydaNex.Droid.Implementation
                 catch (Exception ex2)
                 {
                     // ...failing that use the hidden createRfcommSocket method of the device on channel 1
+                    _socket.Close();
                     Java.Lang.Reflect.Method method = myDevice.Class.GetMethod("createRfcommSocket", new Java.Lang.Class[] { Java.Lang.Integer.Type });
                     // Channel 1 is passed directly, bypassing the SDP lookup by UUID.
                     _socket = (BluetoothSocket)method.Invoke(myDevice, 1);
@@ -303,7 +303,7 @@ namespace CydaNex.Droid.Implementation
             foreach (var device in adapter.BondedDevices)
             {
                 IBluetoothDevice newDevice = new IBluetoothDevice {  Name = device.Name,
-                                                                    Guid = ((device.GetUuids() != null) ? device.GetUuids()[0].Uuid.ToString() : ""),
+                                                                    Guid = ((device.GetUuids()?.Length > 0) ? device.GetUuids()[0].Uuid.ToString() : ""),
                                                                     Address = device.Address
                 };
                 ListText1[i] = newDevice;
@@ -321,6 +321,7 @@ namespace CydaNex.Droid.Implementation
             public Receiver(Context _activity)
             {
                 activity = _activity;
+                bluetoothReceiver = this;
             }
 
 
@@ -334,7 +335,7 @@ namespace CydaNex.Droid.Implementation
                     BluetoothDevice newDevice = (BluetoothDevice)intent.GetParcelableExtra(BluetoothDevice.ExtraDevice);
                     lock (bluetoothDataProcessingInProgress)
                     {
-                        if (newDevice.Name != null)
+                        if (newDevice.Name != null && !listOfAllBluetoothDevices.Contains(newDevice))
                         {
                             listOfAllBluetoothDevices.Add(newDevice);
                             detectedBluetoothDevice = newDevice;
@@ -348,11 +349,11 @@ namespace CydaNex.Droid.Implementation
                 {
                     // Discovery finishing removes the receiver, so a new scan must register it
                     // again.
-                    activity.UnregisterReceiver(bluetoothReceiver);
+                    activity.UnregisterReceiver(this);
                 }
             }
         }
-        private static BTReceiver bluetoothReceiver = null;
+        private static Receiver bluetoothReceiver = null;
         private static IntentFilter bluetoothReceiverFilter = null;
 
         private static IList<BluetoothDevice> listOfAllBluetoothDevices = new List<BluetoothDevice>();
@@ -392,11 +393,10 @@ namespace CydaNex.Droid.Implementation
 
         public async Task<int> GetNumberOfPairedDevices()
         {
-            // -1 means Init or a connect has not yet set the adapter. Otherwise the value is the
-            // count of discovered devices, not paired ones.
+            // -1 means Init or a connect has not yet set the adapter.
             if (adapter == null)
                 return -1;
-            return listOfAllBluetoothDevices.Count;
+            return adapter.BondedDevices.Count;
         }
 
         public bool BTWrite(byte[] myData)
