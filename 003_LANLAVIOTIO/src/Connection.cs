@@ -121,11 +121,11 @@ namespace LANLAVIO.TIO
             return await Task.Run(() =>
             {
                 int i = 0;
+                DateTime deadline = DateTime.UtcNow.AddMilliseconds(ConnectionTimeoutMs);
 
                 // Spins on a pool thread until the peripheral has granted at least one credit
-                // through a Tx credits indication. There is no timeout here, so this only returns
-                // once credits arrive.
-                while (mRemoteCredits <= 0)
+                // through a Tx credits indication, or until ConnectionTimeoutMs has passed.
+                while (mRemoteCredits <= 0 && DateTime.UtcNow < deadline)
                 {
                     i++;
                 }
@@ -226,6 +226,8 @@ namespace LANLAVIO.TIO
 
             mGattListener = new GattListener();
             mGattConnection = SuccessStatus.WAITING;
+            // A client left open by an earlier attempt is closed first, so its link is released.
+            mGatt?.Close();
             // autoConnect is false, so this is a direct connection attempt to the given device.
             // mDevice must be set before this call.
             mGatt = mDevice.ConnectGatt(mApplicationContext, false, mGattListener);
@@ -294,14 +296,22 @@ namespace LANLAVIO.TIO
             // source to complete.
             tcsCreditGranted = new TaskCompletionSource<bool>();
 
+            mRxCreditsGranted = SuccessStatus.WAITING;
             mGatt.WriteCharacteristic(mRxCreditsCharacteristic);
 
             // The write callback completes the task with the GATT status. If no callback arrives
-            // within 200 ms, the result falls back to the last recorded mRxCreditsGranted value.
+            // within 200 ms, the result falls back to the mRxCreditsGranted value this write set.
             CancellationToken ct = new CancellationTokenSource(creditsTimeoutMs).Token;
             ct.Register(() => { tcsCreditGranted?.TrySetResult(mRxCreditsGranted == SuccessStatus.SUCCESS); });
 
-            return await tcsCreditGranted.Task;
+            if (!await tcsCreditGranted.Task)
+            {
+                // The peripheral got no credits, so the count goes back and a later call grants
+                // them again.
+                mLocalCredits -= creditsToGrant;
+                return false;
+            }
+            return true;
         }
         /// <summary>
         /// Must be called before scanning or connecting. Every other method uses
@@ -462,8 +472,8 @@ namespace LANLAVIO.TIO
             return successOfTransmission;
         }
         /// <summary>
-        /// Starts service discovery and waits until OnServicesDiscovered sets SUCCESS or FAIL. The
-        /// wait has no timeout, so it relies on the callback arriving.
+        /// Starts service discovery and waits until OnServicesDiscovered sets SUCCESS or FAIL, or
+        /// the link drops. The wait has no timeout, so it relies on one of these arriving.
         /// </summary>
         public static async Task<bool> ScanForCharacteristics()
         {
@@ -564,17 +574,15 @@ namespace LANLAVIO.TIO
             BluetoothGattDescriptor descriptor = mTxCharacteristic.GetDescriptor(CCC_BITS_UUID);
             descriptor.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray());
 
+            // Reset before the write, so a fast callback's result is not hidden.
+            mTxSubscribed = SuccessStatus.WAITING;
             if (mGatt.WriteDescriptor(descriptor))
             {
-                // Reset after WriteDescriptor is accepted. If a fast callback sets SUCCESS before
-                // this line, the reset would hide it and the spin would not end.
-                mTxSubscribed = SuccessStatus.WAITING;
                 return await Task.Run(() =>
                 {
                     int i = 0;
-                    // Ends only when OnDescriptorWrite sets a result for the Tx characteristic.
-                    // onDescriptorWriteFailed does not set a failure for Tx, so a failed Tx
-                    // subscription keeps this waiting.
+                    // Ends when OnDescriptorWrite reports success or onDescriptorWriteFailed
+                    // reports failure for the Tx characteristic.
                     while (mTxSubscribed == SuccessStatus.WAITING)
                     {
                         i++;
@@ -601,9 +609,9 @@ namespace LANLAVIO.TIO
             BluetoothGattDescriptor descriptor = mTxCreditsCharacteristic.GetDescriptor(CCC_BITS_UUID);
             descriptor.SetValue(BluetoothGattDescriptor.EnableIndicationValue.ToArray());
 
+            mTxCreditsSubscribed = SuccessStatus.WAITING;
             if (mGatt.WriteDescriptor(descriptor))
             {
-                mTxCreditsSubscribed = SuccessStatus.WAITING;
                 return await Task.Run(() =>
                 {
                     int i = 0;
@@ -742,6 +750,10 @@ namespace LANLAVIO.TIO
 
                     mGattDisconnect = status == GattStatus.Success ? SuccessStatus.SUCCESS : SuccessStatus.FAIL;
                     tcsDisconnection?.TrySetResult(true);
+                    // A discovery or subscription still waiting on this link ends with a failure.
+                    mGattCharacteristicsDiscovered = SuccessStatus.FAIL;
+                    mTxCreditsSubscribed = SuccessStatus.FAIL;
+                    mTxSubscribed = SuccessStatus.FAIL;
 
                     OnDisconnect?.Invoke();
                 }
@@ -765,7 +777,7 @@ namespace LANLAVIO.TIO
 
                 BluetoothGattCharacteristic characteristic = descriptor.Characteristic;
 
-                // A failed write only marks the credits and MTU subscriptions as failed. See
+                // A failed write marks the Tx, credits or MTU subscription as failed. See
                 // onDescriptorWriteFailed.
                 if (status != GattStatus.Success)
                 {
@@ -810,6 +822,8 @@ namespace LANLAVIO.TIO
                 mGattService = null;
                 mTxCharacteristic = null;
                 mTxCreditsCharacteristic = null;
+                mRxCharacteristic = null;
+                mRxCreditsCharacteristic = null;
                 mTxMtuCharacteristic = null;
                 mRxMtuCharacteristic = null;
 
@@ -891,6 +905,10 @@ namespace LANLAVIO.TIO
                 if (characteristic.Uuid.Equals(UART_TX_CREDITS_UUID))
                 {
                     mTxCreditsSubscribed = SuccessStatus.FAIL;
+                }
+                else if (characteristic.Uuid.Equals(UART_TX_UUID))
+                {
+                    mTxSubscribed = SuccessStatus.FAIL;
                 }
                 else if (characteristic.Uuid.Equals(UART_TX_MTU_UUID))
                 {

@@ -81,6 +81,7 @@ namespace LANLAVIO.TIO
             // InitialiseBluetooth registers this receiver on mainActivity, so Initialise must run
             // before it.
             stateChangeListener = new BluetoothStateChangeListener();
+            isReceiverRegistered = false;
         }
 
         /// <summary>
@@ -91,9 +92,19 @@ namespace LANLAVIO.TIO
             Log.Verbose(TAG, "Destroy");
             // serviceConnection is assigned only in Initialise, so Destroy must follow Initialise.
             AndroidApp.Context.UnbindService(serviceConnection);
+            // Unbinding brings no OnServiceDisconnected, so the binding is cleared here; a later
+            // Initialise binds again.
+            isBoundToService = false;
+            serviceBinder = null;
+            if (isReceiverRegistered)
+            {
+                mainActivity.UnregisterReceiver(stateChangeListener);
+                isReceiverRegistered = false;
+            }
         }
 
         private static BluetoothStateChangeListener stateChangeListener;
+        private static bool isReceiverRegistered = false;
 
         /// <summary>
         /// Check if Bluetooth connection is enabled
@@ -128,8 +139,13 @@ namespace LANLAVIO.TIO
                 return false;
             }
 
-            // Adapter on/off changes are forwarded to the app through OnBluetoothStateChanged.
-            mainActivity.RegisterReceiver(stateChangeListener, new IntentFilter(BluetoothAdapter.ActionStateChanged));
+            // Adapter on/off changes are forwarded to the app through OnBluetoothStateChanged. The
+            // receiver is registered once, and unregistered in Destroy.
+            if (!isReceiverRegistered)
+            {
+                mainActivity.RegisterReceiver(stateChangeListener, new IntentFilter(BluetoothAdapter.ActionStateChanged));
+                isReceiverRegistered = true;
+            }
             return true;
         }
 

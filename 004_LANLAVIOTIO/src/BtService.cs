@@ -83,12 +83,19 @@ namespace LANLAVIO.TIO
         public void StartScan(string name = null, string serviceUuid = null)
         {
             Log.Debug(TAG, "StartScan");
+            // A scan still running is stopped first, and its timer settled, before its callback
+            // is replaced.
+            if (isScanning)
+            {
+                scanTcs?.TrySetResult(false);
+                btAdapter?.BluetoothLeScanner.StopScan(scanCallback);
+            }
             // Connect searches only this list, so only devices seen in the latest scan can be
             // connected.
             LeScanCallback.listOfDevices.Clear();
             // The completion source settles to true when the timeout fires, or to false when
             // CancelScanTimeout runs first.
-            scanTcs = new TaskCompletionSource<bool>();
+            var tcs = scanTcs = new TaskCompletionSource<bool>();
             _ = Task.Run(async () =>
             {
                 var result = false;
@@ -100,8 +107,8 @@ namespace LANLAVIO.TIO
                     // TrySetResult has no effect.
                     using (var cts = new CancellationTokenSource((int)TioManager.ScanTimeout))
                     {
-                        var task = scanTcs.Task;
-                        cts.Token.Register(() => scanTcs?.TrySetResult(true));
+                        var task = tcs.Task;
+                        cts.Token.Register(() => tcs.TrySetResult(true));
                         result = await task;
                     }
                 }
@@ -112,8 +119,8 @@ namespace LANLAVIO.TIO
                 finally
                 {
                     // With the field cleared, later CancelScanTimeout calls have nothing to
-                    // complete.
-                    scanTcs = null;
+                    // complete. A newer scan's source is left in place.
+                    Interlocked.CompareExchange(ref scanTcs, null, tcs);
                 }
                 if (result)
                 {
@@ -184,13 +191,20 @@ namespace LANLAVIO.TIO
             }
 
             // The address must match exactly, compared as a case-sensitive string.
-            BluetoothDevice device = LeScanCallback.listOfDevices.Find(dev => dev.Address.Equals(address));
+            BluetoothDevice device;
+            // Locked, as scan results may still be arriving on the callback thread.
+            lock (LeScanCallback.listOfDevices)
+            {
+                device = LeScanCallback.listOfDevices.Find(dev => dev.Address.Equals(address));
+            }
             if (device == null)
             {
                 Log.Error(TAG, "The device wasn't found in our local list.");
                 return false;
             }
 
+            // A client still open from an earlier Connect is closed first, so its link is released.
+            btGatt?.Close();
             // autoConnect false makes a direct attempt, and the LE transport is forced. True means
             // only that the attempt started; the outcome arrives through OnConnectionStateChange.
             btGatt = device.ConnectGatt(ApplicationContext, false, new GattCallback(), BluetoothTransports.Le);
@@ -305,7 +319,7 @@ namespace LANLAVIO.TIO
                         BleImplementation.OnCharacteristicWritten(id, false);
                         return;
                 }
-                if (!gattCharacteristic.SetValue(data))
+                if (gattCharacteristic == null || !gattCharacteristic.SetValue(data))
                 {
                     Log.Error(TAG, "Failed to set characteristic value");
                     BleImplementation.OnCharacteristicWritten(id, false);
@@ -347,15 +361,18 @@ namespace LANLAVIO.TIO
                     return;
                 }
                 Log.Debug(BtService.TAG, "Found device " + name);
-                if (!listOfDevices.Contains(device))
+                lock (listOfDevices)
                 {
-                    listOfDevices.Add(device);
+                    if (!listOfDevices.Contains(device))
+                    {
+                        listOfDevices.Add(device);
+                    }
                 }
                 BleImplementation.OnDeviceFound(device, result.Rssi);
 
-                // An exact name match ends the scan early. With no name given, the scan runs until
-                // the timeout or StopScan.
-                if (name.Equals(BtService.deviceName))
+                // An exact name match ends the scan early, once. With no name given, the scan runs
+                // until the timeout or StopScan.
+                if (name.Equals(BtService.deviceName) && BtService.isScanning)
                 {
                     Log.Debug(BtService.TAG, "Found what we're looking for; device " + name);
                     StopScanning();
@@ -381,7 +398,7 @@ namespace LANLAVIO.TIO
                 Log.Debug(TAG, "StopScanning");
                 CancelScanTimeout();
                 // OnScanStopped fires on every call, whether it comes from a name match, a timeout
-                // or the app.
+                // or the app; each of these calls it only while the scan runs.
                 btAdapter?.BluetoothLeScanner.StopScan(this);
                 BleImplementation.OnScanStopped();
             }

@@ -22,10 +22,9 @@ namespace LANLAVIO.TIO
         private const string UART_RX_MTU_UUID = "00000009-0000-1000-8000-008025000000";
         private const string UART_TX_MTU_UUID = "0000000A-0000-1000-8000-008025000000";
         /// <summary>
-        /// Keys are compared with the default case-sensitive string comparison, so a lookup must
-        /// use the exact same text.
+        /// Keys are compared ignoring case, as the platform formats UUIDs in lowercase.
         /// </summary>
-        private static readonly Dictionary<string, int> dictionary = new Dictionary<string, int>
+        private static readonly Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
             { UART_RX_UUID, RX },
             { UART_TX_UUID, TX },

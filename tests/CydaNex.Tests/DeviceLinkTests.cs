@@ -163,6 +163,19 @@ namespace CydaNex.Tests
             Assert.Contains("Last sync: " + DateTime.Now.ToString("d"), info);
         }
 
+        [Fact]
+        public async Task ABleWriteBeforeServiceDiscoveryIsReportedNotThrown()
+        {
+            await using var world = await World.Start(radio: "ble");
+            await world.Tap("row: Connect");
+            await world.Screen.WaitForGone("-- dialog: Scanning", 20000);
+            var ble = new LANLAVIO.TIO.BleImplementation();
+            string address = Environment.GetEnvironmentVariable("PELSADEX_ADDRESS") ?? "00:80:25:10:00:42";
+            Assert.True(ble.ConnectToDevice(new LANLAVIO.TIO.BleDevice(world.Unit.Data.Device.Name, address)));
+            // Straight after the connect, before discovery has found the RX characteristic.
+            Assert.Null(Record.Exception(() => ble.WriteCharacteristic(0, new byte[] { 0x0A, 0x20, 0xE0, 0x0D })));
+        }
+
         [Theory]
         [InlineData(-3600, true)]
         [InlineData(60, false)]
