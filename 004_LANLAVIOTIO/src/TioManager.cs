@@ -388,7 +388,14 @@ namespace LANLAVIO.TIO
                 // returns whatever that callback last stored, and false if it never arrived.
                 cancellationToken.Register(() => creditsGranted?.TrySetResult(mRxCreditsGranted));
 
-                return await creditsGranted.Task;
+                if (!await creditsGranted.Task)
+                {
+                    // The peripheral got no credits, so the count goes back and a later call grants
+                    // them again.
+                    mLocalCredits -= localDesireCredits;
+                    return false;
+                }
+                return true;
             }
         }
         #endregion
