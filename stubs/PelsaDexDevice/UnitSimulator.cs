@@ -101,7 +101,7 @@ namespace PelsaDexDevice
         private readonly List<PositionReport> positions = new List<PositionReport>();
         private readonly List<byte> received = new List<byte>();
         private readonly Dictionary<byte, int> lostReplies = new Dictionary<byte, int>();
-        private readonly HashSet<byte> repeatedReplies = new HashSet<byte>();
+        private readonly Dictionary<byte, byte[]> appendedFrames = new Dictionary<byte, byte[]>();
         private TcpListener listener;
         private TcpClient client;
         private DateTime lastTraffic = DateTime.MinValue;
@@ -188,12 +188,12 @@ namespace PelsaDexDevice
             }
         }
 
-        /// <summary>The next reply to the request code goes out twice, in one write.</summary>
-        public void RepeatReply(byte code)
+        /// <summary>The next reply to the request code goes out with the frame of payload behind it, in one write.</summary>
+        public void AppendToReply(byte code, byte[] payload)
         {
             lock (sync)
             {
-                repeatedReplies.Add(code);
+                appendedFrames[code] = payload;
             }
         }
 
@@ -421,7 +421,7 @@ namespace PelsaDexDevice
                             }
                             else if (reply != null)
                             {
-                                Send(c, reply, repeatedReplies.Remove(payload[0]) ? 2 : 1);
+                                Send(c, reply, appendedFrames.Remove(payload[0], out byte[] appended) ? appended : null);
                             }
                         }
                     }
@@ -450,9 +450,9 @@ namespace PelsaDexDevice
             }
         }
 
-        private void Send(TcpClient c, byte[] payload, int copies = 1)
+        private void Send(TcpClient c, byte[] payload, byte[] appended = null)
         {
-            byte[] frame = Enumerable.Repeat(Frame(payload), copies).SelectMany(f => f).ToArray();
+            byte[] frame = appended == null ? Frame(payload) : Frame(payload).Concat(Frame(appended)).ToArray();
             try
             {
                 c.GetStream().Write(frame, 0, frame.Length);

@@ -46,12 +46,13 @@ namespace CydaNex.Tests
         }
 
         [Fact]
-        public async Task ConnectGetsPastARepeatedReplyAndReadsAgainAfterALostOne()
+        public async Task ConnectGetsPastAReplyWithAFrameBehindItAndReadsAgainAfterALostOne()
         {
             await using var world = await World.Start();
-            // The transfer mode reply comes twice in one chunk; the three voltage replies of the
-            // first read are lost, so that read fails and the next one succeeds.
-            world.Unit.RepeatReply(0x03);
+            // The transfer mode reply comes with the unit's data-ready request behind it in one
+            // chunk; the three voltage replies of the first read are lost, so that read fails and
+            // the next one succeeds.
+            world.Unit.AppendToReply(0x03, new byte[] { 0x41, 0x00, 0x00, 0x01 });
             world.Unit.LoseReplies(0x01, 3);
             string home = await world.Connect();
             Assert.DoesNotContain("Measurements (disabled)", home);
