@@ -105,6 +105,7 @@ namespace CydaNex.Tests
             finally
             {
                 SurveyModeHelper.SetDeviceDisonnectionHandlers();
+                SurveyModeHelper.IncomingRequestHandler = null;
                 SurveyModeHelper.IsInProgress = false;
             }
         }
@@ -126,6 +127,7 @@ namespace CydaNex.Tests
             {
                 Android.Bluetooth.BluetoothAdapter.DefaultAdapter.Enable();
                 SurveyModeHelper.SetDeviceDisonnectionHandlers();
+                SurveyModeHelper.IncomingRequestHandler = null;
                 SurveyModeHelper.IsInProgress = false;
             }
         }
@@ -137,6 +139,7 @@ namespace CydaNex.Tests
         static async Task<World> StartSurvey(string radio)
         {
             var world = await World.Start(radio: radio);
+            typeof(PelsadexDatabase).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             await world.Connect();
             await world.Tap("row: Survey mode");
             await world.Tap("button: Start survey");

@@ -225,12 +225,13 @@ namespace CydaNex.Tests
         }
 
         /// <summary>
-        /// A survey still running hands the unit's loss back to the app, so stopping the unit
-        /// starts no reconnection that outlives the test.
+        /// A survey still running hands the unit's loss and requests back to the app, so stopping
+        /// the unit starts no reconnection and no request handling that outlives the test.
         /// </summary>
         public async Task DisposeAsync()
         {
             SurveyModeHelper.SetDeviceDisonnectionHandlers();
+            SurveyModeHelper.IncomingRequestHandler = null;
             await world.DisposeAsync();
         }
 
