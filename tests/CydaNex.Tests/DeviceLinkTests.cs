@@ -139,7 +139,6 @@ namespace CydaNex.Tests
         static async Task<World> StartSurvey(string radio)
         {
             var world = await World.Start(radio: radio);
-            typeof(PelsadexDatabase).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             await world.Connect();
             await world.Tap("row: Survey mode");
             await world.Tap("button: Start survey");

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
 using CydaNex.Models;
@@ -214,14 +213,11 @@ namespace CydaNex.Tests
         }
 
         /// <summary>
-        /// The unit, the web services and the app on a fresh phone; the survey database (in the
-        /// phone's app data folder) and the survey state start anew, as after a fresh install.
+        /// The unit, the web services and the app on a fresh phone.
         /// </summary>
         public async Task InitializeAsync()
         {
             world = await World.Start(web: true);
-            typeof(PelsadexDatabase).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            SurveyModeHelper.IsInProgress = false;
         }
 
         /// <summary>

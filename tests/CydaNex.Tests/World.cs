@@ -29,6 +29,10 @@ namespace CydaNex.Tests
             Environment.SetEnvironmentVariable("PELSADEX_PORT", world.Unit.Port.ToString());
             Environment.SetEnvironmentVariable("PELSADEX_RADIO", radio);
             Environment.SetEnvironmentVariable("PHONE_DATA", PhoneSession.NewDataFolder());
+            // The survey database (in the phone's app data folder) and the survey state start
+            // anew, as after a fresh install.
+            typeof(PelsadexDatabase).GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            SurveyModeHelper.IsInProgress = false;
             if (web)
             {
                 world.Web = WebServices.Server.Build(new[] { "--urls=http://127.0.0.1:0", "--DataGate:DataDir=" + Path.Combine(PhoneSession.DataFolder, "server") });
