@@ -11,7 +11,7 @@ using Xamarin.Forms;
 namespace CydaNex.Droid
 {
     /// <summary>
-    /// The launcher activity: starts Forms, registers the platform services that 002 and the TIO
+    /// The launcher activity: starts Forms, registers the platform services that this project and the TIO
     /// library do not register themselves, loads the app and tells it when the screen goes to
     /// the background and comes back.
     /// </summary>
