@@ -107,9 +107,9 @@ namespace CydaNex.Droid
                             // thread.
                             if (audioTrack != null)
                             {
-                                Progress.Progress = ((double)playhead / audioTrack.BufferSizeInFrames);
-                                el = TimeSpan.FromSeconds((double)playhead / audioTrack.PlaybackRate);
-                                rem = TimeSpan.FromSeconds((double)(audioTrack.BufferSizeInFrames - playhead) / audioTrack.PlaybackRate);
+                                Progress.Progress = (playhead / audioTrack.BufferSizeInFrames);
+                                el = TimeSpan.FromSeconds(playhead / audioTrack.PlaybackRate);
+                                rem = TimeSpan.FromSeconds((audioTrack.BufferSizeInFrames - playhead) / audioTrack.PlaybackRate);
                             }
                             Elapsed.Text = el.ToString(@"mm\:ss");
                             // Avoids showing a minus sign on a zero remaining time.
