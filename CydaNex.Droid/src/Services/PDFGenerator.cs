@@ -95,7 +95,7 @@ namespace CydaNex.Services
             };
             document.Add(spacer);
 
-            PdfPTable paragraph = new PdfPTable(2)
+            PdfPTable infoTable = new PdfPTable(2)
             {
                 HorizontalAlignment = Element.ALIGN_LEFT,
             };
@@ -115,18 +115,18 @@ namespace CydaNex.Services
                 }
             }
 
-            paragraph.AddCell(CreateCell(pdfStrings.RepSiteName + " ", sessionName, 2));
+            infoTable.AddCell(CreateCell(pdfStrings.RepSiteName + " ", sessionName, 2));
             if (localMeasurement is not null)
             {
-                paragraph.AddCell(CreateCell(pdfStrings.RepAddress + " ", localMeasurement.LocationAddress, 2));
+                infoTable.AddCell(CreateCell(pdfStrings.RepAddress + " ", localMeasurement.LocationAddress, 2));
             }
-            paragraph.AddCell(CreateCell(pdfStrings.RepDate + " ", DateTime.Now.ToLongDateString()));
-            paragraph.AddCell(CreateCell(pdfStrings.RepTime + " ", DateTime.Now.ToLongTimeString()));
-            paragraph.AddCell(CreateCell(pdfStrings.RepDevice + " ", PelsaDex.serial.ToString()));
-            paragraph.AddCell(CreateCell(pdfStrings.RepOperator + " ", Settings.SettingsOperatorName));
-            paragraph.WidthPercentage = 90;
+            infoTable.AddCell(CreateCell(pdfStrings.RepDate + " ", DateTime.Now.ToLongDateString()));
+            infoTable.AddCell(CreateCell(pdfStrings.RepTime + " ", DateTime.Now.ToLongTimeString()));
+            infoTable.AddCell(CreateCell(pdfStrings.RepDevice + " ", PelsaDex.serial.ToString()));
+            infoTable.AddCell(CreateCell(pdfStrings.RepOperator + " ", Settings.SettingsOperatorName));
+            infoTable.WidthPercentage = 90;
             Paragraph p = new Paragraph();
-            p.Add(paragraph);
+            p.Add(infoTable);
             document.Add(p);
 
             // Create bar graph
