@@ -100,7 +100,7 @@ namespace CydaNex.Services
                 HorizontalAlignment = Element.ALIGN_LEFT,
             };
 
-            AudioMeasurement localMeasurement = null;
+            AudioMeasurement locatedMeasurement = null;
 
             // The address cell uses the first selected measurement with a non-zero coordinate.
             foreach (AudioMeasurement audioMeasurement in PelsaDex.measurements)
@@ -109,16 +109,16 @@ namespace CydaNex.Services
                 {
                     if(audioMeasurement.Latitude != 0 || audioMeasurement.Longitude != 0)
                     {
-                        localMeasurement = audioMeasurement;
+                        locatedMeasurement = audioMeasurement;
                         break;
                     }
                 }
             }
 
             infoTable.AddCell(CreateCell(pdfStrings.RepSiteName + " ", sessionName, 2));
-            if (localMeasurement is not null)
+            if (locatedMeasurement is not null)
             {
-                infoTable.AddCell(CreateCell(pdfStrings.RepAddress + " ", localMeasurement.LocationAddress, 2));
+                infoTable.AddCell(CreateCell(pdfStrings.RepAddress + " ", locatedMeasurement.LocationAddress, 2));
             }
             infoTable.AddCell(CreateCell(pdfStrings.RepDate + " ", DateTime.Now.ToLongDateString()));
             infoTable.AddCell(CreateCell(pdfStrings.RepTime + " ", DateTime.Now.ToLongTimeString()));
