@@ -284,12 +284,12 @@ namespace CydaNex.Services
         private static PdfPCell CreateCell(string category, string content, int cSpan)
         {
 
-            Chunk category1 = new Chunk(category, PdfStyles.Category1);
-            Chunk content1 = new Chunk(content, PdfStyles.Text);
+            Chunk categoryChunk = new Chunk(category, PdfStyles.Category1);
+            Chunk contentChunk = new Chunk(content, PdfStyles.Text);
             Phrase phrase = new Phrase(23)
                     {
-                            category1,
-                            content1
+                            categoryChunk,
+                            contentChunk
                     };
 
             var cell = new PdfPCell()
@@ -304,46 +304,46 @@ namespace CydaNex.Services
 
         private static Paragraph CreateCategory(string category, string content)
         {
-            Chunk category1 = new Chunk(category, PdfStyles.Category1);
-            Chunk content1 = new Chunk(content, PdfStyles.Text);
+            Chunk categoryChunk = new Chunk(category, PdfStyles.Category1);
+            Chunk contentChunk = new Chunk(content, PdfStyles.Text);
             var par = new Paragraph()
             {
-                category1,
-                content1,
+                categoryChunk,
+                contentChunk,
             };
             return par;
         }
         private static Paragraph CreateCategory(string category, string content, float leading)
         {
-            Chunk category1 = new Chunk(category, PdfStyles.Category1);
-            Chunk content1 = new Chunk(content, PdfStyles.Text);
+            Chunk categoryChunk = new Chunk(category, PdfStyles.Category1);
+            Chunk contentChunk = new Chunk(content, PdfStyles.Text);
             var par = new Paragraph(leading)
             {
-                category1,
-                content1,
+                categoryChunk,
+                contentChunk,
             };
             return par;
         }
 
         private static Paragraph CreateCategory2(string category, string content)
         {
-            Chunk category1 = new Chunk(category, PdfStyles.Category2);
-            Chunk content1 = new Chunk(content, PdfStyles.Text2);
+            Chunk categoryChunk = new Chunk(category, PdfStyles.Category2);
+            Chunk contentChunk = new Chunk(content, PdfStyles.Text2);
             var par = new Paragraph()
             {
-                category1,
-                content1,
+                categoryChunk,
+                contentChunk,
             };
             return par;
         }
         private static Paragraph CreateCategory2(string category, string content, float leading)
         {
-            Chunk category1 = new Chunk(category, PdfStyles.Category2);
-            Chunk content1 = new Chunk(content, PdfStyles.Text2);
+            Chunk categoryChunk = new Chunk(category, PdfStyles.Category2);
+            Chunk contentChunk = new Chunk(content, PdfStyles.Text2);
             var par = new Paragraph(leading)
             {
-                category1,
-                content1,
+                categoryChunk,
+                contentChunk,
             };
             return par;
         }
