@@ -298,7 +298,7 @@ namespace CydaNex.Droid.Implementation
         {
             // The array is sized from one enumeration of BondedDevices and filled from another, so
             // the set must not change between the two.
-            IBluetoothDevice[] ListText1 = new IBluetoothDevice[adapter.BondedDevices.Count()];
+            IBluetoothDevice[] devices = new IBluetoothDevice[adapter.BondedDevices.Count()];
             int i = 0;
             foreach (var device in adapter.BondedDevices)
             {
@@ -306,10 +306,10 @@ namespace CydaNex.Droid.Implementation
                                                                     Guid = ((device.GetUuids()?.Length > 0) ? device.GetUuids()[0].Uuid.ToString() : ""),
                                                                     Address = device.Address
                 };
-                ListText1[i] = newDevice;
+                devices[i] = newDevice;
                 i++;
             }
-            return ListText1;
+            return devices;
         }
 
         public static bool IsNewBluetoothDeviceDetected = false;
