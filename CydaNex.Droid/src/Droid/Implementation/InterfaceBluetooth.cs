@@ -100,7 +100,7 @@ namespace CydaNex.Droid.Implementation
 
         public string Init()
         {
-            string bleInit = "ok";
+            string initResult = "ok";
             // Takes the same lock as connect, close and the discovery receiver, so the adapter is
             // not swapped while they run.
             lock (bluetoothDataProcessingInProgress)
@@ -108,14 +108,14 @@ namespace CydaNex.Droid.Implementation
                 adapter = BluetoothAdapter.DefaultAdapter;
                 if (adapter == null)
                 {
-                    bleInit = "No Bluetooth adapter found on device.";
+                    initResult = "No Bluetooth adapter found on device.";
                 }
                 else if (!adapter.IsEnabled)
                 {
-                    bleInit = "Bluetooth is not enabled.";
+                    initResult = "Bluetooth is not enabled.";
                 }
             }
-            return bleInit;
+            return initResult;
         }
 
 
