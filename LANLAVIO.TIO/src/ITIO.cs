@@ -1,60 +1,37 @@
-using System.Collections.Generic;
-
-using Xamarin.Forms;
+using System;
+using System.Threading.Tasks;
 
 namespace LANLAVIO.TIO
 {
-    public class IBLEDevice
-    {
-        public string Name { get; set; }
-        public string UUID { get; set; }
-		public int RSSI { get; set; }
-		public List<IBLEService> Services { get; set; }
-
-		public IBLEDevice(string name, string uuid)
-		{
-            // If the device's name comes up as null, use the device's UUID instead
-            if (name == null) {
-                this.Name = uuid;
-            } else {
-                this.Name = name;
-            }
-            
-            this.UUID = uuid;
-
-			// Starts as an empty list rather than null, so callers can add services without a null
-			// check.
-			Services = new List<IBLEService>();
-		}
-	}
-
-	public class IBLEService
+	public interface ITIO
 	{
-		public string UUID { get; set; }
-		public List<IBLECharacteristic> CharacteristicsList { get; set; }
+		bool IsBluetoothEnabled();
+		bool IsBleCompatible();
+		bool InitialiseBluetooth();
+		void StartScan();
+		void StopScan();
+		void SetOnScanCompleteHandler(Action handler);
+		void SetOnDeviceFoundHandler(Action<IBLEDevice> handler);
+		/// <summary>
+		/// The returned task's bool reports whether the connection was made.
+		/// </summary>
+		Task<bool> ConnectToDevice(IBLEDevice address);
+		bool IsConnected();
+		Task<bool> Disconnect();
+		Task<bool> TransmitData(byte[] data);
+		/// <summary>
+		/// The handler receives the received bytes and an int count.
+		/// </summary>
+		void SetOnReceivedDataHandler(Action<byte[], int> handler);
+		void SetOnSuddenDisconnectHandler(Action handler);
+		void SetOnConnect(Action handler);
+		void SetOnDisconnect(Action handler);
+		string GetConnectedDeviceName();
 
-		public IBLEService(string uuid)
-		{
-			this.UUID = uuid;
-
-
-			// Starts as an empty list rather than null; Notifying on each characteristic starts
-			// false.
-			CharacteristicsList = new List<IBLECharacteristic>();
-			
-		}
-	}
-
-	public class IBLECharacteristic
-	{
-		public string UUID { get; set; }
-		public string Properties { get; set; }
-		public bool Notifying { get; set; }
-
-		public IBLECharacteristic(string uuid, string properties)
-		{
-			this.UUID = uuid;
-			this.Properties = properties;
-		}
+		void SetBluetooth(bool enable);
+		/// <summary>
+		/// Called to reset the credit count kept for the current link.
+		/// </summary>
+		void ResetCreditsCount();
 	}
 }
