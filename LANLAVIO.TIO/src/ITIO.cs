@@ -15,7 +15,7 @@ namespace LANLAVIO.TIO
 		/// <summary>
 		/// The returned task's bool reports whether the connection was made.
 		/// </summary>
-		Task<bool> ConnectToDevice(IBLEDevice address);
+		Task<bool> ConnectToDevice(IBLEDevice device);
 		bool IsConnected();
 		Task<bool> Disconnect();
 		Task<bool> TransmitData(byte[] data);
