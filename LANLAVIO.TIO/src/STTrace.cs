@@ -67,7 +67,7 @@ namespace LANLAVIO.TIO
 			foreach( byte b in bytes )
 			{
 				// Each byte becomes two uppercase hex digits with no separator, and a newline
-				// follows every 16th byte, so 20 bytes give one full line plus 8 bytes.
+				// follows every 16th byte, so 20 bytes give one full line plus 4 bytes.
 				sb.Append(string.Format("{0:X2}", b & 0xff));
 				if( ((++i) % 16) == 0 ) { sb.Append("\n"); }
 			}
