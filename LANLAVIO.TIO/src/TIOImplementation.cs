@@ -109,7 +109,7 @@ namespace LANLAVIO.TIO
         /// </summary>
         void RequestBluetoothEnable() {
             Intent enableBluetoothIntent = new Intent(BluetoothAdapter.ActionRequestEnable);
-            ((Android.App.Activity)activity).StartActivityForResult(enableBluetoothIntent, BleRequestCode);
+            activity.StartActivityForResult(enableBluetoothIntent, BleRequestCode);
         }
 
         // Request or disable the use of bluetooth
