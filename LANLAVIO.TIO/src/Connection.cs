@@ -286,11 +286,11 @@ namespace LANLAVIO.TIO
 
             // The value written is the new total after topping up, not the amount added.
             // MAX_RX_CREDITS_COUNT keeps it within one byte.
-            byte[] tempArray = new byte[1] { (byte)(mLocalCredits & System.Byte.MaxValue) };
+            byte[] creditsValue = new byte[1] { (byte)(mLocalCredits & System.Byte.MaxValue) };
 
             // mRxCreditsCharacteristic is assigned only in OnServicesDiscovered, so this must run
             // after a successful ScanForCharacteristics.
-            mRxCreditsCharacteristic.SetValue(tempArray);
+            mRxCreditsCharacteristic.SetValue(creditsValue);
 
             // Created before the write so that the OnCharacteristicWrite callback always has a
             // source to complete.
