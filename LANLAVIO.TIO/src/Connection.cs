@@ -382,8 +382,8 @@ namespace LANLAVIO.TIO
                 // reports whether credits became positive.
                 if (mRemoteCredits <= 0)
                 {
-                    CancellationTokenSource ct = new CancellationTokenSource(txTimeoutMs);
-                    CancellationToken token = ct.Token;
+                    CancellationTokenSource cts = new CancellationTokenSource(txTimeoutMs);
+                    CancellationToken token = cts.Token;
                     token.Register(() => { creditsCompletion?.TrySetResult(mRemoteCredits > 0); });
 
                     if(!await creditsCompletion.Task)
@@ -392,7 +392,7 @@ namespace LANLAVIO.TIO
                     }
                     else
                     {
-                        ct.Dispose();
+                        cts.Dispose();
                     }
                 }
 
@@ -405,8 +405,8 @@ namespace LANLAVIO.TIO
                 writeCompletion = new TaskCompletionSource<bool>();
                 successOfTransmission = await WriteToCharacteristic(mGatt, mRxCharacteristic);
 
-                CancellationToken ct2 = new CancellationTokenSource(txTimeoutMs).Token;
-                ct2.Register(() => { writeCompletion?.TrySetResult(false); });
+                CancellationToken ct = new CancellationTokenSource(txTimeoutMs).Token;
+                ct.Register(() => { writeCompletion?.TrySetResult(false); });
 
                 // A credit is spent only when the stack accepted the write request.
                 if (successOfTransmission)
@@ -429,8 +429,8 @@ namespace LANLAVIO.TIO
 
                 if (mRemoteCredits <= 0)
                 {
-                    CancellationTokenSource ct = new CancellationTokenSource(txTimeoutMs);
-                    CancellationToken token = ct.Token;
+                    CancellationTokenSource cts = new CancellationTokenSource(txTimeoutMs);
+                    CancellationToken token = cts.Token;
                     token.Register(() => { creditsCompletion?.TrySetResult(mRemoteCredits > 0); });
 
                     if (!await creditsCompletion.Task)
@@ -439,7 +439,7 @@ namespace LANLAVIO.TIO
                     }
                     else
                     {
-                        ct.Dispose();
+                        cts.Dispose();
                     }
                 }
 
@@ -453,8 +453,8 @@ namespace LANLAVIO.TIO
                 writeCompletion = new TaskCompletionSource<bool>();
                 successOfTransmission = await WriteToCharacteristic(mGatt, mRxCharacteristic);
 
-                CancellationToken ct2 = new CancellationTokenSource(txTimeoutMs).Token;
-                ct2.Register(() => { writeCompletion?.TrySetResult(false); });
+                CancellationToken ct = new CancellationTokenSource(txTimeoutMs).Token;
+                ct.Register(() => { writeCompletion?.TrySetResult(false); });
 
                 if (successOfTransmission)
                 {
