@@ -939,8 +939,8 @@ namespace LANLAVIO.TIO
                     return;
                 }
 
-                int bondState = (int)intent.GetIntExtra(BluetoothDevice.ExtraBondState, -1);
-                int previousBondState = (int)intent.GetIntExtra(BluetoothDevice.ExtraPreviousBondState, -1);
+                int bondState = intent.GetIntExtra(BluetoothDevice.ExtraBondState, -1);
+                int previousBondState = intent.GetIntExtra(BluetoothDevice.ExtraPreviousBondState, -1);
             }
         }
         class PairingReceiver : BroadcastReceiver
