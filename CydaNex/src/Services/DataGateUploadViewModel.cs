@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using CydaNex.Bases;
+using CydaNex.Interfaces;
 using CydaNex.Models;
 using CydaNex.Pages;
 using CydaNex.Resources;
