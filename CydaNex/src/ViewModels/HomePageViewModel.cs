@@ -22,7 +22,7 @@ namespace CydaNex.ViewModels
         private const string STORAGE_FOLDER    = "PelsaDex";
         private const string RECORDINGS_FOLDER = "Recordings";
 
-        HomePageFunctions surveryModeFunction;
+        HomePageFunctions surveyModeFunction;
         HomePageFunctions measurementsFunction;
         HomePageFunctions connectFunction;
         HomePageFunctions deviceInfoFunction;
@@ -189,7 +189,7 @@ namespace CydaNex.ViewModels
         void CreateFunctions()
         {
             // Configure the route to survey mode. 
-            surveryModeFunction = new HomePageFunctions(Resources.AppResources.SurveyModeLabel, async () => 
+            surveyModeFunction = new HomePageFunctions(Resources.AppResources.SurveyModeLabel, async () => 
             {
                 await navigation.PushAsync(new SurveyModeStartPage()); 
             }, true);
@@ -242,7 +242,7 @@ namespace CydaNex.ViewModels
             // measurements, connect or device info, then settings.
             HomePageItems.Clear();
 
-            AddToList(HomePageItems, surveryModeFunction);
+            AddToList(HomePageItems, surveyModeFunction);
 
             // Measurements stays in the menu when no device is connected but is disabled.
             // OnOptionTapped ignores disabled items.
