@@ -268,9 +268,9 @@ namespace CydaNex.ViewModels
             // Items are matched by header text, so two functions with the same header would be
             // treated as duplicates. SingleOrDefault throws if the list already holds more than
             // one match.
-            var get = list.SingleOrDefault(item => item.FunctionHeader.Equals(function.FunctionHeader));
+            var existing = list.SingleOrDefault(item => item.FunctionHeader.Equals(function.FunctionHeader));
             
-            if (get == null)
+            if (existing == null)
                 list.Add(function);
         }
 
