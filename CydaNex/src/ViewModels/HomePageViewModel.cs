@@ -12,8 +12,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Xamarin.Forms;
-#region Bluetooth_Classic
-#endregion
 
 namespace CydaNex.ViewModels
 {
@@ -69,7 +67,7 @@ namespace CydaNex.ViewModels
             navigation = App.GeneralNavigation;
             
             // Check for a valid Bluetooth Serial (Classic) connection and configure as required.
-            #region Bluetooth_Classic_10
+            #region Bluetooth_Classic
 
             // Determine if there is no connection already established.                    
             if (!TioManager.IsConnected)
@@ -84,7 +82,7 @@ namespace CydaNex.ViewModels
             #endregion
 
             // Ensure external device disconnection is handled correctly.
-            #region Bluetooth_8
+            #region Bluetooth
 
             // Define a handler to be called in the event of a Bluetooth peripheral disconnection.
             ExternalDevice.OnDisconnect = OnDeviceDisconnected;
