@@ -59,7 +59,7 @@ namespace CydaNex.ViewModels
         #endregion
 
         /// <summary>
-        /// Causes the home page window to appear on the screen.    /// 
+        /// Called when the home page window appears on the screen.    /// 
         /// </summary>
         public async Task OnAppearing()
         {
