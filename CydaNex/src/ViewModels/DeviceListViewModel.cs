@@ -120,11 +120,11 @@ namespace CydaNex.ViewModels
         {
             if (await PelsaDex.IsBluetoothConnected())
             {
-                MessagingCenter.Send(this, "Device.Connected");
+                MessagingCenter.Send(this, Events.DEVICE_CONNECTED);
             }
             else
             {
-                MessagingCenter.Send(this, "Device.Not.Connected");
+                MessagingCenter.Send(this, Events.DEVICE_NOT_CONNECTED);
             }
 
             if (isScanning)
