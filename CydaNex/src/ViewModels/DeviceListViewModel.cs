@@ -298,9 +298,9 @@ namespace CydaNex.ViewModels
             return deviceAdded;
         }
 
-        private void OnDeviceSelected(object obj)
+        private void OnDeviceSelected(object item)
         {
-            if (obj is ExternalDevice device)
+            if (item is ExternalDevice device)
             {
                 selectedDevice = device;
                 IsConnectAvailable = true;
@@ -366,18 +366,18 @@ namespace CydaNex.ViewModels
         /// </summary>
         private async System.Threading.Tasks.Task<bool> Connect()
         {
-            bool res = false;
+            bool connected = false;
             if (await selectedDevice.Connect())
             {
                 System.Console.WriteLine("Device connected, now read from it.");
-                res = await PelsaDex.ReadDevice();
-                if (!res)
+                connected = await PelsaDex.ReadDevice();
+                if (!connected)
                 {
                     System.Console.WriteLine("Reading from the device failed.");
                 }
             }
-            PelsaDex.IsConnected = res;
-            return res;
+            PelsaDex.IsConnected = connected;
+            return connected;
         }
 
         private void BtClassicDisconnect(object sender, EventArgs args)
