@@ -531,8 +531,8 @@ namespace CydaNex.ViewModels
 
             // The stored credentials are read off the main thread, then the fields are filled on
             // it.
-            string username = await SecureStorage.GetAsync("UsernameKey");
-            string password = await SecureStorage.GetAsync("PasswordKey");
+            string username = await SecureStorage.GetAsync(UserCredentials.USER_NAME_KEY);
+            string password = await SecureStorage.GetAsync(UserCredentials.PASSWORD_KEY);
 
             Device.BeginInvokeOnMainThread(async () =>
             {
