@@ -191,10 +191,10 @@ namespace CydaNex.ViewModels
                 // shown, and on iOS a labelled button is shown.
                 _biometryType = checkResult;
 
-                bool isEligibile = !string.IsNullOrEmpty(checkResult);
+                bool isEligible = !string.IsNullOrEmpty(checkResult);
 
-                IsBiometricImageVisible = App.Instance.IsOnAndroid && isEligibile;
-                IsBiometricButtonVisible = App.Instance.IsOnIOS && isEligibile;
+                IsBiometricImageVisible = App.Instance.IsOnAndroid && isEligible;
+                IsBiometricButtonVisible = App.Instance.IsOnIOS && isEligible;
 
                 if (IsBiometricButtonVisible)
                 {
