@@ -13,10 +13,6 @@ using System.Windows.Input;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
-#pragma warning disable CA1308 // Normalize strings to uppercase
-
-#pragma warning restore CA1308 // Normalize strings to uppercase
-
 namespace CydaNex.ViewModels
 {
     internal class LoginPageViewModel : Bases.BindableObjectBase, IDialogPage <UserCredentials>, IBiometricsCallbacks
@@ -431,10 +427,6 @@ namespace CydaNex.ViewModels
             var enumerator = new DataGateUrlEnumerator(credentials.Server);
 
             string lastError = null;
-            #pragma warning disable CA1305 // Specify IFormatProvider
-
-            #pragma warning restore CA1305 // Specify IFormatProvider
-
             string serverVersion = null;
             // Each candidate URL is tried in turn until one answers the status request. An
             // exception is recorded as a general error and skips to the next candidate.
