@@ -47,7 +47,7 @@ namespace CydaNex.ViewModels
         private string _measurementLocation;
         private string _mapButtonLabel;
         private bool _isEmptyLabelVisible;
-        private bool _isGridViewVisible;
+        private bool _isGraphViewVisible;
         private ColumnSeries dataSeries;
         private CategoryAxis xAxis;
         private LinearAxis yAxis;
@@ -162,8 +162,8 @@ namespace CydaNex.ViewModels
 
         public bool IsGraphViewVisible
         {
-            get { return _isGridViewVisible; }
-            set { SetProperty(ref _isGridViewVisible, value); }
+            get { return _isGraphViewVisible; }
+            set { SetProperty(ref _isGraphViewVisible, value); }
         }
 
         public string LastSyncLabel { get; private set; }
