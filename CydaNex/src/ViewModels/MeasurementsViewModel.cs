@@ -21,7 +21,7 @@ namespace CydaNex.ViewModels
         private static readonly OxyColor GREEN = OxyColor.FromRgb(0, 145, 0);
         private static readonly OxyColor NORMAL_BAR = OxyColor.FromRgb(77, 164, 249);
         private static readonly OxyColor RED = OxyColor.FromRgb(255, 0, 0);
-        private static readonly OxyColor BLACK = OxyColor.FromArgb(0, 0, 0, 0);
+        private static readonly OxyColor TRANSPARENT = OxyColor.FromArgb(0, 0, 0, 0);
         private static readonly ScreenVector DOT_OFFSET = new ScreenVector(0.6, 0);
         private static readonly double FONT_SIZE = Device.GetNamedSize(NamedSize.Small, typeof(Label));
         private const int DEFAULT_MAX = 6;
@@ -297,7 +297,7 @@ namespace CydaNex.ViewModels
                     ann.TextPosition = new DataPoint(i, 0);
                     ann.FontSize = FONT_SIZE;
                     ann.Text = "●";
-                    ann.Stroke = BLACK;
+                    ann.Stroke = TRANSPARENT;
                     ann.TextColor = RED;
                     ann.Offset = DOT_OFFSET;
                     Plot.Annotations.Add(ann);
