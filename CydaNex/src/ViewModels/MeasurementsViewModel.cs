@@ -26,7 +26,7 @@ namespace CydaNex.ViewModels
         private static readonly double FONT_SIZE = Device.GetNamedSize(NamedSize.Small, typeof(Label));
         private const int DEFAULT_MAX = 6;
         private const int MAXIMUM_MAX = 21;
-        private const double TOLLERANCE = 5;    // pixels
+        private const double TOLERANCE = 5;    // pixels
         #endregion
 
         #region Fields
@@ -317,11 +317,11 @@ namespace CydaNex.ViewModels
             Plot.TouchCompleted += (object sender, OxyTouchEventArgs args) =>
             {
                 tapout = args.Position;
-                // Only a touch that moves less than TOLLERANCE pixels on both axes counts as a
+                // Only a touch that moves less than TOLERANCE pixels on both axes counts as a
                 // tap, so panning the chart does not change the selection.
-                if ((Math.Abs(tapout.X - tapin.X) < TOLLERANCE) && (Math.Abs(tapout.Y - tapin.Y) < TOLLERANCE))
+                if ((Math.Abs(tapout.X - tapin.X) < TOLERANCE) && (Math.Abs(tapout.Y - tapin.Y) < TOLERANCE))
                 {
-                    // The hit-test tolerance of 10 is separate from TOLLERANCE; a touch near a bar
+                    // The hit-test tolerance of 10 is separate from TOLERANCE; a touch near a bar
                     // still selects it.
                     var result = dataSeries.HitTest(new HitTestArguments(args.Position, 10));
 
