@@ -377,18 +377,18 @@ namespace CydaNex.ViewModels
         //check for sound file
         internal void CheckForAssociatedFile(int index)
         {
-            var val = PelsaDex.measurements[index].FileSize > 0;
-            IsPlaybackGridEnabled = val;
-            IsPlayButtonEnabled = val;
+            var hasRecording = PelsaDex.measurements[index].FileSize > 0;
+            IsPlaybackGridEnabled = hasRecording;
+            IsPlayButtonEnabled = hasRecording;
             ResetPlayer();
         }
 
         //change email button visibility
         internal void UpdateShareButtons()
         {
-            var val = PelsaDex.measurements.Any(m => m.Selected);
-            IsEmailButtonEnabled = val;
-            IsDataGateButtonEnabled = val;
+            var anySelected = PelsaDex.measurements.Any(m => m.Selected);
+            IsEmailButtonEnabled = anySelected;
+            IsDataGateButtonEnabled = anySelected;
         }
 
         //change color of the bars depending on sharing mode
