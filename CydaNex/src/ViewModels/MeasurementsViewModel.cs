@@ -409,8 +409,8 @@ namespace CydaNex.ViewModels
                 // Annotations exist only for measurements with a recording, so annotation i is not
                 // measurement i; the bar index is recovered from the X of the text position set in
                 // InitialisePlot.
-                var index2 = (int)((TextAnnotation)Plot.Annotations[i]).TextPosition.X; //get actual index from the text position
-                var pathToFile = Path.Combine(App.RecDir, PelsaDex.measurements[index2].FileName);
+                var measurementIndex = (int)((TextAnnotation)Plot.Annotations[i]).TextPosition.X; //get actual index from the text position
+                var pathToFile = Path.Combine(App.RecDir, PelsaDex.measurements[measurementIndex].FileName);
                 // Green means the recording is present in the recordings folder, red means the
                 // unit has one that is not downloaded yet.
                 Plot.Annotations[i].TextColor = File.Exists(pathToFile) ? GREEN : RED;
