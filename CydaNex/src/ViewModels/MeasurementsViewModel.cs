@@ -434,9 +434,9 @@ namespace CydaNex.ViewModels
 
             if (!isSharingMode)
             {
-                var fileAvaiable = (PelsaDex.measurements[index].FileSize > 0);
-                IsWaveImageVisible = fileAvaiable;
-                RecordingDurationLabel.IsVisible = fileAvaiable;
+                var fileAvailable = (PelsaDex.measurements[index].FileSize > 0);
+                IsWaveImageVisible = fileAvailable;
+                RecordingDurationLabel.IsVisible = fileAvailable;
                 foreach (var x in PelsaDex.measurements)
                     x.Selected = (x.Index == index);
             }
