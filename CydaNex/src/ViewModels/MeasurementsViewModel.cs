@@ -484,18 +484,18 @@ namespace CydaNex.ViewModels
             {
                 LibraryDialog.LoadingDialogShow(AppResources.DwnTitle, AppResources.PleaseWait);
 
-                bool res = true;
+                bool connected = true;
 
                 if (!await PelsaDex.ReadDevice())
                 {
-                    res = false;
+                    connected = false;
                     // One reconnect and retry is made if the first read fails; a null device makes
                     // the await itself throw.
                     if (await App.Instance.ConnectedDevice?.Connect())
-                        res = await PelsaDex.ReadDevice();
+                        connected = await PelsaDex.ReadDevice();
                 }
 
-                PelsaDex.IsConnected = res;
+                PelsaDex.IsConnected = connected;
 
                 if (!PelsaDex.IsConnected)
                 {
@@ -671,8 +671,8 @@ namespace CydaNex.ViewModels
             var navigation = DependencyService.Get<Services.INavigationService>();
 
             var models = PelsaDex.measurements.Where(x => x.Selected);
-            var sv = new SurveyViewModel(navigation, models, SessionName);
-            await sv.NavigateToPage();
+            var surveyViewModel = new SurveyViewModel(navigation, models, SessionName);
+            await surveyViewModel.NavigateToPage();
         }
 
         internal async Task<bool> CheckPelsadexConnected()
