@@ -91,12 +91,12 @@ namespace CydaNex.ViewModels
 
 			// Find name.
 			AudioMeasurement first = _measurements.First().Measurement;
-			String range = sessionName ?? Utility.GenerateDefaultSurveyName(first.TimeUTC, first.Address.Thoroughfare);
+			String surveyName = sessionName ?? Utility.GenerateDefaultSurveyName(first.TimeUTC, first.Address.Thoroughfare);
 
 			// Create the validatable text and start updating.
 			this.Name = new ValidatableText(OnValidateName);
 			Name.PropertyChanged += Name_PropertyChanged;
-			Name.Text = range;
+			Name.Text = surveyName;
 		}
 
 		public async Task NavigateToPage()
