@@ -125,7 +125,7 @@ namespace CydaNex.Services
 
         public async Task<DataGateResult<bool>> SendMeasurementsAsync(string token, int surveyId, IEnumerable<AudioMeasurement> measurements)
         {
-            var stringConverters = new List<MeasurementValue>(measurements.Select(x => new MeasurementValue
+            var measurementValues = new List<MeasurementValue>(measurements.Select(x => new MeasurementValue
             {
                 TimeUTC = DateTimeOffset.FromUnixTimeSeconds((long)x.TimeUTC).UtcDateTime,
                 Min = x.Min_m,
@@ -141,12 +141,12 @@ namespace CydaNex.Services
                 Comment = null,
             }));
 
-            AddDebugEntry($"Sending {stringConverters.Count} measurements");
+            AddDebugEntry($"Sending {measurementValues.Count} measurements");
             CheckBaseUrl();
 
             try
             {
-                ApiResult<MeasurementValuesResult> result = await _client.PostMeasurementsAsync(BaseUrl.ToString(), token, surveyId, stringConverters);
+                ApiResult<MeasurementValuesResult> result = await _client.PostMeasurementsAsync(BaseUrl.ToString(), token, surveyId, measurementValues);
 
                 AddDebugEntry(result.JsonSerialise());
 
