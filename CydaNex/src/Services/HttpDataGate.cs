@@ -217,9 +217,9 @@ namespace CydaNex.Services
             return Newtonsoft.Json.JsonConvert.SerializeObject(obj);
         }
 
-        public static T JsonDeserialise<T>(this string obj)
+        public static T JsonDeserialise<T>(this string json)
         {
-            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(obj);
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json);
         }
     }
 }
