@@ -37,8 +37,7 @@ namespace CydaNex.Services
                     };
                 }
             }
-            var result = new HttpClient(_handler, disposeHandler: false);
-            return result;
+            return new HttpClient(_handler, disposeHandler: false);
         }
 
         public void Dispose()
