@@ -6,14 +6,14 @@ namespace CydaNex.Services
 {
     public abstract class DebugLogComponentBase : IDebugLog
     {
-        private const int DEFAULT_START_CAPCITY = 100;
+        private const int DEFAULT_START_CAPACITY = 100;
         private const string DEFAULT_CALLER = "UnknownMethod";
 
         private readonly Dictionary<DateTime, string> _log;
 
         protected DebugLogComponentBase(int? initialSize = null)
         {
-            _log = new Dictionary<DateTime, string>(initialSize ?? DEFAULT_START_CAPCITY);
+            _log = new Dictionary<DateTime, string>(initialSize ?? DEFAULT_START_CAPACITY);
         }
 
         protected void AddDebugEntry(string entry, [CallerMemberName]string callingMethod = null)
