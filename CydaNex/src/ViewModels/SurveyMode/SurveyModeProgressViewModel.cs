@@ -28,9 +28,9 @@ namespace CydaNex.ViewModels.SurveyMode
 
         // string to save the previously displayed label when disconnection occurs
         string previousStatusLabel = string.Empty;
-        // bool to inform if DataGate has asked if location confirmation has been requested
+        // bool to inform if the unit has asked if location confirmation has been requested
         bool hasLocationConfirmationBeenRequested = false;
-        // bool to inform if DataGate has asked for the bitmap of the selected position
+        // bool to inform if the unit has asked for the bitmap of the selected position
         bool hasBitmapBeenRequested = false;
         // bool to inform that the 5th phase of survey mode has been received
         bool haveReceivedDataReadyFlag = false;
@@ -121,7 +121,7 @@ namespace CydaNex.ViewModels.SurveyMode
         /// </summary>
         private async void OnDeviceDisconnected()
         {
-            // reset DataGate notification flags
+            // reset the flags of the unit's requests
             hasLocationConfirmationBeenRequested = false;
             // The flags are cleared so that requests repeated by the device after reconnection are
             // handled again, not dropped as duplicates.
