@@ -195,7 +195,7 @@ namespace CydaNex.ViewModels.SurveyMode
             var sortedSurveyList = new List<SurveyMeasurementsList>();
             // One group is made per SurveyId. Title dates come from the first measurement in each
             // group, in the order the database returned them.
-            foreach (var surveyMeasurements in measurements.GroupBy(key => key.SurveyId, (val) => val))
+            foreach (var surveyMeasurements in measurements.GroupBy(m => m.SurveyId, (m) => m))
             {
                 // Put measurements into a ListView item
                 var measurementsList = new List<MeasurementListItem>();
