@@ -28,19 +28,19 @@ namespace CydaNex.Views
             => view.SetValue(AnimatedProgressProperty, value);
 
         // Called when the "AnimatedProgress" value is changed and the BindableObject is a ProgressBar
-        private static void AnimatedProgressChanged(BindableObject obj, object oldValue, object newValue)
+        private static void AnimatedProgressChanged(BindableObject bindable, object oldValue, object newValue)
         {
             // Other element types keep the value without animating.
-            if (obj is ProgressBar pb)
+            if (bindable is ProgressBar progressBar)
             {
                 double value = (double)newValue;
 
                 // This attached property overrides the binding in ProgressBar,
                 // so it is possible to use data binding the way you originally intended
-                pb.CancelAnimations();
+                progressBar.CancelAnimations();
                 // Fire-and-forget, so the bar reaches the value 800 ms later while the property is
                 // already set.
-                pb.ProgressTo(value, PROGRESS_ANIMATION_DEFAULT_MS, Easing.Linear);
+                progressBar.ProgressTo(value, PROGRESS_ANIMATION_DEFAULT_MS, Easing.Linear);
             }
         }
     }
