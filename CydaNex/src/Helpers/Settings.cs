@@ -64,7 +64,7 @@ namespace CydaNex.Helpers
 
         public static string Username
         {
-            get => Preferences.Get(USERNAME_KEY, "");
+            get => Preferences.Get(USERNAME_KEY, DEFAULT_EMPTY_STRING);
             set => Preferences.Set(USERNAME_KEY, value);
         }
 
