@@ -31,8 +31,8 @@ namespace CydaNex.Services
                 foreach (string path in DATAGATE_API_PATHS)
                     _variants.Add(new KeyValuePair<string, string>(scheme, path));
 
-            string s = server.Trim('/', ' ', ':').ToLower();
-            _host = s.Contains(Uri.SchemeDelimiter) ? s.Substring(s.IndexOf(Uri.SchemeDelimiter) + Uri.SchemeDelimiter.Length) : s;
+            string trimmed = server.Trim('/', ' ', ':').ToLower();
+            _host = trimmed.Contains(Uri.SchemeDelimiter) ? trimmed.Substring(trimmed.IndexOf(Uri.SchemeDelimiter) + Uri.SchemeDelimiter.Length) : trimmed;
             _port = null;
             var pos = _host.IndexOf(URI_PORT_SEPARATOR);
             if (pos > 0)
