@@ -61,14 +61,14 @@ namespace CydaNex.Models
             ServerVersion = Settings.ServerVersion;
             LastErrorCode = Settings.LastAuthenticationError;
             ParentAccountId = Settings.ParentAccountId;
-            Uri res;
-            if (Uri.TryCreate(Settings.ServerUrl, UriKind.Absolute, out res))
+            Uri serverUrl;
+            if (Uri.TryCreate(Settings.ServerUrl, UriKind.Absolute, out serverUrl))
             {
                 // The port is shown only when it differs from the scheme's default, e.g.
                 // "host:8443" but plain "host" for https on 443.
-                UriComponents dontShowPort = (res.IsDefaultPort) ? UriComponents.Host : UriComponents.HostAndPort;
-                Server = res.GetComponents(dontShowPort, UriFormat.Unescaped);
-                FullServerUrl = res;
+                UriComponents hostComponents = (serverUrl.IsDefaultPort) ? UriComponents.Host : UriComponents.HostAndPort;
+                Server = serverUrl.GetComponents(hostComponents, UriFormat.Unescaped);
+                FullServerUrl = serverUrl;
                 ServerVersion = Settings.ServerVersion;
             }
             else
