@@ -1,7 +1,7 @@
 namespace CydaNex.ViewModels
 {
     /// <summary>
-    /// Delegate for text validation functions used with <see cref="SingleEntryViewModel"/>.
+    /// Delegate for text validation functions used with <see cref="ValidatableText"/>.
     /// </summary>
     /// <remarks>If text isn't valid, <paramref name="errorMessage"/> should contain a description of the error.</remarks>
     /// <param name="input">Text to validate.</param>
