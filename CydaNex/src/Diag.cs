@@ -638,7 +638,7 @@ namespace CydaNex
                 {
                     PelsaDex.typemaj |= 0x0100;
                 }
-                PelsaDex.typemin = (int)(rxBuffer[2] & 0x3F);
+                PelsaDex.typemin = rxBuffer[2] & 0x3F;
                 PelsaDex.vermaj = (int)rxBuffer[3];
                 PelsaDex.vermin = (int)rxBuffer[4];
                 PelsaDex.UnitTimestamp = (uint)Utility.Bytes2Val(rxBuffer, 7, 4);
@@ -702,9 +702,9 @@ namespace CydaNex
             toSendLen += 1;
             if (await SendMessageRetry(toSend, toSendLen, TIMEOUT))
             {
-                PelsaDex.batteryVoltage = (uint)Utility.Bytes2ValU(rxBuffer, 1, 4);
-                PelsaDex.chargerVoltage = (uint)Utility.Bytes2ValU(rxBuffer, 5, 4);
-                PelsaDex.batteryPercent = (uint)Utility.Bytes2ValU(rxBuffer, 9, 4) / 1000;
+                PelsaDex.batteryVoltage = Utility.Bytes2ValU(rxBuffer, 1, 4);
+                PelsaDex.chargerVoltage = Utility.Bytes2ValU(rxBuffer, 5, 4);
+                PelsaDex.batteryPercent = Utility.Bytes2ValU(rxBuffer, 9, 4) / 1000;
                 result = true;
             }
             FlushBuffer();
