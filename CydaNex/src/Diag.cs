@@ -569,7 +569,7 @@ namespace CydaNex
         // Note: The bitmap must be a single color, only BLACK and WHITE! (at this time there is no sending of full color bitmaps)
         public static async Task SendLocationBitmap(SKBitmap bitmap)
         {
-            Console.WriteLine($"# {"Diag"}:{"SendLocationBitmap"}, width:{bitmap.Width}, height:{bitmap.Height}");
+            Console.WriteLine($"# Diag:SendLocationBitmap, width:{bitmap.Width}, height:{bitmap.Height}");
 
             // Height and the starting row index are sent as single bytes, so only the low byte of
             // heights above 255 reaches the device.
@@ -875,7 +875,7 @@ namespace CydaNex
 
         public static async Task<byte[]> ReadFile(uint address, uint chunkSize)
         {
-            Console.WriteLine($"# {"Diag"}:{"ReadFile"} address:0x{address:X}");
+            Console.WriteLine($"# Diag:ReadFile address:0x{address:X}");
             byte[] toSend = new byte[10];
             uint toSendLen = 0;
             byte[] data = null;
@@ -924,7 +924,7 @@ namespace CydaNex
 
         public static async Task<bool> SetTransferMode(bool mode)
         {
-            Console.WriteLine($"# {"Diag"}:{"SetTransferMode"}:{mode}");
+            Console.WriteLine($"# Diag:SetTransferMode:{mode}");
             bool result = false;
 
             byte[] toSend = new byte[] { 0x03, (byte)(mode ? 0x01 : 0x00) };
@@ -938,7 +938,7 @@ namespace CydaNex
 
         public static async Task<bool> SetModeOfOperation(byte mode, byte filter = 0)
         {
-            Console.WriteLine($"# {"Diag"}:{"SetModeOfOperation"} {mode}");
+            Console.WriteLine($"# Diag:SetModeOfOperation {mode}");
             byte[] toSend = new byte[] { 0x40, mode, filter };
 
             bool result = false;
@@ -974,7 +974,7 @@ namespace CydaNex
         /// <param name="grab">Whether we want PelsaDex Mic to be extended to the room or not</param>
         public static async Task<bool> SetFork(bool grab)
         {
-            Console.WriteLine($"# {"Diag"}:{"SetFork"}:{grab}");
+            Console.WriteLine($"# Diag:SetFork:{grab}");
             bool result = false;
 
             // 0x02 requests hands-free mode and 0x00 leaves it; success requires the device to
