@@ -467,9 +467,9 @@ namespace CydaNex
             toSend.AddRange(lat);
             toSend.AddRange(lon);
 
-            byte[] res = new byte[2];
-            Utility.Val2BytesInt16(measurementIndex, res, 0, 2);
-            toSend.AddRange(res);
+            byte[] indexBytes = new byte[2];
+            Utility.Val2BytesInt16(measurementIndex, indexBytes, 0, 2);
+            toSend.AddRange(indexBytes);
 
             if (extended)
             {
