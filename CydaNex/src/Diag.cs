@@ -438,7 +438,7 @@ namespace CydaNex
                     }
                 }
 
-                // String position is useful on PageSurveyRemote and Main location label (connectionLocLbl)
+                // The address text goes with an extended position and into the survey location bitmap
                 Address addr = await Utility.GetLocationAddress(pos.Latitude, pos.Longitude);
                 address = Utility.GenerateLocationAddress(addr);
             }
