@@ -89,13 +89,13 @@ namespace CydaNex
             if (Type == DeviceType.BluetoothClassic)
             {
                 // CloseAllCommunications and InitialiseCommunications run off the calling thread.
-                // Connect returns true only when the returned string is exactly "Connected".
+                // Connect returns true only when the returned string is exactly BluetoothClassic.CONNECTED.
                 var result = await Task.Run(() =>
                 {
                     BluetoothClassic.CloseAllCommunications();
                     return BluetoothClassic.InitialiseCommunications(Name);
                 });
-                if ("Connected".Equals(result))
+                if (BluetoothClassic.CONNECTED.Equals(result))
                 {
                     PelsaDex.ConnectionType = DeviceType.BluetoothClassic;
                     return true;
