@@ -23,7 +23,7 @@ namespace CydaNex
         public static int vermaj;
         public static int vermin;
         public static int serial;
-        public static String number;
+        public static String smsNumber;
         public static uint batteryVoltage;
         public static uint chargerVoltage;
         public static uint batteryPercent;
@@ -157,7 +157,7 @@ namespace CydaNex
         {
             // The number is the fixed prefix followed by the five-character serial from
             // PelsaDexSerial.
-            number = "4415000000" + PelsaDexSerial;
+            smsNumber = "4415000000" + PelsaDexSerial;
         }
 
         public static void CheckMissingFiles()
