@@ -132,9 +132,7 @@ namespace CydaNex
                                 measurements[i].Latitude = position.Latitude;
                                 measurements[i].Longitude = position.Longitude;
 
-                                Plugin.Geolocator.Abstractions.Address addr = await Utility.GetLocationAddress(position.Latitude, position.Longitude);
-
-                                measurements[i].Address = addr;
+                                measurements[i].Address = await Utility.GetLocationAddress(position.Latitude, position.Longitude);
                                 measurements[i].LocationAddress = Utility.GenerateLocationAddress(measurements[i].Address);
                             }
                         }
@@ -191,7 +189,7 @@ namespace CydaNex
         }
         public static AudioMeasurement CreateMockMeasurement(int index)
         {
-            var audioMeasurement = new AudioMeasurement()
+            return new AudioMeasurement()
             {
                 Index = index,
                 Min_m = 20,
@@ -203,9 +201,6 @@ namespace CydaNex
                 Latitude = 51.48306631710472,
                 Longitude = -3.1860351537500264  
             };
-
-
-            return audioMeasurement;
         }
 
         public static async Task<bool> ReadDevice()
