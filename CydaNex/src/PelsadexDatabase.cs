@@ -106,9 +106,7 @@ namespace CydaNex
             // each gives 3. An empty survey returns 0.
             for (int i = 0; i < items.Count; i++)
             {
-                var temp = cont;
-                var result = await DeleteMeasurementAsync(items[i]);
-                cont = temp + result;
+                cont += await DeleteMeasurementAsync(items[i]);
             }
             return cont;
         }
