@@ -115,7 +115,7 @@ namespace CydaNex
         public void PlaceMeasurementPin(AudioMeasurement measurement)
         {
             Position position = new Position(measurement.Latitude, measurement.Longitude);
-            MapPin newPosition = new MapPin
+            MapPin newPin = new MapPin
             {
                 Title = measurement.Min_m.ToString(),
                 Snippet = measurement.LocationAddress,
@@ -123,7 +123,7 @@ namespace CydaNex
                 Color = pinColor,
                 SelectedColor = selectedPinColor
             };
-            content.Pins.Add(newPosition);
+            content.Pins.Add(newPin);
             // The selection is queued to the main thread so it applies after the pin has been
             // added to the map.
             if (measurement.Selected)
@@ -131,7 +131,7 @@ namespace CydaNex
                 {
                     foreach (var mapPin in content.Pins)
                     {
-                        if (mapPin != newPosition) continue;
+                        if (mapPin != newPin) continue;
                         map.SelectedItem = mapPin;
                         map.VisibleRegion = new MapRegion(mapPin.Location, 0.0018, 0.0018);
                     }
