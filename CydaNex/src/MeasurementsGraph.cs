@@ -19,7 +19,7 @@ namespace CydaNex
         public OxyColor recBar = OxyColor.FromRgb(48, 54, 255);
         public OxyColor selBar = OxyColor.FromRgb(128, 239, 122);
 
-        public MeasurementsGraph(ColumnSeries s1)
+        public MeasurementsGraph(ColumnSeries series)
         {
             var categoryAxis = new CategoryAxis
             {
@@ -53,8 +53,8 @@ namespace CydaNex
             measPlot.Axes.Add(linearAxis);
 
             // Create measurement data
-            s1.IsStacked = true;
-            s1.FillColor = normalBar;
+            series.IsStacked = true;
+            series.FillColor = normalBar;
 
             for (int i = 0; i < PelsaDex.measurements.Length; i++)
             {
@@ -64,21 +64,21 @@ namespace CydaNex
                 // on scale.
                 if (PelsaDex.measurements[i].Min_m < 5)
                 {
-                    s1.Items.Add(new ColumnItem(5, -1));
+                    series.Items.Add(new ColumnItem(5, -1));
                 }
                 else if (PelsaDex.measurements[i].Min_m > 99)
                 {
-                    s1.Items.Add(new ColumnItem(99, -1));
+                    series.Items.Add(new ColumnItem(99, -1));
                 }
                 else
                 {
-                    s1.Items.Add(new ColumnItem(PelsaDex.measurements[i].Min_m, -1));
+                    series.Items.Add(new ColumnItem(PelsaDex.measurements[i].Min_m, -1));
                 }
             }
             
-            resetColors(s1, 0, false);
+            resetColors(series, 0, false);
 
-            measPlot.Series.Add(s1);
+            measPlot.Series.Add(series);
 
             // One marker per measurement with a recording; the annotation X holds the measurement
             // index, which resetColors reads back.
@@ -100,19 +100,19 @@ namespace CydaNex
         }
 
         /// <summary>
-        /// sendMode colours every measurement with selected set; otherwise only selIndex. Assumes s
+        /// sendMode colours every measurement with selected set; otherwise only selIndex. Assumes series
         /// has one item per measurement in the same order.
         /// </summary>
-        public void resetColors(ColumnSeries s, int selIndex, bool sendMode)
+        public void resetColors(ColumnSeries series, int selIndex, bool sendMode)
         {
             if (sendMode)
             {
                 for (int i = 0; i < PelsaDex.measurements.Length; i++)
                 {
                     if (PelsaDex.measurements[i].Selected)
-                        s.Items[i].Color = selBar;
+                        series.Items[i].Color = selBar;
                     else
-                        s.Items[i].Color = normalBar;
+                        series.Items[i].Color = normalBar;
                 }
             }
             else
@@ -120,9 +120,9 @@ namespace CydaNex
                 for (int i = 0; i < PelsaDex.measurements.Length; i++)
                 {
                     if (i == selIndex)
-                        s.Items[i].Color = selBar;
+                        series.Items[i].Color = selBar;
                     else
-                        s.Items[i].Color = normalBar;
+                        series.Items[i].Color = normalBar;
                 }
             }
 
