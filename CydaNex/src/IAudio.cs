@@ -11,6 +11,6 @@ namespace CydaNex
         /// <summary>
         /// Binds playback progress and remaining time to these controls and the play/stop button.
         /// </summary>
-        void SetProgressBar(ProgressBar bar, Label el, Label remaining, Button ps);
+        void SetProgressBar(ProgressBar bar, Label elapsed, Label remaining, Button playStop);
     }
 }
