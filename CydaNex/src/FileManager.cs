@@ -27,8 +27,8 @@ namespace CydaNex
 				Command = new Command (ToolbarDeleteAll_Clicked),
 				Order = ToolbarItemOrder.Secondary
 			};
-			var m = new Services.ToolbarManager (this);
-			m.Add (toolbarDeleteAll);
+			var toolbarManager = new Services.ToolbarManager (this);
+			toolbarManager.Add (toolbarDeleteAll);
 
 			FileList.ItemTapped += OnItemTapped;
 			PlayPause.Clicked += OnPlayPause;
