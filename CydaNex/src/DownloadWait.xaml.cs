@@ -208,9 +208,7 @@ namespace CydaNex
                                 for (data_count = 0; data_count != PelsaDex.measurements[i].FileSize;)
                                 {
                                     Diag.Reset();
-                                    byte[] data;
-
-                                    data = await Diag.ReadFile(data_count, fileChunkSize);
+                                    byte[] data = await Diag.ReadFile(data_count, fileChunkSize);
                                     if ((data != null) && (data.Length > 0))
                                         //write the bytes to the file
                                     {
