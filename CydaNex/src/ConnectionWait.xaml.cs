@@ -7,13 +7,13 @@ using Xamarin.Forms.Xaml;
 
 namespace CydaNex
 {
+    /// <summary>
+    /// Page that connects to the unit, reads it with retries and then opens the measurements
+    /// page or pops back with an error.
+    /// </summary>
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ConnectionWait : ContentPage
     {
-        /// <summary>
-        /// Page that connects to the unit, reads it with retries and then opens the measurements
-        /// page or pops back with an error.
-        /// </summary>
         ExternalDevice device;
         CancellationTokenSource tokenSource;
         CancellationToken cant;

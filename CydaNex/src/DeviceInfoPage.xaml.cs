@@ -5,14 +5,14 @@ using Xamarin.Forms.Xaml;
 
 namespace CydaNex
 {
+    /// <summary>
+    /// Page listing the unit's name, firmware, clock and battery state, filled once from the
+    /// values read at construction.
+    /// </summary>
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DeviceInfoPage : ContentPage
     {
         ExternalDevice device;
-        /// <summary>
-        /// Page listing the unit's name, firmware, clock and battery state, filled once from the
-        /// values read at construction.
-        /// </summary>
         PelsaDexInfoList info;
 
         EventHandler DisconnectHandler;
