@@ -16,7 +16,7 @@ namespace CydaNex
     {
         ExternalDevice device;
         CancellationTokenSource tokenSource;
-        CancellationToken cant;
+        CancellationToken cancelToken;
         bool newPage { get; set; }
         MeasurementsPage measPage;
         private ToolbarItem toolbarCancel;
@@ -52,7 +52,7 @@ namespace CydaNex
             // A fresh token per appearance, so a cancel from an earlier visit does not stop this
             // one.
             tokenSource = new CancellationTokenSource();
-            cant = tokenSource.Token;
+            cancelToken = tokenSource.Token;
             bool res = false; bool end = false;
             base.OnAppearing();
             InterfaceBluetooth.SetDisconnectionEvent(DisconnectHandler);
@@ -61,7 +61,7 @@ namespace CydaNex
             {
                 // Reads the token once so the whole pass checks the same token even if a later
                 // appearance replaces the field.
-                var capturedToken = this.cant;
+                var capturedToken = this.cancelToken;
                 if (this.newPage)
                 {
                     this.newPage = false;
@@ -126,7 +126,7 @@ namespace CydaNex
 
                 }
                 return;
-            }, cant);
+            }, cancelToken);
         }
         /// <summary>
         /// Runs on the main thread because disconnect events can arrive from a background thread;
