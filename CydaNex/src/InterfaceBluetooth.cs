@@ -27,8 +27,7 @@ namespace CydaNex
         //------------------------------------------------------------------------------------------------------
         public static string Init()
         {
-            string retVal = DependencyService.Get<IBluetooth>().Init();
-            return retVal;
+            return DependencyService.Get<IBluetooth>().Init();
         }
 
         public static bool IsConnected()
@@ -188,8 +187,7 @@ namespace CydaNex
         //------------------------------------------------------------------------------------------------------
         public static bool BTWrite(Byte[] myData)
         {
-            Byte[] bufferData = myData;
-            return DependencyService.Get<IBluetooth>().BTWrite(bufferData);
+            return DependencyService.Get<IBluetooth>().BTWrite(myData);
         }
 
         //------------------------------------------------------------------------------------------------------
