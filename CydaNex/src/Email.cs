@@ -260,7 +260,7 @@ namespace CydaNex
         {
             // Only these named settings are serialised into the support email, as a single JSON
             // line.
-            var result = JsonConvert.SerializeObject(new
+            return JsonConvert.SerializeObject(new
             {
                 Settings.ServerUrl,
                 Settings.ServerVersion,
@@ -276,7 +276,6 @@ namespace CydaNex
                 Settings.SettingsUploadByMobileData,
                 Settings.CrashReport
             });
-            return result;
         }
 
         internal class ComposeEmailResult
