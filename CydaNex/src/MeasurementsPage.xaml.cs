@@ -38,8 +38,6 @@ namespace CydaNex
 
         public MeasurementsPage(ExternalDevice dev, bool isSharing = false)
         {
-            new TapGestureRecognizer();
-
             InitializeComponent();
             viewModel = new MeasurementsViewModel(isSharing);
             BindingContext = viewModel;
