@@ -271,20 +271,20 @@ namespace CydaNex
             var tempFile = Path.Combine(App.RecDir, tempName);
             var file = new FileStream(filePath, FileMode.Open);
             WaveFile stereo;
-            const int WH = 44;
-            var waveHeader = new byte[file.Length];
+            const int HEADER_SIZE = 44;
+            var fileBytes = new byte[file.Length];
 
-            file.Read(waveHeader, 0, waveHeader.Length); // read the file into the byte array
+            file.Read(fileBytes, 0, fileBytes.Length); // read the file into the byte array
             file.Close();
             file.Dispose();
 
             // The 4-byte little-endian value at offset 40 of the input is used as the number of
             // data bytes.
-            var dataSize = BitConverter.ToInt32(waveHeader, 40); // the data size is stored at 40 - 44
+            var dataSize = BitConverter.ToInt32(fileBytes, 40); // the data size is stored at 40 - 44
             var data = new byte[dataSize];
 
             // Everything after the 44-byte header is taken as sample data.
-            Array.Copy(waveHeader, WH, data, 0, waveHeader.Length - WH); // copy the pico's data into the two byte arrays   
+            Array.Copy(fileBytes, HEADER_SIZE, data, 0, fileBytes.Length - HEADER_SIZE); // copy the pico's data into the two byte arrays   
             stereo = new WaveFile((uint)(dataSize / 2));
             for (uint i = 0; i < (dataSize / 2); i++) // now convert from mono to stereo
             {
