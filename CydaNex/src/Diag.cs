@@ -771,8 +771,8 @@ namespace CydaNex
                 DateTime epochTime = PelsaDex.LOCAL_TIME_EPOCH.AddSeconds(time);
                 // The device keeps local time, so the local UTC offset at that moment is
                 // subtracted to get a UTC timestamp; e.g. at UTC+2, 7200 seconds are removed.
-                int totalSecondsToAdd = (Int32)TimeZoneInfo.Local.GetUtcOffset(epochTime).TotalSeconds;
-                uint utcTime = (uint)(time - totalSecondsToAdd);
+                int utcOffsetSeconds = (Int32)TimeZoneInfo.Local.GetUtcOffset(epochTime).TotalSeconds;
+                uint utcTime = (uint)(time - utcOffsetSeconds);
 
                 measurement = new AudioMeasurement
                 {
