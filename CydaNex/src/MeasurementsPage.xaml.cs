@@ -271,8 +271,6 @@ namespace CydaNex
 
         protected override void OnDisappearing()
         {
-            // Audio is stopped here because the page can disappear without being popped, for
-            // example when the app goes to the background.
             base.OnDisappearing();
             // Stop audio when the page disappears -- this applies when
             // the page isn't popped e.g., in the background
