@@ -242,7 +242,7 @@ namespace LANLAVIO.TIO
                 // Created before the write so that a written callback arriving straight away still
                 // completes this chunk.
                 writeCompletion = new TaskCompletionSource<bool>();
-                DependencyService.Get<IBle>().WriteCharacteristic(0, buffer);
+                DependencyService.Get<IBle>().WriteCharacteristic(TioCharacteristics.RX, buffer);
 
                 using CancellationTokenSource cancelWriteSource = new CancellationTokenSource(TX_TIMEOUT_MS);
                 CancellationToken cancellationWriteToken = cancelWriteSource.Token;
@@ -279,7 +279,7 @@ namespace LANLAVIO.TIO
                 Array.Copy(newDataToTransmit, numberOfTransmissions * MAX_TX_DATA_SIZE, buffer, 0, modulo);
 
                 writeCompletion = new TaskCompletionSource<bool>();
-                DependencyService.Get<IBle>().WriteCharacteristic(0, buffer);
+                DependencyService.Get<IBle>().WriteCharacteristic(TioCharacteristics.RX, buffer);
 
                 using CancellationTokenSource cancelWriteSource = new CancellationTokenSource(TX_TIMEOUT_MS);
                 CancellationToken cancellationWriteToken = cancelWriteSource.Token;
@@ -322,11 +322,11 @@ namespace LANLAVIO.TIO
                     break;
 
                 case ConnectionProcessState.SUB_TO_TX_CREDITS:
-                    DependencyService.Get<IBle>().SubscribeToCharacteristic(3);
+                    DependencyService.Get<IBle>().SubscribeToCharacteristic(TioCharacteristics.TX_CREDITS);
                     break;
 
                 case ConnectionProcessState.SUB_TO_TX:
-                    DependencyService.Get<IBle>().SubscribeToCharacteristic(1);
+                    DependencyService.Get<IBle>().SubscribeToCharacteristic(TioCharacteristics.TX);
                     break;
 
                 case ConnectionProcessState.GRANT_CREDITS:
@@ -378,7 +378,7 @@ namespace LANLAVIO.TIO
             // never exceeds 255.
             byte[] creditsData = { (byte)(mLocalCredits & 0xFF) };
 
-            DependencyService.Get<IBle>().WriteCharacteristic(2, creditsData);
+            DependencyService.Get<IBle>().WriteCharacteristic(TioCharacteristics.RX_CREDITS, creditsData);
 
             creditsGranted = new TaskCompletionSource<bool>();
             using (CancellationTokenSource ct = new CancellationTokenSource(CREDITS_TIMEOUT_MS))
@@ -407,10 +407,10 @@ namespace LANLAVIO.TIO
             {
                 switch (id)
                 {
-                    case 1:
+                    case TioCharacteristics.TX:
                         OnByteDataReceived(data);
                         break;
-                    case 3:
+                    case TioCharacteristics.TX_CREDITS:
                         OnCreditsReceived(data);
                         break;
 
@@ -456,7 +456,7 @@ namespace LANLAVIO.TIO
             {
                 switch (id)
                 {
-                    case 1:
+                    case TioCharacteristics.TX:
                         // Subscription callbacks advance setup only when they match the current
                         // step, so a late or repeated callback does not restart it.
                         if (connectionProcessState == ConnectionProcessState.SUB_TO_TX)
@@ -464,7 +464,7 @@ namespace LANLAVIO.TIO
                             Instance.HandleConnectionProcess(ConnectionProcessState.GRANT_CREDITS);
                         }
                         break;
-                    case 3:
+                    case TioCharacteristics.TX_CREDITS:
                         if (connectionProcessState == ConnectionProcessState.SUB_TO_TX_CREDITS)
                         {
                             Instance.HandleConnectionProcess(ConnectionProcessState.SUB_TO_TX);
@@ -479,11 +479,11 @@ namespace LANLAVIO.TIO
             {
                 switch (id)
                 {
-                    case 0:
+                    case TioCharacteristics.RX:
                         writeCompletion?.TrySetResult(success);
                         break;
 
-                    case 2:
+                    case TioCharacteristics.RX_CREDITS:
                         mRxCreditsGranted = success;
                         creditsGranted?.TrySetResult(success);
                         // A failed grant write leaves setup in GRANT_CREDITS without advancing.
