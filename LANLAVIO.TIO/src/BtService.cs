@@ -282,7 +282,7 @@ namespace LANLAVIO.TIO
                 // The Client Characteristic Configuration descriptor.
                 // SetCharacteristicNotification only enables local delivery; the descriptor write
                 // turns it on at the device, so both are needed.
-                BluetoothGattDescriptor descriptor = tx.GetDescriptor(UUID.FromString("00002902-0000-1000-8000-00805F9B34fB"));
+                BluetoothGattDescriptor descriptor = tx.GetDescriptor(UUID.FromString(TioManager.CCC_BITS_UUID));
                 descriptor.SetValue(value);
                 btGatt.WriteDescriptor(descriptor);
             }
@@ -466,7 +466,7 @@ namespace LANLAVIO.TIO
                 BluetoothGattService service = null;
                 foreach (BluetoothGattService srv in gatt.Services)
                 {
-                    if (srv.Uuid.Equals(UUID.FromString("0000FEFB-0000-1000-8000-00805F9B34FB")))
+                    if (srv.Uuid.Equals(UUID.FromString(TioManager.TIO_SERVICE_UUID)))
                     {
                         service = srv;
                         foreach (BluetoothGattCharacteristic chr in srv.Characteristics)
