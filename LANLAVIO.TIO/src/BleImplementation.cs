@@ -166,7 +166,7 @@ namespace LANLAVIO.TIO
             {
                 // The user's answer goes to the activity's result handler under request code 1 and
                 // is not read here. With no activity, nothing is shown.
-                mainActivity?.StartActivityForResult(enableBtIntent, 1);
+                mainActivity?.StartActivityForResult(enableBtIntent, TioManager.BLE_REQUEST_CODE);
             }
         }
 
