@@ -27,7 +27,7 @@ namespace LANLAVIO.TIO
             set { if (!isScanning) { scanOnce = value; } }
         }
 
-        internal static short ScanTimeout { get; set; } = 10000;
+        internal static short ScanTimeout { get; set; } = SCAN_TIMEOUT;
         internal static bool IsScanCancelled { get; set; } = false;
         private static string searchDeviceName = null;
 
@@ -100,7 +100,7 @@ namespace LANLAVIO.TIO
             }
         }
 
-        public static void Initialise(bool scanOnce = true, short scanTimeout = 10000, ITioCallbacks listener = null)
+        public static void Initialise(bool scanOnce = true, short scanTimeout = SCAN_TIMEOUT, ITioCallbacks listener = null)
         {
             ScanOnce = scanOnce;
             ScanTimeout = scanTimeout;
