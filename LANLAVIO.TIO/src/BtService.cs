@@ -105,7 +105,7 @@ namespace LANLAVIO.TIO
                     // after 10 s, complete the source with true and call StopScan. If the named
                     // device is found at 3 s, the source is already false and the timer's
                     // TrySetResult has no effect.
-                    using (var cts = new CancellationTokenSource((int)TioManager.ScanTimeout))
+                    using (var cts = new CancellationTokenSource(TioManager.ScanTimeout))
                     {
                         var task = tcs.Task;
                         cts.Token.Register(() => tcs.TrySetResult(true));
