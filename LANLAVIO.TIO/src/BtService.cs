@@ -42,7 +42,7 @@ namespace LANLAVIO.TIO
         /// Serialises WriteCharacteristic, so setting a characteristic's value and issuing its
         /// write are never interleaved by another thread.
         /// </summary>
-        static readonly object isBleWriteCharacteristicInProgress = new object();
+        static readonly object writeCharacteristicLock = new object();
 
         /// <summary>
         /// Creates the service
@@ -293,7 +293,7 @@ namespace LANLAVIO.TIO
         /// </summary>
         public void WriteCharacteristic(int id, byte[] data)
         {
-            lock (isBleWriteCharacteristicInProgress)
+            lock (writeCharacteristicLock)
             {
                 Log.Verbose(TAG, "WriteCharacteristic");
                 if (btGatt == null)
