@@ -351,7 +351,7 @@ namespace LANLAVIO.TIO
             /// <summary>
             /// What to do when a device has been found
             /// </summary>
-            public override void OnScanResult([GeneratedEnum] ScanCallbackType unused, ScanResult result)
+            public override void OnScanResult([GeneratedEnum] ScanCallbackType callbackType, ScanResult result)
             {
                 BluetoothDevice device = result.Device;
                 var name = device?.Name;
