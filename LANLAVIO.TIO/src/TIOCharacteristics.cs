@@ -24,7 +24,7 @@ namespace LANLAVIO.TIO
         /// <summary>
         /// Keys are compared ignoring case, as the platform formats UUIDs in lowercase.
         /// </summary>
-        private static readonly Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
+        private static readonly Dictionary<string, int> idsByUuid = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
             { UART_RX_UUID, RX },
             { UART_TX_UUID, TX },
@@ -34,14 +34,14 @@ namespace LANLAVIO.TIO
             { UART_TX_MTU_UUID, TX_MTU }
         };
 
-        internal static int GetId(string name)
+        internal static int GetId(string uuid)
         {
             int id;
             try
             {
-                // Unknown UUIDs and a null name both give -1. A null key makes TryGetValue throw,
+                // Unknown UUIDs and a null uuid both give -1. A null key makes TryGetValue throw,
                 // which is caught here.
-                if (!dictionary.TryGetValue(name, out id))
+                if (!idsByUuid.TryGetValue(uuid, out id))
                 {
                     id = -1;
                 }
