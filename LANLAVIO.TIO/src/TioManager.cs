@@ -228,8 +228,7 @@ namespace LANLAVIO.TIO
                 if (mRemoteCredits <= 0)
                 {
                     using CancellationTokenSource ct = new CancellationTokenSource(TX_TIMEOUT_MS);
-                    CancellationToken cancellationToken = ct.Token;
-                    cancellationToken.Register(() => creditsCompletion?.TrySetResult(mRemoteCredits > 0));
+                    ct.Token.Register(() => creditsCompletion?.TrySetResult(mRemoteCredits > 0));
 
                     if (!await creditsCompletion.Task)
                     {
@@ -245,10 +244,9 @@ namespace LANLAVIO.TIO
                 DependencyService.Get<IBle>().WriteCharacteristic(TioCharacteristics.RX, buffer);
 
                 using CancellationTokenSource cancelWriteSource = new CancellationTokenSource(TX_TIMEOUT_MS);
-                CancellationToken cancellationWriteToken = cancelWriteSource.Token;
                 // If no written callback arrives within TX_TIMEOUT_MS, the send returns false.
                 // Chunks written before that stay sent.
-                cancellationWriteToken.Register(() => writeCompletion?.TrySetResult(false));
+                cancelWriteSource.Token.Register(() => writeCompletion?.TrySetResult(false));
 
                 if (!await writeCompletion.Task)
                 {
@@ -265,8 +263,7 @@ namespace LANLAVIO.TIO
                 if (mRemoteCredits <= 0)
                 {
                     using CancellationTokenSource ct = new CancellationTokenSource(TX_TIMEOUT_MS);
-                    CancellationToken cancellationToken = ct.Token;
-                    cancellationToken.Register(() => creditsCompletion?.TrySetResult(mRemoteCredits > 0));
+                    ct.Token.Register(() => creditsCompletion?.TrySetResult(mRemoteCredits > 0));
 
                     if (!await creditsCompletion.Task)
                     {
@@ -282,8 +279,7 @@ namespace LANLAVIO.TIO
                 DependencyService.Get<IBle>().WriteCharacteristic(TioCharacteristics.RX, buffer);
 
                 using CancellationTokenSource cancelWriteSource = new CancellationTokenSource(TX_TIMEOUT_MS);
-                CancellationToken cancellationWriteToken = cancelWriteSource.Token;
-                cancellationWriteToken.Register(() => writeCompletion?.TrySetResult(false));
+                cancelWriteSource.Token.Register(() => writeCompletion?.TrySetResult(false));
 
                 if (!await writeCompletion.Task)
                 {
@@ -383,10 +379,9 @@ namespace LANLAVIO.TIO
             creditsGranted = new TaskCompletionSource<bool>();
             using (CancellationTokenSource ct = new CancellationTokenSource(CREDITS_TIMEOUT_MS))
             {
-                CancellationToken cancellationToken = ct.Token;
                 // Waits up to CREDITS_TIMEOUT_MS for the written callback on id 2. On timeout it
                 // returns whatever that callback last stored, and false if it never arrived.
-                cancellationToken.Register(() => creditsGranted?.TrySetResult(mRxCreditsGranted));
+                ct.Token.Register(() => creditsGranted?.TrySetResult(mRxCreditsGranted));
 
                 if (!await creditsGranted.Task)
                 {
