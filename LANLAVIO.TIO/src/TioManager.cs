@@ -525,8 +525,7 @@ namespace LANLAVIO.TIO
 
                     // Status 0 is reported as a normal disconnect. Any other status is reported as
                     // false.
-                    bool disconnected = status == 0;
-                    Instance.uiListener.OnDeviceDisconnected(disconnected);
+                    Instance.uiListener.OnDeviceDisconnected(status == 0);
                     Device = null;
                 }
             }
