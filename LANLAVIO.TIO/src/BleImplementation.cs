@@ -407,8 +407,7 @@ namespace LANLAVIO.TIO
         {
             public override void OnReceive(Context context, Intent intent)
             {
-                string action = intent.Action;
-                if (BluetoothAdapter.ActionStateChanged.Equals(action))
+                if (BluetoothAdapter.ActionStateChanged.Equals(intent.Action))
                 {
                     // int.MinValue is the default when the extra is absent, so a missing state
                     // matches no case.
