@@ -132,18 +132,18 @@ namespace LANLAVIO.TIO
             deviceName = name;
 
             using (var settings = new ScanSettings.Builder().SetScanMode(Android.Bluetooth.LE.ScanMode.LowLatency).Build())
-            using (var scanFilteBuilder = new ScanFilter.Builder())
+            using (var scanFilterBuilder = new ScanFilter.Builder())
             {
                 // A null or empty UUID means no service filter. A malformed string makes
                 // UUID.FromString throw before scanning starts.
                 if (!string.IsNullOrEmpty(serviceUuid))
                 {
-                    scanFilteBuilder.SetServiceUuid(new ParcelUuid(UUID.FromString(serviceUuid)));
+                    scanFilterBuilder.SetServiceUuid(new ParcelUuid(UUID.FromString(serviceUuid)));
                 }
                 // Only null is checked, so an empty name still adds a name filter.
                 if (deviceName != null)
                 {
-                    scanFilteBuilder.SetDeviceName(deviceName);
+                    scanFilterBuilder.SetDeviceName(deviceName);
                 }
 
                 // isScanning is set before the scan starts, so a StopScan arriving right away
@@ -152,7 +152,7 @@ namespace LANLAVIO.TIO
                 isScanning = true;
                 scanCallback = new LeScanCallback();
                 btAdapter?.BluetoothLeScanner
-                         .StartScan(new List<ScanFilter> { scanFilteBuilder.Build() }, settings, scanCallback);
+                         .StartScan(new List<ScanFilter> { scanFilterBuilder.Build() }, settings, scanCallback);
             }
         }
 
