@@ -38,7 +38,7 @@ namespace LANLAVIO.TIO
             // the uuid carries the device address and the name comes from the scan result.
             Name = name ?? uuid;
             UUID = uuid;
-            // Starts empty; nothing shown here fills it.
+            // Starts empty; nothing in this library fills it.
             Services = new List<BleService>();
         }
     }
