@@ -52,7 +52,7 @@ namespace CydaNex
             lastsync.Text = CydaNex.Resources.AppResources.LastSync + " " + PelsaDex.lastSync.ToString();
             // Registers this page's handler each time it appears, taking over from the handler the
             // previous page set.
-            ExternalDevice.SetDisonnectionHandlers(DisconnectHandler);
+            ExternalDevice.SetDisconnectionHandlers(DisconnectHandler);
         }
         private void OnDisconnect(Object o, EventArgs e)
         {

@@ -53,7 +53,7 @@ namespace CydaNex
             base.OnAppearing();
             // Keeping the screen on for iOS is reversed in OnDisappearing.
             if (App.Instance.IsOnIOS) DeviceDisplay.KeepScreenOn = true;
-            ExternalDevice.SetDisonnectionHandlers(DisconnectHandler, () => { DeviceDisconnected(); });
+            ExternalDevice.SetDisconnectionHandlers(DisconnectHandler, () => { DeviceDisconnected(); });
             if (!NewPage) return;
 
             //set up the cancellation token

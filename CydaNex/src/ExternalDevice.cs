@@ -170,7 +170,7 @@ namespace CydaNex
         /// For a Classic connection the classicHandler is attached. Otherwise the bleHandler
         /// replaces OnSuddenDisconnect, and passing null restores the App fallback.
         /// </summary>
-        public static void SetDisonnectionHandlers(EventHandler classicHandler, Action bleHandler = null)
+        public static void SetDisconnectionHandlers(EventHandler classicHandler, Action bleHandler = null)
         {
             if (PelsaDex.ConnectionType == DeviceType.BluetoothClassic)
             {
@@ -214,7 +214,7 @@ namespace CydaNex
             }
             else
             {
-                // A handler set through SetDisonnectionHandlers takes precedence;
+                // A handler set through SetDisconnectionHandlers takes precedence;
                 // App.OnDeviceDisconnected is only the fallback.
                 if (OnSuddenDisconnect != null)
                 {

@@ -81,7 +81,7 @@ namespace CydaNex
 			ResetPlayer ();
 			// Re-registered on every appearance so this page, not the page shown before it,
 			// handles a device disconnect.
-			ExternalDevice.SetDisonnectionHandlers (DisconnectHandler, null);
+			ExternalDevice.SetDisconnectionHandlers (DisconnectHandler, null);
 		}
 
 		protected override void OnDisappearing ()

@@ -99,7 +99,7 @@ namespace CydaNex
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            ExternalDevice.SetDisonnectionHandlers(disconnectHandler);
+            ExternalDevice.SetDisconnectionHandlers(disconnectHandler);
         }
 
         private Plugin.Geolocator.Abstractions.Position MapToGeo(Position pos)

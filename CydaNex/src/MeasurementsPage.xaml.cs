@@ -139,7 +139,7 @@ namespace CydaNex
 
             // Re-registered on every appearance so disconnections reach this page's handler again
             // after another page has been shown.
-            ExternalDevice.SetDisonnectionHandlers(disconnectHandler);
+            ExternalDevice.SetDisconnectionHandlers(disconnectHandler);
 
             if (viewModel.DownloadPage != null)
             {

@@ -111,10 +111,10 @@ namespace CydaNex
         /// Outside the progress page a lost unit is handled by the app: alert and stored device
         /// cleared.
         /// </summary>
-        public static void SetDeviceDisonnectionHandlers()
+        public static void SetDeviceDisconnectionHandlers()
         {
             ExternalDevice.OnDisconnect = App.OnDeviceDisconnected;
-            ExternalDevice.SetDisonnectionHandlers(OnClassicDisconnected, App.OnDeviceDisconnected);
+            ExternalDevice.SetDisconnectionHandlers(OnClassicDisconnected, App.OnDeviceDisconnected);
         }
 
         static void OnClassicDisconnected(object sender, EventArgs args)

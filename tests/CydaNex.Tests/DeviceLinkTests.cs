@@ -104,7 +104,7 @@ namespace CydaNex.Tests
             }
             finally
             {
-                SurveyModeHelper.SetDeviceDisonnectionHandlers();
+                SurveyModeHelper.SetDeviceDisconnectionHandlers();
                 SurveyModeHelper.IncomingRequestHandler = null;
                 SurveyModeHelper.IsInProgress = false;
             }
@@ -126,7 +126,7 @@ namespace CydaNex.Tests
             finally
             {
                 Android.Bluetooth.BluetoothAdapter.DefaultAdapter.Enable();
-                SurveyModeHelper.SetDeviceDisonnectionHandlers();
+                SurveyModeHelper.SetDeviceDisconnectionHandlers();
                 SurveyModeHelper.IncomingRequestHandler = null;
                 SurveyModeHelper.IsInProgress = false;
             }

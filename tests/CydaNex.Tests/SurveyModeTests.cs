@@ -226,7 +226,7 @@ namespace CydaNex.Tests
         /// </summary>
         public async Task DisposeAsync()
         {
-            SurveyModeHelper.SetDeviceDisonnectionHandlers();
+            SurveyModeHelper.SetDeviceDisconnectionHandlers();
             SurveyModeHelper.IncomingRequestHandler = null;
             await world.DisposeAsync();
         }

@@ -108,7 +108,7 @@ namespace CydaNex.ViewModels
         internal void OnAppearing()
         {
             System.Threading.Thread.Sleep(100);
-            ExternalDevice.SetDisonnectionHandlers(BtClassicDisconnect, OnSuddenDisconnect);
+            ExternalDevice.SetDisconnectionHandlers(BtClassicDisconnect, OnSuddenDisconnect);
             ScanForDevices();
         }
 

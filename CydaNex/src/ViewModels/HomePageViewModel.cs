@@ -88,7 +88,7 @@ namespace CydaNex.ViewModels
             ExternalDevice.OnDisconnect = OnDeviceDisconnected;
             
             // Define the handlers to be called in the event of Bluetooth Classic peripheral disconnection.
-            ExternalDevice.SetDisonnectionHandlers(BtClassicDisconnectHandler, () => OnDeviceDisconnected());
+            ExternalDevice.SetDisconnectionHandlers(BtClassicDisconnectHandler, () => OnDeviceDisconnected());
             #endregion
 
             // Determine if there is a previously connected device with which to establish a connection.          

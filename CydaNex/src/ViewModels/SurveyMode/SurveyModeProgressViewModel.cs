@@ -69,7 +69,7 @@ namespace CydaNex.ViewModels.SurveyMode
             IsEndButtonEnabled = true;
 
             ExternalDevice.OnDisconnect = OnDeviceDisconnected;
-            ExternalDevice.SetDisonnectionHandlers(BtClassicDisconnectHandler, () => OnDeviceDisconnected());
+            ExternalDevice.SetDisconnectionHandlers(BtClassicDisconnectHandler, () => OnDeviceDisconnected());
 
             App.ScreenStateListener = this;
         }
@@ -204,7 +204,7 @@ namespace CydaNex.ViewModels.SurveyMode
             SurveyModeHelper.IncomingRequestHandler = null;
             // Gives the disconnection handlers back to SurveyModeHelper, because this view model
             // stops handling drops once the survey ends.
-            SurveyModeHelper.SetDeviceDisonnectionHandlers();
+            SurveyModeHelper.SetDeviceDisconnectionHandlers();
             App.ScreenStateListener = null;
 
             Device.BeginInvokeOnMainThread(async () =>

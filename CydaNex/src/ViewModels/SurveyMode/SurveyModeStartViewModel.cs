@@ -44,7 +44,7 @@ namespace CydaNex.ViewModels.SurveyMode
             IsUploadBannerVisible = count > 0;
 
             isGoingToDevicesPage = false;
-            SurveyModeHelper.SetDeviceDisonnectionHandlers();
+            SurveyModeHelper.SetDeviceDisconnectionHandlers();
 
             // save the navigation page Navigation.PushAsync for some reason crashes sometimes
             navigationPage = App.GeneralNavigation;
