@@ -132,7 +132,9 @@ namespace CydaNex
                                 measurements[i].Latitude = position.Latitude;
                                 measurements[i].Longitude = position.Longitude;
 
-                                measurements[i].Address = await Utility.GetLocationAddress(position.Latitude, position.Longitude);
+                                Plugin.Geolocator.Abstractions.Address addr = await Utility.GetLocationAddress(position.Latitude, position.Longitude);
+
+                                measurements[i].Address = addr;
                                 measurements[i].LocationAddress = Utility.GenerateLocationAddress(measurements[i].Address);
                             }
                         }
